@@ -8,7 +8,7 @@ namespace AlveRex.Models;
 /// </summary>
 public sealed record MetricDelta(bool Available, double Before, double After, double PercentChange, bool Improved, string Unit)
 {
-    public static MetricDelta Lower(double before, double after, bool available, string unit)
+    public static MetricDelta Lower(double before, double after, bool available, string unit = "")
     {
         if (!available || before <= 0)
             return new MetricDelta(false, before, after, 0, false, unit);

@@ -165,7 +165,7 @@ public sealed record BoostEligibility(bool Eligible, string Reason)
     /// Both factories carry a reason so the interface can explain why an action is or is not
     /// offered.
     /// </summary>
-    public static BoostEligibility Yes(string reason) => new(true, reason);
+    public static BoostEligibility Yes(string reason = "") => new(true, reason);
 
     public static BoostEligibility No(string reason) => new(false, reason);
 }

@@ -135,7 +135,7 @@ public sealed record BoostApplyOutcome(bool ChangedSystem, string Message, JsonO
 
 public sealed record BoostVerifyResult(bool Verified, string Message)
 {
-    public static BoostVerifyResult Ok(string message) => new(true, message);
+    public static BoostVerifyResult Ok(string message = "") => new(true, message);
     public static BoostVerifyResult Fail(string message) => new(false, message);
 }
 

@@ -177,9 +177,9 @@ namespace AlveRex.Services
             }
             if (State.Settings.ProfilePolicyRevision < 5)
             {
-                // Only maximum-fps gets the Prioritized focus mode. Every other profile, including
+                // Only maximum-fps gets the Max focus mode. Every other profile, including
                 // a null selection, gets Balanced. The option is resolved again so the UI matches.
-                State.Settings.GameFocusMode = State.SelectedProfile?.Id == "maximum-fps" ? GameFocusMode.Prioritized : GameFocusMode.Balanced;
+                State.Settings.GameFocusMode = State.SelectedProfile?.Id == "maximum-fps" ? GameFocusMode.Max : GameFocusMode.Balanced;
                 State.Settings.EnableGameMemoryPriority = true;
                 State.Settings.EnableBackgroundMemoryPriority = true;
                 State.Settings.AutoCheckUpdates = true;

@@ -80,10 +80,10 @@ public static class ProfilePolicyService
         settings.EnableMmcssAction = policy.EnableMmcss;
         settings.EnableGameCompatibilityAction = true;
         // Only maximum-fps gets the maximum focus mode. Every other id, including one not known to
-        // Resolve, gets the light mode.
+        // Resolve, gets the Balanced mode.
         settings.GameFocusMode = policy.ProfileId == "maximum-fps"
-            ? GameFocusMode.Maximum
-            : GameFocusMode.Light;
+            ? GameFocusMode.Max
+            : GameFocusMode.Balanced;
         settings.EnableGameProcessPriority = true;
         // The ids are compared case-sensitively. This works because Resolve only produces
         // lower-case ids.

@@ -376,6 +376,6 @@ public sealed class AdaptivePowerRunner : IBoostRunner
         if (string.IsNullOrWhiteSpace(previous) || string.IsNullOrWhiteSpace(applied)) return false;
         bool created = snapshot["created"]?.GetValue<bool>() == true;
         var restored = await context.PowerPlan.RestoreAsync(new PowerPlanSnapshot(previous, applied, created), cancellationToken);
-        return restored.Restored;
+        return restored.Success;
     }
 }

@@ -1,0 +1,34 @@
+using AlveRex.Core;
+using AlveRex.Services;
+
+namespace AlveRex.Tests;
+
+/// <summary>
+/// The first commit's own checks of its rules; each returns the list of rules that broke.
+/// </summary>
+public class SelfCheckTests
+{
+    [Fact]
+    public void FortniteRendererChoiceIsOnlyEverMovedToPerformanceMode() => Assert.Empty(FortniteConfigService.SelfCheck());
+
+    [Fact]
+    public void InputLagFindingsAndTheirApplyToTheGameConfig() => Assert.Empty(InputLagService.SelfCheck());
+
+    [Fact]
+    public void GpuThatNeverReachesItsClocksIsFlagged() => Assert.Empty(GpuClockProbe.SelfCheck());
+
+    [Fact]
+    public void StreamEncodersAreClassifiedAsHardwareOrSoftware() => Assert.Empty(StreamEncoderProbe.SelfCheck());
+
+    [Fact]
+    public void MemoryThrashingRule() => Assert.Empty(MemoryPressureProbe.SelfCheck());
+
+    [Fact]
+    public void CacheRichCpuDomainIsChosen() => Assert.Empty(CpuTopologyProbe.SelfCheck());
+
+    [Fact]
+    public void BulkReplaceRaisesOneReset() => Assert.Empty(BulkObservableCollection<int>.SelfCheck());
+
+    [Fact]
+    public void BackgroundMotionLoopsAreClosed() => Assert.Empty(AuroraMotion.SelfCheck());
+}
