@@ -44,6 +44,7 @@ public static class AppPaths
     public static string ProStateFile { get; } = Path.Combine(Root, "pro-state.json");
     public static string LicenseFile { get; } = Path.Combine(Root, "license.json");
     public static string TrialFile { get; } = Path.Combine(Root, "trial.json");
+    public static string ClockFile { get; } = Path.Combine(Root, "clock.json");
     public static string LicenseServerPublicKeyFile { get; } = Path.Combine(Root, "license-server-public-key.pem");
     public static string Proof { get; } = Path.Combine(Root, "Proof");
     public static string ProofRunsFile { get; } = Path.Combine(Proof, "proof-runs.json");

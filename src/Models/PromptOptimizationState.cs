@@ -94,7 +94,7 @@ public sealed class PromptOptimizationState : ObservableObject
     /// planning blocks the action. Game and Stream need a selected game; Stream also needs an
     /// encoder.
     /// </summary>
-    public bool CanAct => CanEdit && Plan is { Scenario: not PromptScenario.None }
+    public bool CanAct => CanEdit && Plan is { Scenario: not PromptScenario.Unknown }
                           && Query.Trim() == Plan.Request
                           && (!Plan.NeedsGame || SelectedGame is not null)
                           && (!Plan.NeedsObs || SelectedObs is not null);

@@ -297,9 +297,9 @@ public sealed partial class AppServices
         State.Settings.EnableNetworkPowerLatencyAction = false;
         State.Settings.AutoStartGameSession = true;
         RefreshPlan(false);
-        // This overrides the selection that RefreshPlan(false) just made: only Recommended,
+        // This overrides the selection that RefreshPlan(false) just made: only Safe,
         // non-destructive, non-driver actions stay selected.
-        foreach (var item in State.OptimizationPlan) item.IsSelected = item.Safety == OptimizationSafety.Recommended && !item.IsDestructive && !IsNetworkDriverAction(item.Id);
+        foreach (var item in State.OptimizationPlan) item.IsSelected = item.Safety == OptimizationSafety.Safe && !item.IsDestructive && !IsNetworkDriverAction(item.Id);
         State.RecommendedActionCount = State.OptimizationPlan.Count(item => item.IsSelected);
         var result = await ApplySmartOptimizationAsync(cancellationToken);
         // The success text is shown only when nothing failed; otherwise the message set by the

@@ -65,7 +65,7 @@ public sealed partial class AppServices
         foreach (var item in State.OptimizationPlan)
         {
             if (IsNetworkDriverAction(item.Id)) item.IsSelected = false;
-            else if (!item.IsDestructive && item.Safety == ActionSafety.Safe &&
+            else if (!item.IsDestructive && item.Safety == OptimizationSafety.Safe &&
                      (!item.Id.StartsWith("game-", StringComparison.OrdinalIgnoreCase) || State.SelectedCatalogGame is not null))
             {
                 item.IsSelected = true;

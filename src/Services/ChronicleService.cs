@@ -175,7 +175,7 @@ public sealed class ChronicleService
                      run => (run.GameName, run.SceneKey),
                      SceneComparer.Instance))
         {
-            var game = group.Key.GameName;
+            var game = group.Key.Item1;
             var runsForReport = new List<ProofRun>();
             runsForReport.AddRange(group);
             var report = AnalyzeGame(game, runsForReport, journal, nowUtc);

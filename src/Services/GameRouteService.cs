@@ -61,12 +61,12 @@ public sealed class GameRouteService
             // admin rights.
             if(!_admin.IsAdministrator){_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",Lang.T("Для временных маршрутов /32 через relay нужны права администратора.","Relay requires administrator rights to add temporary /32 routes."));Raise();return new GameRouteResult(false,true,_snapshot.Reason);}
             var trust=await NetworkDiagnosticsService.CheckProbeTrustAsync(cancellationToken);
-            // In Beta and RelayTest an untrustworthy probe stops before any route or pin is made;
+            // In Auto and RelayTest an untrustworthy probe stops before any route or pin is made;
             // other non-direct modes go on and enable the relay unmeasured.
             if(!trust.Trustworthy)
             {
                 _log.Warning("Route probes are not trustworthy",trust.Reason);
-                if(mode==GameRouteMode.Beta||mode==GameRouteMode.RelayTest)
+                if(mode==GameRouteMode.Auto||mode==GameRouteMode.RelayTest)
                 {
                     var refusal=trust.Reason+Lang.T(" Relay не включён: без честного замера он с той же вероятностью ухудшит игру, а не улучшит. Отключите режим TUN у прокси или добавьте игру в его исключения — и запустите проверку снова."," The relay was not enabled: without an honest measurement it is as likely to hurt as to help. Turn off the proxy's TUN mode or add the game to its exclusions, then run the check again.");
                     _snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",refusal);Raise();return new GameRouteResult(true,false,refusal);
@@ -108,7 +108,7 @@ public sealed class GameRouteService
             var selected=SelectRoute(directProbe,relayProbe,true);
             // Only a comparable measurement may reject the relay; with an untrustworthy probe or a
             // silent server the relay is kept and the message says the gain is unconfirmed.
-            if(!selected.Equals("RELAY",StringComparison.Ordinal) && comparable && (mode==GameRouteMode.Beta||mode==GameRouteMode.RelayTest))
+            if(!selected.Equals("RELAY",StringComparison.Ordinal) && comparable && (mode==GameRouteMode.Auto||mode==GameRouteMode.RelayTest))
             {
                 await StopCoreAsync("relay did not beat the direct path",cancellationToken);
                 var r=Lang.T($"Relay проверен и не выбран: прямой путь {directProbe.AverageMs:0.0} мс против {relayProbe.AverageMs:0.0} мс через relay. Оставлен DIRECT.",$"Relay was measured and not selected: the direct path is {directProbe.AverageMs:0.0} ms versus {relayProbe.AverageMs:0.0} ms through the relay. DIRECT was kept.");
@@ -177,7 +177,7 @@ public sealed class GameRouteService
                 // Runs every 30th tick, about every 60 s. Two losing probes in a row are needed to
                 // fall back, and an available winning probe resets the count; an unavailable probe
                 // leaves it unchanged.
-                if(mode==GameRouteMode.Beta&&directBaseline.Available
+                if(mode==GameRouteMode.Auto&&directBaseline.Available
                     &&tick%30==0)
                 {
                     var live=await ProbeAsync(probeAddress,watch.Token);

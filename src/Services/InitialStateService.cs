@@ -288,7 +288,7 @@ public sealed class InitialStateService
         {
             try
             {
-                foreach (var gpu in JsonSerializer.Deserialize<List<InitialGpuPreferenceSnapshot>>(File.ReadAllText(gpuPath), Options) ?? new List<InitialGpuPreferenceSnapshot>())
+                foreach (var gpu in JsonSerializer.Deserialize<List<InitialRegistryPreferenceSnapshot>>(File.ReadAllText(gpuPath), Options) ?? new List<InitialRegistryPreferenceSnapshot>())
                 {
                     if (Captured(gpu.Registry)) Try("GPU " + Path.GetFileName(gpu.Executable), () => _registry.RestoreCurrentUserValue(gpu.Registry));
                 }

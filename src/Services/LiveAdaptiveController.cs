@@ -60,7 +60,7 @@ public sealed class LiveAdaptiveController
             // Every pause pushes the next decision at least 35 s out. This gives a full window
             // plus settling once the game returns.
             _nextAt = sample.AtSeconds + 35;
-            return B(Holding ? LiveAdaptiveAction.Restore : LiveAdaptiveAction.Waiting,
+            return B(Holding ? LiveAdaptiveAction.Restore : LiveAdaptiveAction.Observe,
                 enabled ? proofRunning ? "Пауза адаптации на время замера Proof Engine"
                     : streamActive ? "Настройками управляет Stream Mode"
                     : matchActive == false ? "Лобби: ожидаем матч"

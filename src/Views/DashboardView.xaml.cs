@@ -253,8 +253,8 @@ public partial class DashboardView : UserControl
         // having to navigate anywhere first. The readout stays whatever it was — this is an addition, and
         // a player who has not tested yet sees no extra card at all.
         var verdict = state.SmartVerdict;
-        // An Unmeasured verdict hides the panel and skips the frame-rate line entirely.
-        if (verdict.Verdict == OptimizationVerdict.Unmeasured)
+        // An Unknown (unmeasured) verdict hides the panel and skips the frame-rate line entirely.
+        if (verdict.Verdict == ProofVerdict.Unknown)
         {
             SmartVerdictPanel.Visibility = Visibility.Collapsed;
             return;

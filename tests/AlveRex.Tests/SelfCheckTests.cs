@@ -31,4 +31,25 @@ public class SelfCheckTests
 
     [Fact]
     public void BackgroundMotionLoopsAreClosed() => Assert.Empty(AuroraMotion.SelfCheck());
+
+    [Fact]
+    public void EternalScoreRules() => Assert.Empty(EternalScoreService.SelfCheck());
+
+    [Fact]
+    public void OldRestorePointsAreTrimmedButProtectedOnesStay() => Assert.Empty(BackupService.SelfCheck());
+
+    [Fact]
+    public void ChronicleTellsRealDropsFromNoise() => Assert.Empty(ChronicleService.SelfCheck());
+
+    [Fact]
+    public void ProPromiseStaysUnderTheMachineCeiling() => Assert.Empty(ProValueService.SelfCheck());
+
+    [Fact]
+    public void AntiCheatWrappersAreNotTakenForGames() => Assert.Empty(GameDiscoveryService.SelfCheck());
+
+    [Fact]
+    public void Source2GameStatesAreRead() => Assert.Empty(Source2GameStateService.SelfCheck());
+
+    [Fact]
+    public void StreamModeCoreSplitPrioritiesAndJournal() => Assert.Empty(StreamBoostService.SelfCheck());
 }

@@ -1,0 +1,14 @@
+namespace AlveRex.Models;
+
+/// <summary>
+/// One metric of a Before/After comparison. Change and CountsTowardVerdict are the Proof Engine's
+/// judgement; a metric that does not count is shown for information only. Before/After are null
+/// when the run did not measure the metric.
+/// </summary>
+public sealed record ProofDelta(
+    string Key,
+    string Title,
+    double? Before,
+    double? After,
+    ProofChange Change,
+    bool CountsTowardVerdict);

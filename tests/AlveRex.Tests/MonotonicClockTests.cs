@@ -1,0 +1,24 @@
+using AlveRex.Core;
+using AlveRex.Models;
+
+namespace AlveRex.Tests;
+
+public class MonotonicClockTests
+{
+    [Fact]
+    public void AClockSetBehindTheRecordedMarkIsNoticedAndTheMarkNeverMovesBack()
+    {
+        MonotonicClock.Observe();
+        Assert.False(MonotonicClock.MovedBackwards);
+
+        // The machine's clock is now a day behind a time the program already vouched for.
+        var future = DateTimeOffset.UtcNow.AddDays(1);
+        File.WriteAllText(AppPaths.ClockFile, future.ToString("O"));
+        Assert.True(MonotonicClock.MovedBackwards);
+
+        MonotonicClock.Observe();
+        Assert.Equal(future, MonotonicClock.HighWater);
+        Assert.True(MonotonicClock.MovedBackwards);
+        File.Delete(AppPaths.ClockFile);
+    }
+}
