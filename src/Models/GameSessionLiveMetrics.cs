@@ -10,6 +10,4 @@ public sealed class GameSessionLiveMetrics
     public double GameCpuPercent { get; init; }
     public double GameWorkingSetGb { get; init; }
     public RealtimeLatencySnapshot? Latency { get; init; }
-
-    public bool Measured => SampledUtc != default;
 }

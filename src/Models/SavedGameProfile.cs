@@ -8,8 +8,6 @@ namespace AlveRex.Models;
 public sealed class SavedGameProfile
 {
     public string Key { get; set; } = "";
-    public string GameId { get; set; } = "";
-    public string DisplayName { get; set; } = "";
     public DateTimeOffset UpdatedUtc { get; set; }
     public GameFocusMode GameFocusMode { get; set; }
     public bool EnableGameProcessPriority { get; set; }
@@ -27,8 +25,6 @@ public sealed class SavedGameProfile
     public static SavedGameProfile From(GameProcessCandidate game, AppSettings settings, string key) => new()
     {
         Key = key,
-        GameId = game.GameId,
-        DisplayName = game.DisplayName,
         UpdatedUtc = DateTimeOffset.UtcNow,
         GameFocusMode = settings.GameFocusMode,
         EnableGameProcessPriority = settings.EnableGameProcessPriority,
