@@ -101,8 +101,6 @@ public sealed class GameFocusService
 
     private static readonly string WindowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
-    private static readonly nint InvalidHandleValue = new(-1);
-
     private LogService _log;
     private readonly List<GameFocusClosedApp> _closed = new();
     private const int MaxRestored = 15;
@@ -660,40 +658,6 @@ public sealed class GameFocusService
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern IntPtr CreateToolhelp32Snapshot(uint flags, uint processId);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool Process32First(IntPtr snapshot, ref ProcessEntry32 entry);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool Process32Next(IntPtr snapshot, ref ProcessEntry32 entry);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr handle);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry32
-    {
-        public uint Size;
-        public uint Usage;
-        public uint ProcessId;
-        public IntPtr DefaultHeapId;
-        public uint ModuleId;
-        public uint Threads;
-        public uint ParentProcessId;
-        public int BasePriority;
-        public uint Flags;
-        /// <summary>
-        /// 260 is MAX_PATH. The field order must match PROCESSENTRY32W exactly, or ParentProcessId
-        /// is read from the wrong offset.
-        /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-        public string Executable;
-    }
-
-    private const uint Th32CsSnapProcess = 0x00000002;
-
     private static uint CurrentSessionId()
     {
         using var process = Process.GetCurrentProcess();
@@ -717,7 +681,7 @@ public sealed class GameFocusService
 
     private static HashSet<int> BuildGameProcessTree(int gamePid)
     {
-        return ExpandGameProcessTree(gamePid, ReadParentProcessIds());
+        return ExpandGameProcessTree(gamePid, AlveRex.Models.ProcessTree.ReadParentProcessIds());
     }
 
     /// <summary>
@@ -751,43 +715,6 @@ public sealed class GameFocusService
             }
         } while (grew);
         return tree;
-    }
-
-    private static Dictionary<int, int> ReadParentProcessIds()
-    {
-        var parents = new Dictionary<int, int>();
-        var snapshot = CreateToolhelp32Snapshot(Th32CsSnapProcess, 0);
-        // CreateToolhelp32Snapshot reports failure as INVALID_HANDLE_VALUE (-1). An empty map
-        // leaves the game tree holding only the game itself.
-        if (snapshot == InvalidHandleValue)
-        {
-            return parents;
-        }
-        try
-        {
-            // Size must hold the struct size before Process32First, and it is reset before each
-            // next call.
-            var entry = new ProcessEntry32 { Size = (uint)Marshal.SizeOf<ProcessEntry32>() };
-            if (!Process32First(snapshot, ref entry))
-            {
-                return parents;
-            }
-            do
-            {
-                parents[(int)entry.ProcessId] = (int)entry.ParentProcessId;
-                entry.Size = (uint)Marshal.SizeOf<ProcessEntry32>();
-            }
-            while (Process32Next(snapshot, ref entry));
-        }
-        catch
-        {
-            // Снимок процессов иногда немного недоступен из-за защиты: без проверки потомков переноска всё равно уже прошла.
-        }
-        finally
-        {
-            CloseHandle(snapshot);
-        }
-        return parents;
     }
 
     /// <summary>Адаптеры с состоянием «рабочий»: туннели WireGuard и OpenVPN после переустановки живут в разных машинах, и список клиентов в приложении отстаёт.</summary>
