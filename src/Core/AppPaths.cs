@@ -57,6 +57,7 @@ public static class AppPaths
     public static string Boost { get; } = Path.Combine(Root, "Boost");
     public static string BoostJournalFile { get; } = Path.Combine(Boost, "boost-journal.json");
     public static string BoostHistoryFile { get; } = Path.Combine(Boost, "boost-history.json");
+    public static string DiscordStreamingBackup { get; } = Path.Combine(Root, "Discord", "StreamingBackup");
     public static string Connectivity { get; } = Path.Combine(Root, "Connectivity");
     public static string ZapretComponent { get; } = Path.Combine(Connectivity, "Zapret");
     public static string ZapretDownloads { get; } = Path.Combine(Connectivity, "Downloads");

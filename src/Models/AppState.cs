@@ -95,6 +95,7 @@ public sealed class AppState : ObservableObject
 
     public GameSessionSnapshot GameSession { get => field; set => SetProperty(ref field, value); } = new();
     public GameSessionLiveMetrics GameSessionMetrics { get => field; set => SetProperty(ref field, value); } = new();
+    public StutterReport? StutterReport { get => field; set => SetProperty(ref field, value); }
     public GameSessionProfile? ActiveGameProfile { get => field; set => SetProperty(ref field, value); }
     public SavedGameProfile? SavedGameProfile { get => field; set => SetProperty(ref field, value); }
     public BulkObservableCollection<GameFocusModeOption> FocusModes { get; } = new();
@@ -109,6 +110,7 @@ public sealed class AppState : ObservableObject
     public bool StutterHuntActive { get => field; set => SetProperty(ref field, value); }
     public int StutterLiveCount { get => field; set => SetProperty(ref field, value); }
     public bool DiscordStreamingOptimizationActive { get => field; set => SetProperty(ref field, value); }
+    public DiscordOptimizationState Discord { get; } = new();
 
     // Network.
     public NetworkConnectionSnapshot Network { get => field; set => SetProperty(ref field, value); } = new();

@@ -207,7 +207,7 @@ public sealed partial class AppServices
     private void StopStutterHunt(bool keepReport)
     {
         if (!StutterHunter.Active) return;
-        if (keepReport) State.StutterReport = SmartCore.BuildStutterReport();
+        if (keepReport) State.StutterReport = StutterHunter.BuildReport();
         StutterHunter.Stop();
     }
 

@@ -47,7 +47,7 @@ public sealed class LiveAdaptiveController
     public bool Holding => _held is not null;
     public ProofComparison? LastComparison { get; private set; }
 
-    public LiveAdaptiveDecision Step(LivePcSample sample, bool enabled, bool? matchActive, bool streamActive, bool proofRunning)
+    public LiveAdaptiveDecision Step(LivePcSample sample, bool enabled, bool? matchActive = null, bool streamActive = false, bool proofRunning = false)
     {
         // A Restore decision sets _restoreRequested through B, so every later step keeps returning
         // Restore with the same status until the caller confirms through Restored. This holds even

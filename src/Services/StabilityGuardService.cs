@@ -187,8 +187,8 @@ public sealed class StabilityGuardService(LogService log)
         return restored;
     }
 
-    internal static bool ShouldRecover(BoostSnapshot entry, int currentProcessId, bool ownerAlive)
-        => !ownerAlive && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase));
+    internal static bool ShouldRecover(BoostSnapshot entry, int ownerProcessId, bool ownerTrialIsLive)
+        => !ownerTrialIsLive && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase));
 
     private volatile bool _unresolvedRecovery;
 
@@ -199,15 +199,15 @@ public sealed class StabilityGuardService(LogService log)
     /// <summary>
     /// An entry may be restored by its own process, or by any process once the owner has exited.
     /// </summary>
-    internal static bool CanRestoreSnapshot(BoostSnapshot entry, int currentProcessId, bool ownerAlive)
-        => entry.OwnerProcessId == currentProcessId || !ownerAlive;
+    internal static bool CanRestoreSnapshot(BoostSnapshot entry, int ownerProcessId, bool ownerTrialIsLive)
+        => entry.OwnerProcessId == ownerProcessId || !ownerTrialIsLive;
 
     /// <summary>
     /// An entry counts as unresolved if another process owns a trial or Session entry, if its owner
     /// has exited, or if a rollback failed while trial or Session entries remain.
     /// </summary>
-    internal static bool UnresolvedRecoveryEntries(IReadOnlyList<BoostSnapshot> entries, int currentProcessId, Func<int, bool> ownerAlive, bool rollbackFailed)
-        => entries.Any(entry => (entry.OwnerProcessId != currentProcessId && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase))) || ShouldRecover(entry, currentProcessId, ownerAlive(entry.OwnerProcessId)) || (rollbackFailed && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase))));
+    internal static bool UnresolvedRecoveryEntries(IReadOnlyList<BoostSnapshot> entries, int currentProcessId, Func<int, bool> ownerAlive, bool ownRollbackFailed)
+        => entries.Any(entry => (entry.OwnerProcessId != currentProcessId && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase))) || ShouldRecover(entry, currentProcessId, ownerAlive(entry.OwnerProcessId)) || (ownRollbackFailed && (entry.VerificationPending || entry.Scope.Equals("Session", StringComparison.OrdinalIgnoreCase))));
 
     public void Update(string actionId, string sessionId, JsonObject payload)
     {

@@ -183,11 +183,11 @@ public sealed class ForegroundQuantumRunner : IBoostRunner, IBoostPreparedRunner
 
     internal enum RollbackDisposition { Invalid, NoWrite, Restore }
 
-    internal static RollbackDisposition DecideRollback(int? current, System.Text.Json.Nodes.JsonObject? original, bool currentCaptured = true)
+    internal static RollbackDisposition DecideRollback(int? current, System.Text.Json.Nodes.JsonObject? original, bool trialOwned = true)
     {
         // Rollback is only decided when both the original and the current value were captured;
         // otherwise the restore target is not known.
-        if (!currentCaptured || original?["captured"]?.GetValue<bool>() != true) return RollbackDisposition.Invalid;
+        if (!trialOwned || original?["captured"]?.GetValue<bool>() != true) return RollbackDisposition.Invalid;
         // Any value other than GamingValue means someone else changed the setting after apply, so
         // it is kept and rollback still counts as done.
         if (current != GamingValue) return RollbackDisposition.NoWrite;
