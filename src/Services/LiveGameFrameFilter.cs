@@ -61,8 +61,9 @@ internal sealed class LiveGameFrameFilter
     {
         try
         {
-            // Bad paths give an empty folder, which never matches anything.
-            return string.IsNullOrWhiteSpace(path) ? "" : Path.GetDirectoryName(path) ?? "";
+            // Bad paths give an empty folder, which never matches anything. Windows paths keep
+            // their folder on any platform.
+            return string.IsNullOrWhiteSpace(path) ? "" : Path.GetDirectoryName(path.Replace('\\', '/')) ?? "";
         }
         catch
         {
