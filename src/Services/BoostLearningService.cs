@@ -16,6 +16,7 @@ public sealed class BoostLearningService(LogService log)
     private const int MaxRecords = 500;
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
     private readonly object _gate = new();
+    private List<BoostHistoryRecord>? _records;
 
     public void Record(BoostHistoryRecord record)
     {
@@ -59,18 +60,21 @@ public sealed class BoostLearningService(LogService log)
         };
     }
 
+    /// <summary>Read once; a missing or damaged file starts an empty history.</summary>
     private List<BoostHistoryRecord> Load()
     {
+        if (_records is not null) return _records;
         try
         {
-            return File.Exists(AppPaths.BoostHistoryFile)
+            _records = File.Exists(AppPaths.BoostHistoryFile)
                 ? JsonSerializer.Deserialize<List<BoostHistoryRecord>>(File.ReadAllText(AppPaths.BoostHistoryFile), Options) ?? []
                 : [];
         }
         catch (Exception ex)
         {
             log.Warning(Lang.T("История Smart Core не прочитана", "The Smart Core history could not be read"), ex.Message);
-            return [];
+            _records = [];
         }
+        return _records;
     }
 }

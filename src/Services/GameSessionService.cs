@@ -67,7 +67,7 @@ public sealed class GameSessionService(LogService log, AdminService admin, Netwo
         try
         {
             process = Process.GetProcessById(game.ProcessId);
-            if (process.HasExited) throw new ArgumentException();
+            if (process.HasExited) { process.Dispose(); throw new ArgumentException(); }
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {
