@@ -38,6 +38,7 @@ public static class AppPaths
     public static string FortniteConfig => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
     public static string Logs { get; } = Path.Combine(Root, "Logs");
     public static string Updates { get; } = Path.Combine(Root, "Updates");
+    public static string ThemeArtCache { get; } = Path.Combine(Root, "ThemeArt");
     public static string SettingsFile { get; } = Path.Combine(Root, "settings.json");
     public static string SessionFile { get; } = Path.Combine(Root, "last-session.json");
     public static string ExtremeStateFile { get; } = Path.Combine(Root, "extreme-state.json");
