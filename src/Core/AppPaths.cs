@@ -36,6 +36,8 @@ public static class AppPaths
     /// never redirects it.
     /// </summary>
     public static string FortniteConfig => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
+    /// <summary>OBS Studio's settings folder: its WebSocket config and its logs.</summary>
+    public static string ObsStudio => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio");
     public static string Logs { get; } = Path.Combine(Root, "Logs");
     public static string Updates { get; } = Path.Combine(Root, "Updates");
     public static string SettingsFile { get; } = Path.Combine(Root, "settings.json");

@@ -21,7 +21,7 @@ public sealed class StreamPipelineService
     /// <summary>Строит отчёт по кадрам игры и живым счётчикам OBS, а без них — по журналу последнего эфира.</summary>
     public async Task<StreamPipelineReport> SampleAsync(IReadOnlyList<double>? gameFrameTimesMs, CancellationToken cancellationToken = default)
     {
-        var game = StreamPipelineRules.FromFrames(gameFrameTimesMs);
+        var game = StreamPipelineRules.FromFrames(gameFrameTimesMs ?? []);
         var counters = await _obs.ReadAsync(cancellationToken);
         if (counters is not null)
         {

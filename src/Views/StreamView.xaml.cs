@@ -3,7 +3,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using AlveRex.Core;
 using AlveRex.Models;
+using AlveRex.ViewModels;
 
 namespace AlveRex.Views;
 
@@ -27,7 +29,7 @@ public partial class StreamView
     public StreamView()
     {
         InitializeComponent();
-        DataContext = App.Services.State;
+        DataContext = new StreamViewModel(App.Services.State);
         _timer.Tick += Timer_Tick;
     }
 
@@ -116,7 +118,10 @@ public partial class StreamView
 
     private void Balance_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (IsLoaded) App.Services.SaveSettings();
+        if (!IsLoaded) return;
+        // The picked mode is the one stream mode starts with.
+        App.Services.State.SelectedStreamBalance = StreamBalanceOption.Resolve(App.Services.State.Settings.StreamBalanceMode);
+        App.Services.SaveSettings();
     }
 
     private void OptionChanged_Click(object sender, RoutedEventArgs e)
