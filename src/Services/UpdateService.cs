@@ -66,7 +66,7 @@ public sealed class UpdateService
         }
     }
 
-    internal static bool IsNewer(string candidate, string current)
+    private static bool IsNewer(string candidate, string current)
         => Version.TryParse(candidate.Trim(), out var next) && Version.TryParse(current, out var installed) && next > installed;
 
     /// <summary>
@@ -77,9 +77,12 @@ public sealed class UpdateService
     {
         using var response = await _cloud.OpenDownloadAsync(update.Url, cancellationToken).ConfigureAwait(false);
         var total = response.Content.Headers.ContentLength ?? update.SizeBytes;
-        var name = Path.GetFileName(response.RequestMessage?.RequestUri?.AbsolutePath ?? "");
+        // The name is built here, never taken from the server: the version keeps only letters,
+        // digits and dots, and the installer is an .msi or an .exe.
+        var version = string.Concat(update.Version.Where(c => char.IsAsciiLetterOrDigit(c) || c == '.'));
+        var extension = Path.GetExtension(response.RequestMessage?.RequestUri?.AbsolutePath) is ".msi" ? ".msi" : ".exe";
         Directory.CreateDirectory(AppPaths.Updates);
-        var target = Path.Combine(AppPaths.Updates, string.IsNullOrWhiteSpace(name) ? $"{AppBrand.AssemblyName}-{update.Version}-setup.exe" : name);
+        var target = Path.Combine(AppPaths.Updates, $"{AppBrand.AssemblyName}-{version}-setup{extension}");
         var partial = target + ".part";
         long received = 0;
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
