@@ -33,7 +33,7 @@ internal sealed class RelayProbeService
         _log = log;
     }
 
-    public async Task<(bool ok, string message, string interfaceName, string gateway)> EnsureTunnelAsync(
+    public async Task<(bool Success, string Message, string InterfaceName, string Gateway)> EnsureTunnelAsync(
         IReadOnlyCollection<string> gameEndpoints,
         CancellationToken ct)
     {

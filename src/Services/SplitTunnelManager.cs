@@ -14,7 +14,7 @@ internal sealed class SplitTunnelManager
     public SplitTunnelManager(LogService log) { _log = log; }
 
     /// <summary>Pins the game endpoints to the Route gateway.</summary>
-    public async Task<(bool ok, string message)> AddAsync(string iface, string gateway,
+    public async Task<(bool Success, string Message)> AddAsync(string iface, string gateway,
         IReadOnlyList<string> endpoints, CancellationToken ct)
     {
         // An index of 0 or less means the interface could not be resolved, so only the PowerShell
