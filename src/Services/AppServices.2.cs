@@ -308,7 +308,7 @@ namespace AlveRex.Services
         private async Task StopPremiumAutomationsAsync(bool stopGameCore)
         {
             CancelProofAutopilot();
-            StopNetworkGuard(restoreFirewall: true);
+            StopNetworkGuard(keepReport: true);
             // Stop failures are swallowed so the remaining teardown steps still run.
             try { await GameRoute.StopAsync(); } catch { }
             // An armed extreme session is stopped in place of the game session. A game session is

@@ -232,7 +232,7 @@ public sealed partial class AppServices
             if (State.SelectedGameProcess is { } exited)
                 FortniteMatchState.End(exited);
             StopStutterHunt(notify: true);
-            StopNetworkGuard(notify: true);
+            StopNetworkGuard(keepReport: true);
             // Each restore step is wrapped separately so one failure cannot skip the ones after
             // it. A failure sets _startupRecoveryFailed instead of throwing.
             await RestoreSessionActionAsync(() => GameRoute.StopAsync(CancellationToken.None));
@@ -328,7 +328,7 @@ public sealed partial class AppServices
         try
         {
             StopStutterHunt(notify: true);
-            StopNetworkGuard(notify: true);
+            StopNetworkGuard(keepReport: true);
             await RestoreSessionActionAsync(() => GameRoute.StopAsync(CancellationToken.None));
             await RestoreCatalogSessionServicesAsync();
             await RestoreSessionActionAsync(() => SmartCore.StopSessionAsync(CancellationToken.None));
