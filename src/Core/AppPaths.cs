@@ -36,6 +36,8 @@ public static class AppPaths
     /// never redirects it.
     /// </summary>
     public static string FortniteConfig => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
+    /// <summary>Fortnite's own log of the current launch, outside Root like the config above.</summary>
+    public static string FortniteLog => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Logs", "FortniteGame.log");
     public static string Logs { get; } = Path.Combine(Root, "Logs");
     public static string Updates { get; } = Path.Combine(Root, "Updates");
     public static string SettingsFile { get; } = Path.Combine(Root, "settings.json");

@@ -1,7 +1,10 @@
 using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Optimization;
+using AlveRex.Platform;
 using AlveRex.Plugins;
+using AlveRex.Plugins.Abstractions;
+using AlveRex.Plugins.Fortnite;
 using System.Windows;
 
 namespace AlveRex.Services

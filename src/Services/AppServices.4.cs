@@ -293,8 +293,8 @@ public sealed partial class AppServices
             State.GameCoreLimitText = DescribeGameCoreLimit(
                 sample,
                 snapshot.FrameThreadCoreShare,
-                _gameCoreFrameCap.Cap,
-                _gameCoreFrameCap.Sustainable,
+                _gameCoreFrameCap.Fps,
+                _gameCoreFrameCap.VSync,
                 State.SelectedDisplay is { IsPrimary: true } display ? display.RefreshRate : 0);
         }
 

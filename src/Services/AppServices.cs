@@ -41,7 +41,7 @@ public sealed partial class AppServices
     private bool _extremeArmed;
     private TaskCompletionSource? _gameCoreStarting;
     private bool _gameCoreClosing;
-    private (double Fps, bool Vrr) _gameCoreFrameCap;
+    private (double Fps, bool VSync) _gameCoreFrameCap;
     private BoostRunContext? _promptContext;
     private PromptOptimizationPlan? _preparedPrompt;
     private bool _promptRestoreRequested;
