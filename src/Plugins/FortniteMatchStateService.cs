@@ -22,7 +22,7 @@ public sealed partial class FortniteMatchStateService(LogService log)
     private static partial Regex MatchStateLine();
 
     /// <summary>The phase the log lines read so far describe.</summary>
-    internal sealed class Phase
+    public sealed class Phase
     {
         /// <summary>Null until a map load is seen; true on a match map (warm-up included), false in the lobby.</summary>
         public bool? Match { get; private set; }

@@ -27,11 +27,11 @@ public sealed class FortniteProfileCatalog(LogService log)
         string recommended = weak ? "maximum-fps" : "competitive";
         string performance = Lang.T("Performance — лёгкий рендер, больше кадров", "Performance — light renderer, more frames");
 
-        OptimizationProfile Make(string id, string name, string subtitle, int cap, double resolution, int[] q, string rendering, string? featureLevel)
+        OptimizationProfile Make(string id, string name, string subtitle, int cap, double resolution, int[] q, string rendering, string featureLevel)
             => new(id, name, subtitle, cap, width, height, resolution, q[0], q[1], q[2], q[3], q[4], q[5], Math.Min(q[6], maxTexture), q[7], q[8], q[9], q[10],
                 rendering, id == recommended) { PreferredFeatureLevel = featureLevel };
 
-        // Quality order: view distance, anti-aliasing, shadows, global illumination, reflections,
+        // An empty feature level leaves the renderer to the player. Quality order: view distance, anti-aliasing, shadows, global illumination, reflections,
         // post-processing, textures, effects, foliage, shading, landscape.
         var profiles = new List<OptimizationProfile>
         {
@@ -42,9 +42,9 @@ public sealed class FortniteProfileCatalog(LogService log)
             Make("competitive-vrr", Lang.T("Минимальный Ping + VRR", "Minimum ping + VRR"), Lang.T($"Кадры чуть ниже {refresh} Гц, чтобы остаться в окне VRR", $"Frames just under {refresh} Hz to stay inside the VRR window"),
                 Math.Max(48, refresh - 3), 100, [3, 0, 0, 0, 0, 0, 2, 0, 0, 1, 1], performance, FortniteConfigService.PerformanceFeatureLevel),
             Make("balanced", Lang.T("Сбалансированный", "Balanced"), Lang.T($"Средние настройки, {refresh} кадров под монитор", $"Medium settings, {refresh} frames to match the display"),
-                refresh, 100, [3, 2, 1, 1, 1, 1, 2, 1, 1, 2, 2], Lang.T("DirectX 11 — стабильный кадр", "DirectX 11 — steady frames"), null),
+                refresh, 100, [3, 2, 1, 1, 1, 1, 2, 1, 1, 2, 2], Lang.T("DirectX 11 — стабильный кадр", "DirectX 11 — steady frames"), ""),
             Make("quality", Lang.T("Качество", "Quality"), Lang.T("Высокие настройки, кадры до 120", "High settings, frames up to 120"),
-                Math.Min(refresh, 120), 100, [3, 3, 3, 3, 3, 3, 3, 3, 3, 3, 3], Lang.T("DirectX 12 — полная картинка", "DirectX 12 — the full picture"), null)
+                Math.Min(refresh, 120), 100, [3, 3, 3, 3, 3, 3, 3, 3, 3, 3, 3], Lang.T("DirectX 12 — полная картинка", "DirectX 12 — the full picture"), "")
         };
         log.Info(Lang.T("Профили графики подобраны", "Graphics profiles fitted"),
             $"{width}×{height} · {refresh} Hz · VRAM {vram:0.#} GB · {recommended}");

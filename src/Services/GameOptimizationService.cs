@@ -60,7 +60,7 @@ public sealed partial class GameOptimizationService(LogService log, GameCatalogS
     /// Replaces each * folder with the matching folder whose remaining path leads to the most
     /// recently written file, e.g. the Steam account that played CS2 last. Null when none does.
     /// </summary>
-    internal static string? ExpandWildcards(string path)
+    public static string? ExpandWildcards(string path)
     {
         int star = path.IndexOf('*');
         if (star < 0) return Path.GetFullPath(path);
@@ -71,6 +71,7 @@ public sealed partial class GameOptimizationService(LogService log, GameCatalogS
         {
             return Directory.GetDirectories(path[..start], path[start..end])
                 .Select(folder => ExpandWildcards(folder + path[end..]))
+                .OfType<string>()
                 .Where(File.Exists)
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .FirstOrDefault();
