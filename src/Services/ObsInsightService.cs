@@ -73,6 +73,29 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
         }
     }
 
+    /// <summary>One request to OBS (the replay buffer window's calls): its answer's data, or null when OBS does not answer or refuses.</summary>
+    public async Task<JsonNode?> CallAsync(string requestType, CancellationToken cancellationToken = default)
+    {
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            timeout.CancelAfter(TimeSpan.FromSeconds(5));
+            if (_socket?.State != WebSocketState.Open && !await ConnectAsync(timeout.Token)) return null;
+            return await RequestAsync(requestType, timeout.Token);
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            Drop();
+            Link(ObsLinkState.Unreachable, exception.Message);
+            return null;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
     /// <summary>The totals of the newest broadcast found in OBS's logs, newest log first.</summary>
     public (DateTime At, ObsPipelineCounters Counters)? ReadLastBroadcast()
     {
