@@ -108,6 +108,7 @@ public sealed class AppState : ObservableObject
     public string GameCoreLimitText { get => field; set => SetProperty(ref field, value); } = "";
     public bool StutterHuntActive { get => field; set => SetProperty(ref field, value); }
     public int StutterLiveCount { get => field; set => SetProperty(ref field, value); }
+    public BulkObservableCollection<StutterEvent> StutterEvents { get; } = new();
     public bool DiscordStreamingOptimizationActive { get => field; set => SetProperty(ref field, value); }
 
     // Network.
@@ -189,6 +190,9 @@ public sealed class AppState : ObservableObject
     public void NotifyStreamFindings() => OnPropertyChanged(nameof(StreamFindings));
 
     public void RefreshBackupCount() => OnPropertyChanged(nameof(BackupCount));
+
+    /// <summary>The hunter's events, newest first.</summary>
+    public void ShowStutterEvents(IEnumerable<StutterEvent> events) => StutterEvents.Reset(events.Reverse());
 
     /// <summary>The automation switches live in Settings and depend on the tier.</summary>
     public void RefreshAutomationState()
