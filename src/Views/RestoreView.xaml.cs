@@ -98,7 +98,7 @@ public partial class RestoreView : UserControl
             return;
         }
 
-        var result = await App.Services.RestoreInitialStateAsync();
+        var result = await App.Services.ReturnToZeroPointAsync(CancellationToken.None);
         MessageBox.Show(
             result.Message,
             "melbevel's optimizer",
