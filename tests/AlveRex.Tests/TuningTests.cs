@@ -75,4 +75,50 @@ public class TuningTests
         Directory.Delete(outside);
         folders.Take(22).ToList().ForEach(folder => Directory.Delete(folder, true));
     }
+
+    private static List<ProTweakItem> Catalog(HardwareProfile hardware, out ProOptimizationService pro)
+    {
+        var registry = new RegistryService(Log);
+        var admin = new AdminService(Log);
+        pro = new ProOptimizationService(Log, registry, new PowerPlanService(Log), new NetworkTuningService(Log),
+            new ExtremeOptimizationService(Log, registry, admin), admin, () => null, () => true, () => false);
+        return pro.CreateCatalog(hardware).ToList();
+    }
+
+    [Fact]
+    public void DeepTuningPresetsNestAndNeverTickBlockedLinkedOrManualItems()
+    {
+        var items = Catalog(new HardwareProfile { RamGb = 8, HasBattery = true }, out var pro);
+        HashSet<string> Pick(ProPreset preset)
+        {
+            pro.ApplyPreset(items, preset);
+            return items.Where(item => item.IsSelected).Select(item => item.Id).ToHashSet();
+        }
+        var basic = Pick(ProPreset.Base);
+        var optimal = Pick(ProPreset.Optimal);
+        var maximum = Pick(ProPreset.Maximum);
+        var extreme = Pick(ProPreset.Extreme);
+        var network = Pick(ProPreset.Network);
+
+        Assert.NotEmpty(basic);
+        Assert.True(basic.IsProperSubsetOf(optimal) && optimal.IsProperSubsetOf(maximum) && maximum.IsProperSubsetOf(extreme));
+        Assert.DoesNotContain("mem_paging_executive", maximum);
+        Assert.DoesNotContain("power_ultimate", extreme);
+        Assert.Contains("component_vbs", extreme);
+        var neverPicked = items.Where(item => item.Route is not null || item.CategoryId == "services" || item.Id is "perf_hags" or "gpu_disable_mpo" or "clean_dx_shader" or "legacy_directplay");
+        Assert.All(neverPicked, item => Assert.True(!extreme.Contains(item.Id) && !network.Contains(item.Id), item.Id));
+        Assert.All(network, id => Assert.Equal("network", items.Single(item => item.Id == id).CategoryId));
+        Assert.Contains("net_interface_latency", network);
+        Assert.DoesNotContain("perf_game_dvr_policy", network);
+    }
+
+    [Fact]
+    public void APresetClearsTheTicksOfTheOneBefore()
+    {
+        var items = Catalog(new HardwareProfile { RamGb = 32 }, out var pro);
+        pro.ApplyPreset(items, ProPreset.Extreme);
+        pro.ApplyPreset(items, ProPreset.Base);
+        Assert.All(items, item => Assert.Equal(item.BasePreset && item.IsAvailable, item.IsSelected));
+        Assert.Contains(items, item => item.Id == "mem_paging_executive" && item.IsAvailable);
+    }
 }
