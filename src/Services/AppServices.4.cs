@@ -231,7 +231,7 @@ public sealed partial class AppServices
             CancelProofAutopilot();
             if (State.SelectedGameProcess is { } exited)
                 FortniteMatchState.End(exited);
-            StopStutterHunt(notify: true);
+            StopStutterHunt(keepReport: true);
             StopNetworkGuard(notify: true);
             // Each restore step is wrapped separately so one failure cannot skip the ones after
             // it. A failure sets _startupRecoveryFailed instead of throwing.
@@ -327,7 +327,7 @@ public sealed partial class AppServices
         State.BusyMessage = Lang.T("Останавливаем игровой режим", "Stopping game mode");
         try
         {
-            StopStutterHunt(notify: true);
+            StopStutterHunt(keepReport: true);
             StopNetworkGuard(notify: true);
             await RestoreSessionActionAsync(() => GameRoute.StopAsync(CancellationToken.None));
             await RestoreCatalogSessionServicesAsync();

@@ -105,7 +105,7 @@ public sealed partial class AppServices
                 // Stop the runtime layers first so no watcher recreates a timer, scheduler
                 // policy, service mode or boost while another snapshot is being restored.
                 await StopPromptOptimizationAsync();
-                StopStutterHunt(cancelMemoryPurge: true);
+                StopStutterHunt(keepReport: true);
                 await SmartCore.StopSessionAsync(cancellationToken);
                 await GameSession.StopAsync(cancellationToken);
                 _extremeArmed = false;
