@@ -51,6 +51,10 @@ public static class AppPaths
     public static string ProofNoiseFile { get; } = Path.Combine(Proof, "proof-noise.json");
     public static string ProofAutomationFile { get; } = Path.Combine(Proof, "proof-automation.json");
     public static string ProofTelemetryQueueFile { get; } = Path.Combine(Proof, "proof-telemetry-queue.json");
+    /// <summary>The PresentMon build shipped beside the program, the frame source of every run.</summary>
+    public static string PresentMonFile { get; } = Path.Combine(AppContext.BaseDirectory, "Tools", "PresentMon.exe");
+    /// <summary>Saved evidence of Verified Profile experiments.</summary>
+    public static string VerifiedProfileFile { get; } = Path.Combine(Proof, "verified-profiles.json");
     public static string Chronicle { get; } = Path.Combine(Root, "Chronicle");
     public static string SystemJournalFile { get; } = Path.Combine(Chronicle, "system-journal.json");
     public static string GameProfilesFile { get; } = Path.Combine(Root, "game-profiles.json");
