@@ -14,7 +14,7 @@ public interface IVerifiedProfileAdapter
     Task<string> SelectCandidateAsync(CancellationToken token);
     Task<ProofRun> CaptureAsync(string phaseName, string experimentId,
         string actionId, string baselineKey, CancellationToken token);
-    Task<SmartCoreTrial> ApplyAsync(string actionId, string baselineKey, CancellationToken token);
+    Task<SmartCoreTrial?> ApplyAsync(string actionId, string baselineKey, CancellationToken token);
     Task<bool> RestoreAsync(SmartCoreTrial trial);
     ProofComparison Compare(ProofRun baseline, ProofRun after);
 }

@@ -267,7 +267,7 @@ public sealed partial class AppServices
             // Linking to the lease means a released or cancelled lease also stops a capture in
             // progress.
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, _leaseCancellation?.Token ?? CancellationToken.None);
-            return await owner.RunProofAsync(phaseName.StartsWith('A') ? ProofPhase.Baseline : ProofPhase.After, linked.Token);
+            return await owner.RunProofPhaseAsync(phaseName.StartsWith('A') ? ProofPhase.Baseline : ProofPhase.After, linked.Token);
         }
         public ProofComparison Compare(ProofRun baseline, ProofRun after)
             => ProofEngineService.Compare(baseline, after, null);

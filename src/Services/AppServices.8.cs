@@ -5,7 +5,7 @@ namespace AlveRex.Services;
 
 public sealed partial class AppServices
 {
-    private async Task<GameSessionStartResult> RunAutomaticProofCycleAsync(GameProcessCandidate game, CancellationToken cancellationToken)
+    private async Task<GameSessionStartResult> RunIncrementalAutomaticProofCycleAsync(GameProcessCandidate game, CancellationToken cancellationToken)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _automaticProofCts = cts;
@@ -68,7 +68,7 @@ public sealed partial class AppServices
             // From here on, an uncommitted exit counts as an inconclusive attempt in the finally
             // block.
             lifecycleStarted = true;
-            var before = await RunProofAsync(ProofPhase.Baseline, token);
+            var before = await RunProofPhaseAsync(ProofPhase.Baseline, token);
             if (!before.Usable || before.OptimizationContext?.StateVerified != true) return sessionResult;
             // Live may retain the same safety behavior, but a corrupt or
             // stale state must still fail closed. Do not resume adaptation in
@@ -85,7 +85,7 @@ public sealed partial class AppServices
             // comparison against a moving machine or an absent run.
             if (_automaticProofContextProvider() is not { StateVerified: true } || !AutopilotGameplayGate(game).Ready)
                 return sessionResult;
-            var after = await RunProofAsync(ProofPhase.After, token);
+            var after = await RunProofPhaseAsync(ProofPhase.After, token);
             if (!after.Usable) return sessionResult;
             // The verdict is stored on the state object that existed before evaluation, in case
             // State is replaced during the await.

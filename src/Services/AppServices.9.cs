@@ -14,7 +14,7 @@ public sealed partial class AppServices
     // Runs one proof phase (Baseline "before", After, or the noise-floor calibration) against the selected game.
     // It pauses live adaptation, the stutter hunt and the network guard, prepares the system, then measures.
     // A usable run is stored; a usable After run without an optimization context also gets a Smart Core verdict.
-    public async Task<ProofRun> RunProofPhaseAsync(ProofPhase phase, CancellationToken cancellationToken)
+    public async Task<ProofRun> RunProofPhaseAsync(ProofPhase phase, CancellationToken cancellationToken = default)
     {
         GameProcessCandidate? target = State.SelectedGameProcess;
         if (target == null)

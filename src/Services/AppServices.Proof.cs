@@ -99,7 +99,7 @@ public sealed partial class AppServices
 
         // Both calibration runs use the NoiseCheck phase, so they are taken in the same
         // unoptimized state and their spread reflects noise only.
-        ProofRun first = await RunProofAsync(ProofPhase.NoiseCheck);
+        ProofRun first = await RunProofPhaseAsync(ProofPhase.NoiseCheck);
         // The second run starts only when the first is usable. Either failure returns null and
         // saves nothing.
         if (!first.Usable)
@@ -107,7 +107,7 @@ public sealed partial class AppServices
             State.StatusMessage = Lang.T("Калибровка прервана на первом замере.", "Calibration stopped on the first run.");
             return null;
         }
-        ProofRun second = await RunProofAsync(ProofPhase.NoiseCheck);
+        ProofRun second = await RunProofPhaseAsync(ProofPhase.NoiseCheck);
         if (!second.Usable)
         {
             State.StatusMessage = Lang.T("Калибровка прервана на втором замере.", "Calibration stopped on the second run.");

@@ -1,6 +1,8 @@
 using AlveRex.Core;
 using AlveRex.Models;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AlveRex.Tests")]
+
 namespace AlveRex.Services;
 
 /// <summary>

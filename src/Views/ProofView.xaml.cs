@@ -286,7 +286,7 @@ namespace AlveRex.Views
                 App.Services.RefreshProof();
                 return;
             }
-            await App.Services.RunProofAsync(phase);
+            await App.Services.RunProofPhaseAsync(phase);
         }
     }
 }
