@@ -152,3 +152,48 @@ public class ProofEngineTests
     [Fact]
     public void PresentMonCsvParsingHoldsItsSelfCheck() => Assert.Empty(FrameCsvParser.SelfCheck());
 }
+
+public class VerifiedProfileTests
+{
+    /// <summary>An adapter whose captures measure the given FPS per phase and which records the restores.</summary>
+    private sealed class Adapter(params double[] fps) : IVerifiedProfileAdapter
+    {
+        public int Restores, Releases;
+        private int _capture;
+        public Task<bool> AcquireAsync(CancellationToken token) => Task.FromResult(true);
+        public Task ReleaseAsync() { Releases++; return Task.CompletedTask; }
+        public Task<VerifiedProfilePreflight> PreflightAsync(CancellationToken token)
+            => Task.FromResult(new VerifiedProfilePreflight(true, true, "", "cs2", "CS2", "state-1", "match|de_dust2", "560.1", 42, 1));
+        public Task<string> SelectCandidateAsync(CancellationToken token) => Task.FromResult("boost.timer");
+        public Task<ProofRun> CaptureAsync(string phaseName, string experimentId, string actionId, string baselineKey, CancellationToken token)
+            => Task.FromResult(new ProofRun
+            {
+                Phase = phaseName[0] == 'A' ? ProofPhase.Baseline : ProofPhase.After, GameExecutable = "cs2.exe",
+                Metrics = new ProofMetrics { FrameCount = 6000, AverageFps = fps[_capture], OnePercentLowFps = fps[_capture++] * 0.7 }
+            });
+        public Task<SmartCoreTrial?> ApplyAsync(string actionId, string baselineKey, CancellationToken token)
+            => Task.FromResult<SmartCoreTrial?>(new SmartCoreTrial { ActionId = actionId, BaselineStateKey = baselineKey, Changed = true });
+        public Task<bool> RestoreAsync(SmartCoreTrial trial) { Restores++; return Task.FromResult(true); }
+        public ProofComparison Compare(ProofRun baseline, ProofRun after) => ProofEngineService.Compare(baseline, after, null);
+    }
+
+    [Theory]
+    [InlineData(new[] { 100.0, 120, 121, 101 }, ProofVerdict.Improved, true)]
+    [InlineData(new[] { 100.0, 120, 101, 100 }, ProofVerdict.Unknown, false)]
+    [InlineData(new[] { 100.0, 120, 120, 115 }, ProofVerdict.Unknown, false)]
+    public async Task OnlyARepeatedGainInARepeatedSceneIsVerifiedAndTheSettingIsAlwaysRestored(double[] fps, ProofVerdict verdict, bool saved)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"verified-{Guid.NewGuid():N}.json");
+        var adapter = new Adapter(fps);
+        var service = new VerifiedProfileService(adapter, file);
+
+        var evidence = await service.RunAsync(new VerifiedProfileRequest("de_dust2 training route, low settings", true), CancellationToken.None);
+
+        Assert.Equal((verdict, saved, true, 4), (evidence.Verdict, evidence.Saved, evidence.Restored, evidence.Runs.Count));
+        Assert.Equal(saved, File.Exists(file));
+        File.Delete(file);
+        Assert.Equal((1, 1), (adapter.Restores, adapter.Releases));
+        Assert.False(service.IsRunning);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RunAsync(new VerifiedProfileRequest("de_dust2", true), CancellationToken.None));
+    }
+}
