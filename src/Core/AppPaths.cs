@@ -36,8 +36,13 @@ public static class AppPaths
     /// never redirects it.
     /// </summary>
     public static string FortniteConfig => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
+    /// <summary>OBS Studio's settings folder: its WebSocket config and its logs.</summary>
+    public static string ObsStudio => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio");
+    /// <summary>Fortnite's own log of the current launch, outside Root like the config above.</summary>
+    public static string FortniteLog => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Logs", "FortniteGame.log");
     public static string Logs { get; } = Path.Combine(Root, "Logs");
     public static string Updates { get; } = Path.Combine(Root, "Updates");
+    public static string ThemeArtCache { get; } = Path.Combine(Root, "ThemeArt");
     public static string SettingsFile { get; } = Path.Combine(Root, "settings.json");
     public static string SessionFile { get; } = Path.Combine(Root, "last-session.json");
     public static string ExtremeStateFile { get; } = Path.Combine(Root, "extreme-state.json");

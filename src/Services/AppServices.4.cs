@@ -232,7 +232,7 @@ public sealed partial class AppServices
             if (State.SelectedGameProcess is { } exited)
                 FortniteMatchState.End(exited);
             StopStutterHunt(notify: true);
-            StopNetworkGuard(notify: true);
+            StopNetworkGuard(keepReport: true);
             // Each restore step is wrapped separately so one failure cannot skip the ones after
             // it. A failure sets _startupRecoveryFailed instead of throwing.
             await RestoreSessionActionAsync(() => GameRoute.StopAsync(CancellationToken.None));
@@ -293,8 +293,8 @@ public sealed partial class AppServices
             State.GameCoreLimitText = DescribeGameCoreLimit(
                 sample,
                 snapshot.FrameThreadCoreShare,
-                _gameCoreFrameCap.Cap,
-                _gameCoreFrameCap.Sustainable,
+                _gameCoreFrameCap.Fps,
+                _gameCoreFrameCap.VSync,
                 State.SelectedDisplay is { IsPrimary: true } display ? display.RefreshRate : 0);
         }
 
@@ -328,7 +328,7 @@ public sealed partial class AppServices
         try
         {
             StopStutterHunt(notify: true);
-            StopNetworkGuard(notify: true);
+            StopNetworkGuard(keepReport: true);
             await RestoreSessionActionAsync(() => GameRoute.StopAsync(CancellationToken.None));
             await RestoreCatalogSessionServicesAsync();
             await RestoreSessionActionAsync(() => SmartCore.StopSessionAsync(CancellationToken.None));

@@ -2,6 +2,7 @@ using System.Globalization;
 using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Services;
+using AlveRex.Stubs;
 
 namespace AlveRex.Tests;
 
@@ -147,6 +148,22 @@ public class ProofEngineTests
         var noisy = Assert.Single(ChronicleService.Analyze(storage.Load(), chronicle.Load(), now));
         Assert.False(noisy.RegressionFound);
         Assert.Empty(noisy.Changes);
+    }
+
+    [Fact]
+    public async Task ResultsWaitInTheQueueUntilTheServerTakesThem()
+    {
+        var payload = new ProofTelemetryPayload { GameId = "cs2", Verdict = ProofVerdict.Improved };
+        var down = new CloudServerStub();
+        down.Dispose();
+        var offline = new ProofTelemetryService(new LogService(), new MelbeVelCloudBridge("1.0", AppPaths.Root, down.BaseUrl));
+        Assert.False((await offline.QueueAndSubmitAsync(payload, CancellationToken.None)).Success);
+
+        using var server = new CloudServerStub();
+        var online = new ProofTelemetryService(new LogService(), new MelbeVelCloudBridge("1.0", AppPaths.Root, server.BaseUrl));
+        Assert.True((await online.FlushPendingAsync())!.Success);
+        Assert.Equal("cs2", Assert.Single(server.Telemetry).GetProperty("gameId").GetString());
+        Assert.Null(await online.FlushPendingAsync());
     }
 
     [Fact]
