@@ -36,8 +36,13 @@ public static class AppPaths
     /// never redirects it.
     /// </summary>
     public static string FortniteConfig => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
+    /// <summary>OBS Studio's settings folder: its WebSocket config and its logs.</summary>
+    public static string ObsStudio => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio");
+    /// <summary>Fortnite's own log of the current launch, outside Root like the config above.</summary>
+    public static string FortniteLog => Path.Combine(LocalAppData, "FortniteGame", "Saved", "Logs", "FortniteGame.log");
     public static string Logs { get; } = Path.Combine(Root, "Logs");
     public static string Updates { get; } = Path.Combine(Root, "Updates");
+    public static string ThemeArtCache { get; } = Path.Combine(Root, "ThemeArt");
     public static string SettingsFile { get; } = Path.Combine(Root, "settings.json");
     public static string SessionFile { get; } = Path.Combine(Root, "last-session.json");
     public static string ExtremeStateFile { get; } = Path.Combine(Root, "extreme-state.json");
@@ -51,6 +56,10 @@ public static class AppPaths
     public static string ProofNoiseFile { get; } = Path.Combine(Proof, "proof-noise.json");
     public static string ProofAutomationFile { get; } = Path.Combine(Proof, "proof-automation.json");
     public static string ProofTelemetryQueueFile { get; } = Path.Combine(Proof, "proof-telemetry-queue.json");
+    /// <summary>The PresentMon build shipped beside the program, the frame source of every run.</summary>
+    public static string PresentMonFile { get; } = Path.Combine(AppContext.BaseDirectory, "Tools", "PresentMon.exe");
+    /// <summary>Saved evidence of Verified Profile experiments.</summary>
+    public static string VerifiedProfileFile { get; } = Path.Combine(Proof, "verified-profiles.json");
     public static string Chronicle { get; } = Path.Combine(Root, "Chronicle");
     public static string SystemJournalFile { get; } = Path.Combine(Chronicle, "system-journal.json");
     public static string GameProfilesFile { get; } = Path.Combine(Root, "game-profiles.json");
