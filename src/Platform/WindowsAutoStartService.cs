@@ -8,7 +8,7 @@ namespace AlveRex.Platform;
 /// Start with Windows through the current user's Run key: a value named after the program that
 /// holds the quoted path of the running executable. Needs no administrator rights.
 /// </summary>
-public sealed class WindowsAutoStartService(LogService? log = null)
+public sealed class WindowsAutoStartService(LogService log)
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string ValueName = AppBrand.AssemblyName;
@@ -25,7 +25,7 @@ public sealed class WindowsAutoStartService(LogService? log = null)
         }
         catch (Exception ex)
         {
-            log?.Warning(Lang.T("Не удалось прочитать автозапуск Windows", "Could not read Windows autostart"), ex.Message);
+            log.Warning(Lang.T("Не удалось прочитать автозапуск Windows", "Could not read Windows autostart"), ex.Message);
             return false;
         }
     }
@@ -38,12 +38,12 @@ public sealed class WindowsAutoStartService(LogService? log = null)
             using var key = Registry.CurrentUser.CreateSubKey(RunKey, true);
             if (enabled) key.SetValue(ValueName, Command, RegistryValueKind.String);
             else key.DeleteValue(ValueName, false);
-            log?.Info(enabled ? Lang.T("Автозапуск с Windows включён", "Start with Windows is on") : Lang.T("Автозапуск с Windows выключен", "Start with Windows is off"), enabled ? Command : null);
+            log.Info(enabled ? Lang.T("Автозапуск с Windows включён", "Start with Windows is on") : Lang.T("Автозапуск с Windows выключен", "Start with Windows is off"), enabled ? Command : null);
             return true;
         }
         catch (Exception ex)
         {
-            log?.Warning(Lang.T("Не удалось изменить автозапуск Windows", "Could not change Windows autostart"), ex.Message);
+            log.Warning(Lang.T("Не удалось изменить автозапуск Windows", "Could not change Windows autostart"), ex.Message);
             return false;
         }
     }

@@ -248,7 +248,7 @@ namespace AlveRex.Services
                 // on watcher changes until recovery finishes.
                 _startupRecoveryTask = RecoverAutomaticStartupAsync();
             }
-            RefreshPlan(scanHealth: true);
+            RefreshPlan();
             RefreshBackups();
             State.InitialStateStatus = InitialState.StatusText;
             State.UpdateStatusText = State.Settings.AutoCheckUpdates ? Lang.T("Автоматическая проверка включена", "Automatic checking is on") : Lang.T("Автоматическая проверка выключена", "Automatic checking is off");

@@ -77,9 +77,7 @@ public sealed partial class AppServices
             await RecordSystemFingerprintAsync(cancellationToken);
             RefreshTimerPolicy();
             RefreshSystemFeatureState();
-            // History is recorded only from a full scan. Other callers of RefreshPlan can skip
-            // adding an entry.
-            RefreshPlan(recordHistory: true);
+            RefreshPlan();
             await RefreshSystemMetricsAsync(cancellationToken);
             await HeadroomProbe.ReadAsync(false, cancellationToken);
             await RefreshSmartCoreAsync(cancellationToken);

@@ -5,12 +5,6 @@ using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Optimization;
 using AlveRex.Optimization.Boost;
-using AlveRex.Optimization.Hunt;
-using AlveRex.Optimization.Ping;
-using AlveRex.Optimization.Power;
-using AlveRex.Optimization.Core;
-using AlveRex.Optimization.Wrapper;
-using AlveRex.Services.Network;
 using System.Threading;
 using System.Windows;
 

@@ -433,7 +433,7 @@ public sealed partial class AppServices
             RefreshBackups();
             RefreshTimerPolicy();
             await RefreshOptimizationStateAsync();
-            RefreshPlan(preserveSelection: true);
+            RefreshPlan(useSavedSelection: true);
             RefreshEternalScore();
             return result;
         }

@@ -10,10 +10,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using AlveRex.Core;
-using AlveRex.Media;
 using AlveRex.Models;
 using AlveRex.Optimization.Boost;
-using AlveRex.Optimization.Recommendations;
 using AlveRex.Platform;
 using Microsoft.Win32;
 

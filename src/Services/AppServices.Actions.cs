@@ -128,7 +128,7 @@ public sealed partial class AppServices
         RefreshProfileInsights();
         RefreshEternalScore();
     }
-    public WindowsAutoStartService WindowsAutoStart { get; private set; } = new();
+    public WindowsAutoStartService WindowsAutoStart { get; private set; }
 
     public bool ApplyFullAutomation(bool enabled)
     {

@@ -220,7 +220,7 @@ public sealed partial class AppServices
         RefreshProfilesForHardware();
         // Profiles are reloaded before the plan because profile choice depends on the selected
         // display.
-        RefreshPlan(preserveSelections: true);
+        RefreshPlan(useSavedSelection: true);
         SaveSettings();
         State.StatusMessage = Lang.T($"Игровой дисплей: {match.Name} · {match.ModeText}", $"Gaming display: {match.Name} · {match.ModeText}");
     }

@@ -13,7 +13,6 @@ using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Optimization;
 using AlveRex.Optimization.Boost;
-using AlveRex.Optimization.Thermal;
 using AlveRex.Plugins;
 using AlveRex.Plugins.Abstractions;
 using AlveRex.Plugins.Fortnite;

@@ -191,7 +191,7 @@ public sealed class StartupManagementService
         WriteJournal(journal);
     });
 
-    public (int restored, int failed) RestoreAll()
+    public (int Restored, int Failed) RestoreAll()
     {
         var items = ListDisabled();
         // An unreadable journal reports one failure rather than a misleading zero.
