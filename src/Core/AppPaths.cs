@@ -63,6 +63,7 @@ public static class AppPaths
     public static string Chronicle { get; } = Path.Combine(Root, "Chronicle");
     public static string SystemJournalFile { get; } = Path.Combine(Chronicle, "system-journal.json");
     public static string GameProfilesFile { get; } = Path.Combine(Root, "game-profiles.json");
+    public static string GameFocusFile { get; } = Path.Combine(Root, "GameFocus", "gamefocus.json");
     public static string Boost { get; } = Path.Combine(Root, "Boost");
     public static string BoostJournalFile { get; } = Path.Combine(Boost, "boost-journal.json");
     public static string BoostHistoryFile { get; } = Path.Combine(Boost, "boost-history.json");

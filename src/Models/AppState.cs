@@ -70,6 +70,11 @@ public sealed class AppState : ObservableObject
 
     // Smart Core.
     public BoostPlan SmartPlan { get => field; set => SetProperty(ref field, value); } = new();
+    /// <summary>False until a scan has built the first plan.</summary>
+    public bool HasSmartPlan => SmartPlan.Items.Count > 0;
+    public string SmartHeadlineText => SmartPlan.HeadlineText;
+    public string SmartSkippedText => SmartPlan.SkippedText;
+    public string SmartProvenText => SmartPlan.ProvenText;
     public BulkObservableCollection<BoostPlanItem> SmartPlanItems { get; } = new();
     public BulkObservableCollection<BoostPlanItem> HeadroomItems { get; } = new();
     public SmartCoreVerdict SmartVerdict { get => field; set => SetProperty(ref field, value); } = SmartCoreVerdict.None;

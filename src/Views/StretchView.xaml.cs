@@ -117,7 +117,7 @@ public partial class StretchView : UserControl {
             : Lang.T($"Растяжения нет: монитор {nativeWidth} × {nativeHeight}.", $"No stretching: the monitor is {nativeWidth} × {nativeHeight}.");
 
         // от режима окна зависит, кто выполняет растяжение
-        ModeWarning.Text = current.Value.WindowMode switch {
+        ModeWarning.Text = current.Value.FullscreenMode switch {
             0 => Lang.T("Режим игры — полноэкранный. Растяжение выполняет видеокарта, и без настройки масштабирования в панели NVIDIA по краям останутся чёрные полосы.", "The game is in exclusive fullscreen. The GPU does the stretching, and without the NVIDIA scaling setting you will get black bars."),
             1 => Lang.T("Режим игры — оконный во весь экран. Картинка раскрывается на окно самой игрой, отдельная настройка драйвера обычно не нужна.", "The game is in windowed fullscreen. The game itself stretches to the window, so a driver setting is usually unnecessary."),
             _ => Lang.T("Режим игры — оконный. В окне растяжения не будет: переключите игру в оконный во весь экран или полноэкранный.", "The game is in windowed mode. There is no stretching in a window: switch it to windowed fullscreen or exclusive fullscreen."),
