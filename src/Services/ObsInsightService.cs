@@ -37,7 +37,30 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
     };
 
     /// <summary>One reading of OBS's counters, or null when OBS does not answer.</summary>
-    public async Task<ObsPipelineCounters?> ReadAsync(CancellationToken cancellationToken = default)
+    public Task<ObsPipelineCounters?> ReadAsync(CancellationToken cancellationToken = default) => OverLinkAsync(async token =>
+    {
+        var stats = await RequestAsync("GetStats", token);
+        var stream = await RequestAsync("GetStreamStatus", token);
+        var video = await RequestAsync("GetVideoSettings", token);
+        var camera = await RequestAsync("GetVirtualCamStatus", token);
+        var streaming = stream?["outputActive"]?.GetValue<bool>() == true;
+        var denominator = Read(video, "fpsDenominator");
+        return new ObsPipelineCounters(
+            (long)Read(stats, "renderSkippedFrames"), (long)Read(stats, "renderTotalFrames"),
+            (long)Read(stats, "outputSkippedFrames"), (long)Read(stats, "outputTotalFrames"),
+            (long)Read(stream, "outputSkippedFrames"), (long)Read(stream, "outputTotalFrames"),
+            Read(stream, "outputCongestion"), Read(stats, "activeFps"),
+            denominator > 0 ? Read(video, "fpsNumerator") / denominator : 0, Read(stats, "averageFrameRenderTime"),
+            // Handed off: the virtual camera feeds another app that encodes and sends the broadcast.
+            streaming, !streaming && camera?["outputActive"]?.GetValue<bool>() == true);
+    }, cancellationToken);
+
+    /// <summary>One request to OBS (the replay buffer window's calls): its answer's data, or null when OBS does not answer or refuses.</summary>
+    public Task<JsonNode?> CallAsync(string requestType, CancellationToken cancellationToken = default)
+        => OverLinkAsync(token => RequestAsync(requestType, token), cancellationToken);
+
+    /// <summary>Runs requests one caller at a time over the link, connecting first when needed; null when OBS does not answer.</summary>
+    private async Task<T?> OverLinkAsync<T>(Func<CancellationToken, Task<T?>> requests, CancellationToken cancellationToken) where T : class
     {
         await _gate.WaitAsync(cancellationToken);
         try
@@ -45,47 +68,11 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeout.CancelAfter(TimeSpan.FromSeconds(5));
             if (_socket?.State != WebSocketState.Open && !await ConnectAsync(timeout.Token)) return null;
-            var stats = await RequestAsync("GetStats", timeout.Token);
-            var stream = await RequestAsync("GetStreamStatus", timeout.Token);
-            var video = await RequestAsync("GetVideoSettings", timeout.Token);
-            var camera = await RequestAsync("GetVirtualCamStatus", timeout.Token);
-            var streaming = stream?["outputActive"]?.GetValue<bool>() == true;
-            var denominator = Read(video, "fpsDenominator");
-            return new ObsPipelineCounters(
-                (long)Read(stats, "renderSkippedFrames"), (long)Read(stats, "renderTotalFrames"),
-                (long)Read(stats, "outputSkippedFrames"), (long)Read(stats, "outputTotalFrames"),
-                (long)Read(stream, "outputSkippedFrames"), (long)Read(stream, "outputTotalFrames"),
-                Read(stream, "outputCongestion"), Read(stats, "activeFps"),
-                denominator > 0 ? Read(video, "fpsNumerator") / denominator : 0, Read(stats, "averageFrameRenderTime"),
-                // Handed off: the virtual camera feeds another app that encodes and sends the broadcast.
-                streaming, !streaming && camera?["outputActive"]?.GetValue<bool>() == true);
+            return await requests(timeout.Token);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
             // A dropped link, a timeout or a malformed answer: the next reading connects afresh.
-            Drop();
-            Link(ObsLinkState.Unreachable, exception.Message);
-            return null;
-        }
-        finally
-        {
-            _gate.Release();
-        }
-    }
-
-    /// <summary>One request to OBS (the replay buffer window's calls): its answer's data, or null when OBS does not answer or refuses.</summary>
-    public async Task<JsonNode?> CallAsync(string requestType, CancellationToken cancellationToken = default)
-    {
-        await _gate.WaitAsync(cancellationToken);
-        try
-        {
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeout.CancelAfter(TimeSpan.FromSeconds(5));
-            if (_socket?.State != WebSocketState.Open && !await ConnectAsync(timeout.Token)) return null;
-            return await RequestAsync(requestType, timeout.Token);
-        }
-        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
-        {
             Drop();
             Link(ObsLinkState.Unreachable, exception.Message);
             return null;
