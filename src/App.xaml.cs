@@ -40,7 +40,11 @@ public partial class App : Application
         Services = new AppServices();
         Services.Initialize();
         SwitchStrings();
-        Services.Localization.LanguageChanged += (_, _) => SwitchStrings();
+        Services.Localization.LanguageChanged += (_, _) =>
+        {
+            SwitchStrings();
+            Services.ReloadLocalizedContent();
+        };
 
         if (options.GameFocusTool)
         {
@@ -63,6 +67,7 @@ public partial class App : Application
         if (!Services.State.Settings.TutorialShown) new TutorialWindow { Owner = main }.Show();
         await RunStartupCommandsAsync(options);
         await CheckLicenseAsync(main);
+        await Services.RunStartupAutomationAsync();
         _updateTimer.Tick += async (_, _) => await CheckForUpdatesAsync(manual: false, main);
         RefreshUpdateMonitor();
     }
