@@ -59,6 +59,7 @@ public partial class MainWindow : Window
                 "session" => new SessionView(),
                 "proof" => new ProofView(),
                 "proopt" => new ProOptimizationView(),
+                "extreme" => new ExtremeView(),
                 "pro" => new ProHubView(),
                 "inputlag" => new InputLagView(),
                 "network" => new LatencyView(),
@@ -88,7 +89,7 @@ public partial class MainWindow : Window
     }
 
     public static IReadOnlyList<string> PageKeys { get; } =
-        ["home", "basic", "session", "gamecore", "proof", "proopt", "pro", "inputlag", "network", "zapret", "access", "stream", "stretch", "deepclean", "tools", "chronicle", "restore", "settings"];
+        ["home", "basic", "session", "gamecore", "extreme", "proof", "proopt", "pro", "inputlag", "network", "zapret", "access", "stream", "stretch", "deepclean", "tools", "chronicle", "restore", "settings"];
 
     /// <summary>
     /// The aurora behind the pages drifts along AuroraMotion's orbits; with calm background effects
