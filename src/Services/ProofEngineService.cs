@@ -1,8 +1,6 @@
 using AlveRex.Core;
 using AlveRex.Models;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AlveRex.Tests")]
-
 namespace AlveRex.Services;
 
 /// <summary>

@@ -22,9 +22,7 @@ public class SessionTests
     [Fact]
     public async Task TheFirstCommitsLiveAdaptiveChecksPass()
     {
-        var checks = typeof(LiveAdaptiveController).Assembly.GetType("AlveRex.Services.LiveAdaptiveChecks")!;
-        var run = (Task<IReadOnlyList<string>>)checks.GetMethod("RunAsync")!.Invoke(null, [Log])!;
-        Assert.Empty(await run);
+        Assert.Empty(await LiveAdaptiveChecks.RunAsync(Log));
     }
 
     private static LivePcSample Contended(double at) => new(at, 1, 5, true, true, true,
