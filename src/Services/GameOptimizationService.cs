@@ -60,7 +60,7 @@ public sealed partial class GameOptimizationService(LogService log, GameCatalogS
     /// Replaces each * folder with the matching folder whose remaining path leads to the most
     /// recently written file, e.g. the Steam account that played CS2 last. Null when none does.
     /// </summary>
-    public static string? ExpandWildcards(string path)
+    internal static string? ExpandWildcards(string path)
     {
         int star = path.IndexOf('*');
         if (star < 0) return Path.GetFullPath(path);

@@ -81,7 +81,7 @@ public sealed class GameWatcherService(LogService log, GameDiscoveryService disc
     /// that Windows hands to a later launch is offered again. Handled games stay handled across
     /// Stop and Start, so a session the user ended is not started again for the same process.
     /// </summary>
-    public static IReadOnlyList<GameProcessCandidate> NewGames(IReadOnlyList<GameProcessCandidate> candidates, HashSet<int> handled)
+    internal static IReadOnlyList<GameProcessCandidate> NewGames(IReadOnlyList<GameProcessCandidate> candidates, HashSet<int> handled)
     {
         handled.IntersectWith(candidates.Select(candidate => candidate.ProcessId));
         return [.. candidates.Where(candidate => candidate.IsKnownGame && candidate.HasVisibleWindow

@@ -29,7 +29,7 @@ public static class MousePollingProbe
     }
 
     /// <summary>The median gap between report arrivals (in ms) as the polling interval and rate.</summary>
-    public static MousePollingResult FromArrivals(IReadOnlyList<double> arrivalsMs)
+    internal static MousePollingResult FromArrivals(IReadOnlyList<double> arrivalsMs)
     {
         var intervals = arrivalsMs.Zip(arrivalsMs.Skip(1), (earlier, later) => later - earlier)
             .Where(interval => interval > 0 && interval <= MaximumIntervalMs).Order().ToArray();
