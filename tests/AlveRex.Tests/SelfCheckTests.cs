@@ -52,4 +52,10 @@ public class SelfCheckTests
 
     [Fact]
     public void StreamModeCoreSplitPrioritiesAndJournal() => Assert.Empty(StreamBoostService.SelfCheck());
+
+    [Fact]
+    public void LicenceTierRulesHold() => Assert.Empty(LicenseService.SelfCheck());
+
+    [Fact]
+    public void StreamPipelineStagesAreDiagnosed() => Assert.Empty(StreamPipelineService.SelfCheck());
 }
