@@ -37,21 +37,29 @@ public partial class App : Application
             Environment.SetEnvironmentVariable(AppPaths.DataRootOverrideEnvironmentVariable, Path.Combine(Path.GetTempPath(), "AlveRex-smoke-" + Environment.ProcessId));
         if (options.WaitProcessId is { } waitPid) WaitForExit(waitPid);
 
-        Services = new AppServices();
-        Services.Initialize();
-        SwitchStrings();
-        Services.Localization.LanguageChanged += (_, _) =>
-        {
-            SwitchStrings();
-            Services.ReloadLocalizedContent();
-        };
-
         if (options.GameFocusTool)
         {
+            // The GameFocus tool runs alone, without the service hub and its start-up recovery,
+            // so it never touches the sessions of a main instance that is running.
+            AppPaths.EnsureCreated();
+            var log = new LogService();
+            log.Initialize();
+            var localization = new LocalizationService();
+            localization.SetLanguage(new SettingsService(log).Load().Language);
+            SwitchStrings(localization);
             ShutdownMode = ShutdownMode.OnLastWindowClose;
-            new GameFocusToolWindow().Show();
+            new GameFocusToolWindow(log, localization).Show();
             return;
         }
+
+        Services = new AppServices();
+        Services.Initialize();
+        SwitchStrings(Services.Localization);
+        Services.Localization.LanguageChanged += (_, _) =>
+        {
+            SwitchStrings(Services.Localization);
+            Services.ReloadLocalizedContent();
+        };
 
         var main = new MainWindow();
         MainWindow = main;
@@ -78,7 +86,13 @@ public partial class App : Application
     /// </summary>
     public static void RequestApplicationShutdown(int exitCode = 0)
     {
-        Current.Dispatcher.BeginInvoke(() => Current.Shutdown(exitCode));
+        Current.Dispatcher.BeginInvoke(async () =>
+        {
+            // Application.Shutdown ignores a window's cancelled close, so Gamecore X stands down first.
+            try { await Services.QuiesceGameCoreForShutdownAsync(); }
+            catch (Exception exception) { Services.Log.Error("Gamecore X shutdown", exception); }
+            Current.Shutdown(exitCode);
+        });
     }
 
     /// <summary>Called after a key is activated on the plans page: the new tier reaches every screen.</summary>
@@ -128,6 +142,8 @@ public partial class App : Application
         var state = Services.State;
         try
         {
+            // Nothing runs on top of an interrupted session's leftovers: recovery finishes first.
+            await Services.StartupRecovery;
             if (options.RestoreInitial)
                 state.StatusMessage = (await Services.ReturnToZeroPointAsync(CancellationToken.None)).Message;
             if (options.RestoreAllKnown)
@@ -204,10 +220,10 @@ public partial class App : Application
     }
 
     /// <summary>The localized strings of the XAML follow the interface language.</summary>
-    private void SwitchStrings()
+    private void SwitchStrings(LocalizationService localization)
     {
         var dictionaries = Resources.MergedDictionaries;
-        var language = Services.Localization.IsEnglish ? "en" : "ru";
+        var language = localization.IsEnglish ? "en" : "ru";
         var current = dictionaries.FirstOrDefault(dictionary => dictionary.Source?.OriginalString.StartsWith("Resources/Strings.", StringComparison.Ordinal) == true);
         if (current?.Source?.OriginalString == $"Resources/Strings.{language}.xaml") return;
         if (current is not null) dictionaries.Remove(current);
@@ -222,9 +238,9 @@ public partial class App : Application
             using var process = Process.GetProcessById(processId);
             process.WaitForExit(TimeSpan.FromSeconds(30));
         }
-        catch (ArgumentException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            // Already gone.
+            // Already gone, or not ours to wait on (elevated): go on.
         }
     }
 

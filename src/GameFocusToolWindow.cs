@@ -13,13 +13,19 @@ namespace AlveRex;
 /// GameFocus, the standalone tool that the GameFocus shortcut starts (--gamefocus-tool): it waits
 /// for one of the chosen games (or, in autonomous mode, any catalogue game), closes the background
 /// programs through GameFocusService while the game runs, and brings them back when it exits.
-/// Its choices are kept in AppPaths.GameFocusFile, apart from the main program's settings.
+/// Its choices are kept in AppPaths.GameFocusFile, apart from the main program's settings. It runs
+/// without the program's service hub, so it never recovers or touches a running main instance's
+/// sessions.
 /// </summary>
 public sealed class GameFocusToolWindow : ToolWindow
 {
     private sealed record Profile(List<string> Games, List<string> Keep, bool Autonomous);
 
-    private readonly GameFocusService _focus = new(App.Services.Log);
+    private readonly LogService _log;
+    private readonly LocalizationService _localization;
+    private readonly GameCatalogService _gameCatalog;
+    private readonly GameDiscoveryService _discovery;
+    private readonly GameFocusService _focus;
     private readonly ListBox _games = new() { MinHeight = 70, Margin = new Thickness(0, 8, 0, 8) };
     private readonly ComboBox _catalog = new() { MinWidth = 260, DisplayMemberPath = nameof(GameCatalogEntry.Name) };
     private readonly CheckBox _autonomous = new() { Content = "Автономный режим", Margin = new Thickness(0, 8, 0, 0) };
@@ -29,14 +35,19 @@ public sealed class GameFocusToolWindow : ToolWindow
     private Profile _profile;
     private CancellationTokenSource? _watch;
 
-    public GameFocusToolWindow()
+    public GameFocusToolWindow(LogService log, LocalizationService localization)
     {
+        _log = log;
+        _localization = localization;
+        _gameCatalog = new GameCatalogService(log);
+        _discovery = new GameDiscoveryService(log);
+        _focus = new GameFocusService(log);
         HeaderTitle = "GameFocus";
         HeaderSubtitle = Lang.T("Свободные ресурсы на время игры", "Free resources while you play");
         Width = 640;
         Height = 760;
-        _profile = Load();
-        _catalog.ItemsSource = App.Services.GameCatalog.Entries;
+        _profile = Load(log);
+        _catalog.ItemsSource = _gameCatalog.Entries;
         _autonomous.IsChecked = _profile.Autonomous;
         _autonomous.ToolTip = "Список не нужен: GameFocus сам узнаёт любую игру из каталога MelbeVel.";
         _autonomous.Click += (_, _) => { _profile = _profile with { Autonomous = _autonomous.IsChecked == true }; Save(); };
@@ -50,7 +61,7 @@ public sealed class GameFocusToolWindow : ToolWindow
         });
         var find = Button("Найти автоматически", async () =>
         {
-            foreach (var running in await App.Services.GameDiscovery.FindRunningCandidatesAsync())
+            foreach (var running in await _discovery.FindRunningCandidatesAsync())
                 if (running.GameId.Length > 0 && !_profile.Games.Contains(running.GameId)) _profile.Games.Add(running.GameId);
             Save();
             RefreshGames();
@@ -72,7 +83,7 @@ public sealed class GameFocusToolWindow : ToolWindow
         content.Children.Add(_status);
         Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-        Loaded += (_, _) => { RefreshBackground(); App.Services.Localization.Apply(this); };
+        Loaded += async (_, _) => { _localization.Apply(this); await RefreshBackgroundAsync(); };
         Closing += async (_, e) =>
         {
             // The closed programs come back before the tool goes away.
@@ -104,7 +115,7 @@ public sealed class GameFocusToolWindow : ToolWindow
             while (!token.IsCancellationRequested)
             {
                 _status.Text = Lang.T("GameFocus ждёт запуска игры…", "GameFocus is waiting for the game…");
-                var game = (await App.Services.GameDiscovery.FindRunningCandidatesAsync(token))
+                var game = (await _discovery.FindRunningCandidatesAsync(token))
                     .FirstOrDefault(candidate => _profile.Games.Contains(candidate.GameId, StringComparer.OrdinalIgnoreCase)
                                                  || _profile.Autonomous && candidate.GameId.Length > 0);
                 if (game is null)
@@ -112,11 +123,11 @@ public sealed class GameFocusToolWindow : ToolWindow
                     await Task.Delay(TimeSpan.FromSeconds(3), token);
                     continue;
                 }
-                var sweep = await _focus.SweepAsync(game.ProcessId, _profile.Keep, token);
-                _status.Text = Lang.T($"{game.DisplayName}: закрыто программ — {sweep.Closed}, освобождено {CleanupAnalysis.FormatBytes(sweep.FreedWorkingSetBytes)}.",
-                    $"{game.DisplayName}: {sweep.Closed} programs closed, {CleanupAnalysis.FormatBytes(sweep.FreedWorkingSetBytes)} freed.");
                 try
                 {
+                    var sweep = await _focus.SweepAsync(game.ProcessId, _profile.Keep, token);
+                    _status.Text = Lang.T($"{game.DisplayName}: закрыто программ — {sweep.Closed}, освобождено {CleanupAnalysis.FormatBytes(sweep.FreedWorkingSetBytes)}.",
+                        $"{game.DisplayName}: {sweep.Closed} programs closed, {CleanupAnalysis.FormatBytes(sweep.FreedWorkingSetBytes)} freed.");
                     using var process = Process.GetProcessById(game.ProcessId);
                     await process.WaitForExitAsync(token);
                 }
@@ -124,9 +135,13 @@ public sealed class GameFocusToolWindow : ToolWindow
                 {
                     // The game already exited.
                 }
-                var restored = await _focus.RestoreClosedAsync(CancellationToken.None);
-                _status.Text = Lang.T($"Игра закрыта. Возвращено программ: {restored}.", $"The game closed. {restored} programs were brought back.");
-                RefreshBackground();
+                finally
+                {
+                    // Whatever ended the wait, the closed programs come back.
+                    var restored = await _focus.RestoreClosedAsync(CancellationToken.None);
+                    _status.Text = Lang.T($"Игра закрыта. Возвращено программ: {restored}.", $"The game closed. {restored} programs were brought back.");
+                }
+                await RefreshBackgroundAsync();
             }
         }
         catch (OperationCanceledException)
@@ -134,8 +149,17 @@ public sealed class GameFocusToolWindow : ToolWindow
         }
         catch (Exception exception)
         {
-            App.Services.Log.Warning("GameFocus", exception.Message);
+            _log.Warning("GameFocus", exception.Message);
             _status.Text = exception.Message;
+        }
+        finally
+        {
+            // A stop has already reset these; an error ends the watch here.
+            if (!token.IsCancellationRequested)
+            {
+                _watch = null;
+                _start.IsEnabled = true;
+            }
         }
     }
 
@@ -146,14 +170,17 @@ public sealed class GameFocusToolWindow : ToolWindow
         _start.IsEnabled = true;
         var restored = await _focus.RestoreClosedAsync(CancellationToken.None);
         _status.Text = Lang.T($"GameFocus остановлен. Возвращено программ: {restored}.", $"GameFocus stopped. {restored} programs were brought back.");
-        RefreshBackground();
+        await RefreshBackgroundAsync();
     }
 
     /// <summary>The programs GameFocus would close, each ticked to keep it; system and VPN parts are kept anyway.</summary>
-    private void RefreshBackground()
+    private async Task RefreshBackgroundAsync()
     {
+        // Listing and classifying every process takes a moment: it runs off the UI thread.
+        var keepNames = _profile.Keep.ToArray();
+        var items = await Task.Run(() => _focus.Background(keepNames));
         _background.Children.Clear();
-        foreach (var item in _focus.Background(_profile.Keep).OrderByDescending(item => item.WorkingSetBytes))
+        foreach (var item in items.OrderByDescending(item => item.WorkingSetBytes))
         {
             var keep = new CheckBox
             {
@@ -175,9 +202,9 @@ public sealed class GameFocusToolWindow : ToolWindow
 
     private void RefreshGames() => _games.ItemsSource = _profile.Games.Select(NameOf).ToList();
 
-    private static string NameOf(string id) => App.Services.GameCatalog.Entries.FirstOrDefault(game => game.Id == id)?.Name ?? id;
+    private string NameOf(string id) => _gameCatalog.Entries.FirstOrDefault(game => game.Id == id)?.Name ?? id;
 
-    private static Profile Load()
+    private static Profile Load(LogService log)
     {
         try
         {
@@ -186,7 +213,7 @@ public sealed class GameFocusToolWindow : ToolWindow
         }
         catch (Exception exception) when (exception is IOException or JsonException)
         {
-            App.Services.Log.Warning("GameFocus profile unreadable", exception.Message);
+            log.Warning("GameFocus profile unreadable", exception.Message);
         }
         return new([], [], false);
     }

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _sessionTimer = new() { Interval = TimeSpan.FromSeconds(2) };
     private readonly DispatcherTimer _latencyTimer = new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly DispatcherTimer _promptTimer = new() { Interval = TimeSpan.FromSeconds(1) };
-    private bool _polling, _latencyPolling, _closing;
+    private bool _polling, _latencyPolling, _promptPolling, _closing;
 
     public MainWindow()
     {
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
             if (App.Services.State.GameSession.Active || App.Services.State.SelectedGameProcess is not null)
                 await PollAsync(() => App.Services.RefreshLiveLatencyAsync(), () => _latencyPolling, value => _latencyPolling = value);
         };
-        _promptTimer.Tick += async (_, _) => await App.Services.PollPromptOptimizationAsync();
+        _promptTimer.Tick += async (_, _) => await PollAsync(App.Services.PollPromptOptimizationAsync, () => _promptPolling, value => _promptPolling = value);
         Loaded += (_, _) =>
         {
             App.Services.Localization.Apply(NavPanel);
@@ -78,7 +78,6 @@ public partial class MainWindow : Window
             _pages[key] = page;
         }
         PageHost.Content = page;
-        App.Services.Localization.Apply(page);
     }
 
     /// <summary>The screen of a key, made if it wasn't yet (the smoke test opens every screen through this).</summary>

@@ -37,7 +37,7 @@ public sealed class AdminService
         if (string.IsNullOrWhiteSpace(executable)) return false;
         try
         {
-            Process.Start(new ProcessStartInfo(executable, arguments)
+            Process.Start(new ProcessStartInfo(executable, $"{arguments} --wait-pid {Environment.ProcessId}")
             {
                 UseShellExecute = true,
                 Verb = "runas",

@@ -165,6 +165,9 @@ public sealed partial class AppServices
         State.RefreshAutomationState();
         return true;
     }
+    /// <summary>The recovery of an interrupted session that Initialize starts; the start's commands wait for it.</summary>
+    public Task StartupRecovery => _startupRecoveryTask;
+
     public async Task RunStartupAutomationAsync(CancellationToken cancellationToken = default)
     {
         // Smoke-тест — чистый запуск для проверки бинарника; автоматика в нём не стартует.

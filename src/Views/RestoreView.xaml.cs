@@ -16,6 +16,7 @@ public partial class RestoreView : UserControl
     {
         InitializeComponent();
         DataContext = App.Services.State;
+        Loaded += (_, _) => App.Services.Localization.Apply(this);
         Loaded += (_, _) =>
         {
             // В снимке интерфейса страница только показывается — список копий,

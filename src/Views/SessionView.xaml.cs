@@ -14,6 +14,7 @@ public partial class SessionView : UserControl
     {
         InitializeComponent();
         DataContext = App.Services.State;
+        Loaded += (_, _) => App.Services.Localization.Apply(this);
     }
 
     private void GameCore_Click(object sender, RoutedEventArgs e)
