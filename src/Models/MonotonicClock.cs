@@ -35,7 +35,7 @@ public static class MonotonicClock
         }
     }
 
-    public static bool MovedBackwards => DateTimeOffset.UtcNow < HighWater - Slack;
+    public static bool MovedBackwards => DateTimeOffset.UtcNow + Slack < HighWater;
 
     /// <summary>Raises the mark to the current time; it never moves back.</summary>
     public static void Observe()

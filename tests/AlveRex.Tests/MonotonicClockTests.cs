@@ -8,6 +8,10 @@ public class MonotonicClockTests
     [Fact]
     public void AClockSetBehindTheRecordedMarkIsNoticedAndTheMarkNeverMovesBack()
     {
+        // No mark yet (the first start after a key activation): nothing to compare against.
+        File.Delete(AppPaths.ClockFile);
+        Assert.False(MonotonicClock.MovedBackwards);
+
         MonotonicClock.Observe();
         Assert.False(MonotonicClock.MovedBackwards);
 
