@@ -94,10 +94,15 @@ public sealed class ExtremeOptimizationService
                 applied.Add("Virtual Machine Platform");
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
+            // A failed or cancelled apply puts back what it changed: the caller's refusal leaves
+            // the system as it was.
+            var restore = changed ? await RestoreAsync(CancellationToken.None) : null;
+            if (ex is OperationCanceledException) throw;
             _log.Error("Экстрим: защита Windows не изменена", ex);
-            return new ExtremeApplyResult(false, changed, changed, Lang.T("Не удалось изменить защиту Windows: ", "Could not change Windows protection: ") + ex.Message, applied);
+            var left = restore is { Success: false };
+            return new ExtremeApplyResult(false, left, left, Lang.T("Не удалось изменить защиту Windows: ", "Could not change Windows protection: ") + ex.Message, left ? applied : []);
         }
 
         _log.Success("Экстрим: системная защита изменена", string.Join(", ", applied));
