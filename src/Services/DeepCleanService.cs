@@ -205,9 +205,9 @@ public sealed class DeepCleanService
                 if (Path.GetPathRoot(path) == path || roots.Contains(Path.TrimEndingDirectorySeparator(path), StringComparer.OrdinalIgnoreCase))
                     throw new InvalidOperationException(Lang.T("это корневая папка поиска", "this is a searched root folder"));
                 if (File.Exists(path))
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin, Microsoft.VisualBasic.FileIO.UICancelOption.DoNothing);
                 else if (Directory.Exists(path))
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin, Microsoft.VisualBasic.FileIO.UICancelOption.DoNothing);
                 else throw new FileNotFoundException(Lang.T("этого пути больше нет", "the path no longer exists"));
                 removed++;
                 freed += item.Bytes;
@@ -317,17 +317,28 @@ public sealed class DeepCleanService
         return report;
     }
 
+    /// <summary>The files under a root; an error while walking ends that root and is reported, not thrown.</summary>
     private static IEnumerable<FileInfo> Enumerate(string root, List<string> errors)
     {
+        IEnumerator<FileInfo> files;
         try
         {
-            return new DirectoryInfo(root).EnumerateFiles("*", new EnumerationOptions
+            files = new DirectoryInfo(root).EnumerateFiles("*", new EnumerationOptions
             {
                 RecurseSubdirectories = true, IgnoreInaccessible = true,
                 AttributesToSkip = FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint
-            });
+            }).GetEnumerator();
         }
-        catch (Exception ex) { errors.Add(ex.Message); return []; }
+        catch (Exception ex) { errors.Add(ex.Message); yield break; }
+        using (files)
+        {
+            while (true)
+            {
+                try { if (!files.MoveNext()) yield break; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { errors.Add(ex.Message); yield break; }
+                yield return files.Current;
+            }
+        }
     }
 
     private static IEnumerable<DirectoryInfo> SafeDirectories(string root, List<string> errors)

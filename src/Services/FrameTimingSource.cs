@@ -103,17 +103,29 @@ public sealed class FrameTimingSource(LogService log, AdminService admin)
             EnableRaisingEvents = true
         };
         var capture = new LiveCapture(process);
+        // PresentMon's warnings are read as they come, so a full error pipe never stalls the stream.
+        var errors = new System.Text.StringBuilder();
         process.OutputDataReceived += (_, e) => { if (e.Data is { } line) parser.Feed(line); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data is { } line) lock (errors) errors.AppendLine(line); };
         process.Exited += (_, _) =>
         {
             if (capture.Disposed) return;
             if (LiveStreamEnded(true, parser.RowsSeen, parser.Frames.Count))
                 log.Warning(Lang.T("Живой поток кадров оборвался", "The live frame stream ended"), Lang.T($"строк: {parser.RowsSeen}", $"rows: {parser.RowsSeen}"));
             else
-                log.Warning(Lang.T("PresentMon остановился, не отдав ни одного кадра", "PresentMon stopped without a single frame"), process.StandardError.ReadToEnd());
+                lock (errors) log.Warning(Lang.T("PresentMon остановился, не отдав ни одного кадра", "PresentMon stopped without a single frame"), errors.ToString());
         };
-        process.Start();
+        try
+        {
+            process.Start();
+        }
+        catch
+        {
+            process.Dispose();
+            throw;
+        }
         process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         return capture;
     }
 

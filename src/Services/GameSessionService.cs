@@ -63,6 +63,15 @@ public sealed class GameSessionService(LogService log, AdminService admin, Netwo
     {
         if (Snapshot.Active)
             return new(false, false, Lang.T("Игровая сессия уже идёт.", "A game session is already running."));
+        // A journal whose restore did not finish holds the real originals: it is put back before
+        // a new session records the still-raised state as its own.
+        if (File.Exists(AppPaths.SessionFile))
+        {
+            try { await RecoverAfterCrashAsync(); }
+            catch (Exception ex) { log.Warning(Lang.T("Прошлая сессия не возвращена", "The previous session was not restored"), ex.Message); }
+            if (File.Exists(AppPaths.SessionFile))
+                return new(false, false, Lang.T("Сначала завершите восстановление прошлой сессии.", "Finish restoring the previous session first."));
+        }
         Process process;
         try
         {
@@ -174,6 +183,8 @@ public sealed class GameSessionService(LogService log, AdminService admin, Netwo
             // A window that stops answering for three polls in a row is not held at a raised
             // priority; the watcher does not set the same process up again.
             _hangs = await Task.Run(() => process.Responding, cancellationToken) ? 0 : _hangs + 1;
+            // A stop that ran while the window was being asked has ended this session.
+            if (!ReferenceEquals(_journal, journal)) return new GameSessionLiveMetrics { Latency = latency };
             if (_hangs >= HangPolls)
             {
                 HangGuardedProcessId = journal.ProcessId;

@@ -331,9 +331,15 @@ public sealed class ProOptimizationService
                 return null;
             case PowerOp power:
                 if (snapshot.PowerPlan is not null) return null;
+                // The plan in use is journaled before the switch, so a crash during it still goes back.
+                if (await _powerPlan.GetActiveGuidAsync(cancellationToken) is { } previous)
+                {
+                    snapshot.PowerPlan = new PowerPlanSnapshot(previous, previous, false);
+                    Save(snapshot);
+                }
                 var plan = await _powerPlan.ApplyGamingPlanAsync(ProfilePolicyService.Resolve("maximum-fps"), power.Ultimate, cancellationToken);
+                snapshot.PowerPlan = plan.ChangedSystem ? plan.Snapshot : null;
                 if (!plan.Success) throw new InvalidOperationException(plan.Message);
-                if (plan.ChangedSystem) snapshot.PowerPlan = plan.Snapshot;
                 return null;
             case NetOp net:
                 return await ApplyNetworkAsync(net.Kind, snapshot, cancellationToken);

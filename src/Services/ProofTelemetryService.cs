@@ -20,6 +20,7 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
         Converters = { new JsonStringEnumConverter() }
     };
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private int _generation;
 
     /// <summary>
     /// The payload names the game by its catalogue id and the PC by its CPU and GPU models; the
@@ -65,13 +66,15 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
             var queue = ReadQueue();
             if (queue.Count == 0) return null;
             var sent = 0;
+            // Consent withdrawn during the send (ClearPendingQueue) stops it and keeps the queue empty.
+            var generation = Volatile.Read(ref _generation);
             try
             {
-                for (; sent < queue.Count; sent++) await cloud.SubmitProofTelemetryAsync(queue[sent], cancellationToken);
+                for (; sent < queue.Count && generation == Volatile.Read(ref _generation); sent++) await cloud.SubmitProofTelemetryAsync(queue[sent], cancellationToken);
             }
             catch (Exception ex)
             {
-                WriteQueue(queue.Skip(sent).ToList());
+                if (generation == Volatile.Read(ref _generation)) WriteQueue(queue.Skip(sent).ToList());
                 if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested) throw;
                 log.Warning(Lang.T("Результаты Proof Engine не отправлены", "Proof Engine results were not sent"), ex.Message);
                 return new ProofTelemetrySubmitResult(false, Lang.T(
@@ -86,6 +89,7 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
 
     public void ClearPendingQueue()
     {
+        Interlocked.Increment(ref _generation);
         try { File.Delete(AppPaths.ProofTelemetryQueueFile); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

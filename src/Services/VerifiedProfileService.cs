@@ -49,7 +49,7 @@ public sealed class VerifiedProfileService(IVerifiedProfileAdapter adapter, stri
             identity = await adapter.PreflightAsync(token);
             if (!identity.Ready) throw new InvalidOperationException(identity.Reason);
             actionId = await adapter.SelectCandidateAsync(token);
-            if (actionId.Length == 0) throw new InvalidOperationException(Lang.T("В текущем плане нет новой безопасной настройки для проверки.", "The current plan has no new safe setting to verify."));
+            if (string.IsNullOrEmpty(actionId)) throw new InvalidOperationException(Lang.T("В текущем плане нет новой безопасной настройки для проверки.", "The current plan has no new safe setting to verify."));
             foreach (var (phase, step) in new[] { ("A1", 1), ("B1", 2), ("B2", 3), ("A2", 4) })
             {
                 if (phase == "B1")

@@ -9,7 +9,7 @@ public class MonotonicClockTests
     public void AClockSetBehindTheRecordedMarkIsNoticedAndTheMarkNeverMovesBack()
     {
         // No mark yet (the first start after a key activation): nothing to compare against.
-        File.Delete(AppPaths.ClockFile);
+        if (File.Exists(AppPaths.ClockFile)) File.Delete(AppPaths.ClockFile);
         Assert.False(MonotonicClock.MovedBackwards);
 
         MonotonicClock.Observe();
