@@ -17,4 +17,11 @@ public static class AppBrand
     public const string LicenseEdition = "PRO";
     public const string UpdateChannel = "standard";
     public const string CommunityApiPath = "/public/v1/overview";
+
+    /// <summary>
+    /// SHA-256 (hex) of the licence server's public key as SubjectPublicKeyInfo DER, the form
+    /// <c>LicensePublicKeyResponse.FingerprintSha256</c> carries. Only a key file whose key has this
+    /// fingerprint is trusted. Empty until the server's key is provisioned, so no licence verifies.
+    /// </summary>
+    public const string LicenseServerKeyFingerprintSha256 = "";
 }

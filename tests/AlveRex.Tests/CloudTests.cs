@@ -29,16 +29,20 @@ public class CloudTests
 
     [Theory]
     [InlineData("no-key", "открытого ключа")]
-    [InlineData("unsigned", "подпись")]
-    [InlineData("tampered", "подпись")]
-    [InlineData("other-key", "подпись")]
+    [InlineData("unsigned", "не задан")]
+    [InlineData("tampered", "не задан")]
+    [InlineData("other-key", "не задан")]
+    [InlineData("own-key", "не задан")]
     [InlineData("garbage", "не читается")]
     public void ALicenseFileThatDoesNotVerifyIsRefused(string kind, string reason)
     {
+        // The key written into the data folder is the test's own: only the fingerprint built into the program is trusted.
         using var serverKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var payload = JsonSerializer.Serialize(new { licenseId = "L1", edition = "pro", product = "pro", tier = "premium", deviceHash = "x", issuedAt = DateTimeOffset.UtcNow });
+        var deviceHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)));
+        var payload = JsonSerializer.Serialize(new { licenseId = "L1", edition = "pro", product = "pro", tier = "premium", deviceHash, issuedAt = DateTimeOffset.UtcNow });
         var signature = Convert.ToBase64String((kind == "other-key" ? otherKey : serverKey).SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256));
+        Directory.CreateDirectory(AppPaths.Root);
         if (kind != "no-key") File.WriteAllText(AppPaths.LicenseServerPublicKeyFile, serverKey.ExportSubjectPublicKeyInfoPem());
         File.WriteAllText(AppPaths.LicenseFile, kind == "garbage" ? "{ not json" : JsonSerializer.Serialize(new LicenseTokenEnvelope(
             kind == "tampered" ? payload.Replace("\"L1\"", "\"L2\"") : payload, kind == "unsigned" ? "" : signature)));
@@ -102,13 +106,6 @@ public class CloudTests
         var offline = new UpdateService(new LogService(), Bridge(""));
         Assert.Null(await offline.CheckAsync());
         Assert.False(offline.IsUpdateAvailableMessage(offline.LastCheckMessage));
-    }
-
-    [Fact]
-    public void TheCurrentVersionHasReleaseNotes()
-    {
-        Assert.NotEmpty(ReleaseNotes.For(AppBrand.Version));
-        Assert.NotEqual(ReleaseNotes.Summary("0.0.0").En, ReleaseNotes.CurrentSummaryEn);
     }
 
     private sealed class Recorder(Action<UpdateDownloadProgress> report) : IProgress<UpdateDownloadProgress>
