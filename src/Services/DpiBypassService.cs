@@ -388,10 +388,11 @@ public sealed class DpiBypassService
     /// Проверяет описание компонента без сети и без запуска: версию, архив,
     /// контрольную сумму, стратегии и адрес загрузки.
     /// </summary>
-    public static IReadOnlyList<string> SelfCheck()
+    public static IReadOnlyList<string> SelfCheck() => SelfCheck(Path.Combine(AppContext.BaseDirectory, "Data", "zapret-component.json"));
+
+    internal static IReadOnlyList<string> SelfCheck(string manifestPath)
     {
         var issues = new List<string>();
-        var manifestPath = Path.Combine(AppContext.BaseDirectory, "Data", "zapret-component.json");
         if (!File.Exists(manifestPath))
         {
             issues.Add("Описание компонента обхода не найдено рядом с программой");

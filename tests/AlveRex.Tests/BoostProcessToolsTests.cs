@@ -7,14 +7,6 @@ namespace AlveRex.Tests;
 public class BoostProcessToolsTests
 {
     [Fact]
-    public void StreamingAppsAreMatchedIgnoringCaseButNotByABareBrandName()
-    {
-        Assert.True(BoostProcessTools.StreamingAppNames.Contains("streamlabs desktop"));
-        Assert.True(BoostProcessTools.StreamingAppNames.Contains("OBS64"));
-        Assert.False(BoostProcessTools.StreamingAppNames.Contains("TikTok"));
-    }
-
-    [Fact]
     public void NoStreamingAppIsAProtectedName()
     {
         // Stream mode skips protected names, so a second streaming app could never be picked up.

@@ -96,19 +96,17 @@ public class NetworkTests
     [InlineData("not json", "не читается")]
     public void ZapretManifestCheckRejectsWhatCouldNotInstallSafely(string manifest, string? issue)
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "Data", "zapret-component.json");
-        var shipped = File.Exists(path) ? File.ReadAllText(path) : null;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var path = Path.GetTempFileName();
         try
         {
             File.WriteAllText(path, manifest);
-            var issues = DpiBypassService.SelfCheck();
+            var issues = DpiBypassService.SelfCheck(path);
             if (issue is null) Assert.Empty(issues);
             else Assert.Contains(issues, item => item.Contains(issue));
         }
         finally
         {
-            if (shipped is null) File.Delete(path); else File.WriteAllText(path, shipped);
+            File.Delete(path);
         }
     }
 }

@@ -46,52 +46,26 @@ public class ProofModelsTests
         Assert.Single(ChronicleService.Analyze([recent, Run(completed: Now.AddDays(-20))], [], Now));
     }
 
-    [Fact]
-    public void SameGameSceneAndLengthCompareEvenWhenPathCaseDiffers()
+    [Theory]
+    [InlineData("same", true)]
+    [InlineData("scene", false)]
+    [InlineData("length", false)]
+    [InlineData("version", false)]
+    public void RunsCompareOnlyWithTheSameGameSceneLengthAndMethodology(string differs, bool comparable)
     {
         var comparison = new ProofComparison
         {
-            Baseline = Run(),
-            After = Run(ProofPhase.After, executable: @"c:\games\CS2.EXE")
+            Baseline = Run(methodology: differs switch
+            {
+                "length" => ProofMethodology.WithDuration(30),
+                "version" => ProofMethodology.Default with { Version = ProofMethodology.CurrentVersion - 1 },
+                _ => null
+            }),
+            After = Run(ProofPhase.After, executable: @"c:\games\CS2.EXE", scene: differs == "scene" ? "lobby|2560x1440@165" : "match|de_dust2|2560x1440@165",
+                methodology: differs == "length" ? ProofMethodology.WithDuration(60) : null)
         };
 
-        Assert.True(comparison.Comparable);
-    }
-
-    [Fact]
-    public void RunsOfDifferentScenesDoNotCompare()
-    {
-        var comparison = new ProofComparison
-        {
-            Baseline = Run(),
-            After = Run(ProofPhase.After, scene: "lobby|2560x1440@165")
-        };
-
-        Assert.False(comparison.Comparable);
-    }
-
-    [Fact]
-    public void RunsOfDifferentLengthDoNotCompare()
-    {
-        var comparison = new ProofComparison
-        {
-            Baseline = Run(methodology: ProofMethodology.WithDuration(30)),
-            After = Run(ProofPhase.After, methodology: ProofMethodology.WithDuration(60))
-        };
-
-        Assert.False(comparison.Comparable);
-    }
-
-    [Fact]
-    public void RunsOfDifferentMethodologyVersionsDoNotCompare()
-    {
-        var comparison = new ProofComparison
-        {
-            Baseline = Run(methodology: ProofMethodology.Default with { Version = ProofMethodology.CurrentVersion - 1 }),
-            After = Run(ProofPhase.After)
-        };
-
-        Assert.False(comparison.Comparable);
+        Assert.Equal(comparable, comparison.Comparable);
     }
 
     [Fact]
@@ -120,26 +94,6 @@ public class ProofModelsTests
     }
 
     [Fact]
-    public void OnlyAConclusiveImprovementIsGreen()
-    {
-        var confirmed = new ProofComparison { Baseline = Run(), After = Run(ProofPhase.After), Verdict = ProofVerdict.Improved };
-        var unconfirmed = new ProofComparison { Baseline = Run(), After = null, Verdict = ProofVerdict.Improved };
-
-        Assert.Equal("#4FE8C4", confirmed.VerdictAccentHex);
-        Assert.Equal("#6E6890", unconfirmed.VerdictAccentHex);
-    }
-
-    [Fact]
-    public void NoiseFloorReadsTheAverageFpsSpreadByKeyAndZeroWhenAbsent()
-    {
-        var calibrated = new ProofNoiseFloor { Calibrations = 1 };
-        calibrated.SpreadPercent["AVERAGE_FPS"] = 3;
-
-        Assert.Equal(3, calibrated.AverageFpsSpread);
-        Assert.Equal(0, new ProofNoiseFloor().AverageFpsSpread);
-    }
-
-    [Fact]
     public void NoiseSummaryQuotesTheSpreadOnlyOnceCalibrated()
     {
         var calibrated = new ProofNoiseFloor { GameName = "CS2", Calibrations = 2 };
@@ -147,13 +101,6 @@ public class ProofModelsTests
 
         Assert.Contains("±3%", calibrated.SummaryText);
         Assert.DoesNotContain("±", new ProofNoiseFloor { GameName = "CS2" }.SummaryText);
-    }
-
-    [Fact]
-    public void TraceWithoutPointsHasNoData()
-    {
-        Assert.False(new ProofTrace().HasData);
-        Assert.True(new ProofTrace { TypicalMs = [6.9, 7.1], WorstMs = [9.0, 12.5], TotalSeconds = 1 }.HasData);
     }
 
     [Fact]

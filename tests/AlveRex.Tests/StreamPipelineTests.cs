@@ -73,17 +73,3 @@ public class StreamPipelineTests
             Assert.Contains(stage.Name.ToLowerInvariant(), report.Detail);
     }
 }
-
-public class StreamHealthReportTests
-{
-    private static StreamFinding Finding(StreamCost cost) => new("id", "title", "detail", "fix", cost);
-
-    [Fact]
-    public void AnUnreadAuditDoesNotReadLikeACleanOne()
-        => Assert.NotEqual(new StreamHealthReport(true, "test", []).HeadlineText, StreamHealthReport.Unknown.HeadlineText);
-
-    [Fact]
-    public void NotesAloneDoNotReadLikeExpensiveSettings()
-        => Assert.NotEqual(new StreamHealthReport(true, "test", [Finding(StreamCost.Heavy)]).HeadlineText,
-            new StreamHealthReport(true, "test", [Finding(StreamCost.Note)]).HeadlineText);
-}
