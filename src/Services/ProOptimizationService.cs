@@ -432,7 +432,7 @@ public sealed class ProOptimizationService
 
     private static string Leaf(string taskPath) => taskPath[(taskPath.LastIndexOf('\\') + 1)..];
 
-    private static string Quote(string value) => value.Replace("'", "''");
+    internal static string Quote(string value) => value.Replace("'", "''");
 
     private static async Task Check(Task<(bool Success, string Message)> call)
     {
@@ -440,7 +440,7 @@ public sealed class ProOptimizationService
         if (!success) throw new InvalidOperationException(message);
     }
 
-    private static async Task<string> PowerShellAsync(string script, CancellationToken cancellationToken, TimeSpan? timeout = null)
+    internal static async Task<string> PowerShellAsync(string script, CancellationToken cancellationToken, TimeSpan? timeout = null)
     {
         var result = await ProcessRunner.RunAsync("powershell.exe", "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + ProcessRunner.EncodePowerShell("$ErrorActionPreference = 'Stop'\r\n" + script),
             timeout ?? TimeSpan.FromSeconds(60), cancellationToken);

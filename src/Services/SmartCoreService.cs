@@ -45,6 +45,9 @@ public sealed class SmartCoreService
             [BoostIds.ForegroundQuantum] = new ForegroundQuantumRunner(),
             [BoostIds.MaintenanceHold] = new MaintenanceHoldRunner(),
             [BoostIds.PowerSessionPlan] = new AdaptivePowerRunner(),
+            [BoostIds.ExtremeDefenderExclusion] = new ExtremeDefenderExclusionRunner(),
+            [BoostIds.ExtremeUpdateHold] = new ExtremeUpdateHoldRunner(),
+            [BoostIds.ExtremeServiceHold] = new ExtremeServiceHoldRunner(),
             [VoicePriorityRunner.Id] = new VoicePriorityRunner()
         };
     }
