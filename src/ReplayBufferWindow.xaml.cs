@@ -48,10 +48,15 @@ public partial class ReplayBufferWindow
     private async void Toggle_Click(object sender, RoutedEventArgs e)
     {
         BufferButton.IsEnabled = false;
-        await App.Services.ObsInsight.CallAsync(_active ? "StopReplayBuffer" : "StartReplayBuffer");
+        var stopping = _active;
+        var done = await App.Services.ObsInsight.CallAsync(stopping ? "StopReplayBuffer" : "StartReplayBuffer") is not null;
         // OBS starts and stops its outputs asynchronously; the status is read once it has settled.
-        await Task.Delay(800);
+        if (done) await Task.Delay(800);
         await RefreshAsync();
+        if (!done)
+            BufferStatusText.Text = (stopping
+                ? Lang.T("OBS не выключил буфер повтора.", "OBS refused to stop the replay buffer.")
+                : Lang.T("OBS не включил буфер повтора.", "OBS refused to start the replay buffer.")) + "\n" + BufferStatusText.Text;
     }
 
     private async void Save_Click(object sender, RoutedEventArgs e)
@@ -59,10 +64,11 @@ public partial class ReplayBufferWindow
         SaveButton.IsEnabled = false;
         var obs = App.Services.ObsInsight;
         var before = (await obs.CallAsync("GetLastReplayBufferReplay"))?["savedReplayPath"]?.GetValue<string>();
-        await obs.CallAsync("SaveReplayBuffer");
-        // The file is written by OBS after the request returns, so the newest path is polled briefly.
+        var accepted = await obs.CallAsync("SaveReplayBuffer") is not null;
+        // The file is written by OBS after the request returns, so the newest path is polled briefly;
+        // a refused save (the buffer is not recording) is not polled.
         string? saved = null;
-        for (var attempt = 0; attempt < 10 && (saved is null || saved == before); attempt++)
+        for (var attempt = 0; accepted && attempt < 10 && (saved is null || saved == before); attempt++)
         {
             await Task.Delay(500);
             saved = (await obs.CallAsync("GetLastReplayBufferReplay"))?["savedReplayPath"]?.GetValue<string>();

@@ -55,7 +55,8 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
             streaming, !streaming && camera?["outputActive"]?.GetValue<bool>() == true);
     }, cancellationToken);
 
-    /// <summary>One request to OBS (the replay buffer window's calls): its answer's data, or null when OBS does not answer or refuses.</summary>
+    /// <summary>One request to OBS (the replay buffer window's calls): its answer's data (an empty object for a success without
+    /// data), or null when OBS does not answer or refuses.</summary>
     public Task<JsonNode?> CallAsync(string requestType, CancellationToken cancellationToken = default)
         => OverLinkAsync(token => RequestAsync(requestType, token), cancellationToken);
 
@@ -139,7 +140,7 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
         return Link(status == (WebSocketCloseStatus)4009 ? ObsLinkState.NeedsPassword : ObsLinkState.Unreachable, reason);
     }
 
-    /// <summary>The answer's data, or null when OBS reports the request failed.</summary>
+    /// <summary>The answer's data, an empty object when a success carries none, or null when OBS reports the request failed.</summary>
     private async Task<JsonNode?> RequestAsync(string type, CancellationToken cancellationToken)
     {
         var id = (++_requestId).ToString();
@@ -147,7 +148,7 @@ public sealed class ObsInsightService(LogService log, string? obsRoot = null, st
         while (await ReceiveAsync(cancellationToken) is { } message)
         {
             if (message["op"]?.GetValue<int>() != 7 || message["d"]?["requestId"]?.GetValue<string>() != id) continue;
-            return message["d"]?["requestStatus"]?["result"]?.GetValue<bool>() == true ? message["d"]?["responseData"] : null;
+            return message["d"]?["requestStatus"]?["result"]?.GetValue<bool>() == true ? message["d"]?["responseData"] ?? new JsonObject() : null;
         }
         throw new WebSocketException(Lang.T("OBS закрыл соединение", "OBS closed the connection"));
     }

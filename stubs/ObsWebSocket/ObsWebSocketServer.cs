@@ -1,7 +1,9 @@
 // Stand-in for OBS Studio's WebSocket server (protocol v5), for the tests only. It listens on
 // 127.0.0.1 on a free port, performs the HTTP upgrade and the Hello/Identify handshake with the
 // password challenge, and answers GetStats, GetStreamStatus, GetVideoSettings and
-// GetVirtualCamStatus from the counters the test sets.
+// GetVirtualCamStatus from the counters the test sets, and GetReplayBufferStatus, GetRecordDirectory,
+// StartReplayBuffer, StopReplayBuffer, SaveReplayBuffer and GetLastReplayBufferReplay from its own
+// replay buffer state (saving writes a small file into the record folder).
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -21,6 +23,11 @@ public sealed class ObsWebSocketServer : IDisposable
     public long RenderSkipped, RenderTotal, EncodeSkipped, EncodeTotal, SendDropped, SendTotal;
     public double Congestion, ActiveFps = 60, FrameRenderMs = 2, FpsNumerator = 60, FpsDenominator = 1;
     public bool Streaming, VirtualCam;
+
+    // The replay buffer: whether it runs, the folder OBS records into, and the last file it saved.
+    public bool ReplayBuffer;
+    public string RecordDirectory = Path.GetTempPath();
+    public string? LastReplay;
 
     public ObsWebSocketServer(string password)
     {
@@ -78,28 +85,59 @@ public sealed class ObsWebSocketServer : IDisposable
             while (await ReceiveAsync(socket) is { } request)
             {
                 var type = request["d"]?["requestType"]?.GetValue<string>();
-                JsonObject? data = type switch
+                var (code, data) = Answer(type);
+                var status = new JsonObject { ["result"] = code == 100, ["code"] = code };
+                if (code != 100) status["comment"] = code switch
                 {
-                    "GetStats" => new() { ["activeFps"] = ActiveFps, ["averageFrameRenderTime"] = FrameRenderMs, ["renderSkippedFrames"] = RenderSkipped,
-                        ["renderTotalFrames"] = RenderTotal, ["outputSkippedFrames"] = EncodeSkipped, ["outputTotalFrames"] = EncodeTotal },
-                    "GetStreamStatus" => new() { ["outputActive"] = Streaming, ["outputCongestion"] = Congestion,
-                        ["outputSkippedFrames"] = SendDropped, ["outputTotalFrames"] = SendTotal },
-                    "GetVideoSettings" => new() { ["fpsNumerator"] = FpsNumerator, ["fpsDenominator"] = FpsDenominator },
-                    "GetVirtualCamStatus" => new() { ["outputActive"] = VirtualCam },
-                    _ => null,
+                    500 => "The replay buffer is already active.",
+                    501 => "The replay buffer is not active.",
+                    600 => "No replay has been saved.",
+                    _ => $"Unknown request type: {type}",
                 };
-                await SendAsync(socket, 7, new JsonObject
-                {
-                    ["requestType"] = type, ["requestId"] = request["d"]?["requestId"]?.GetValue<string>(),
-                    // 100 is success, 204 an unknown request type.
-                    ["requestStatus"] = new JsonObject { ["result"] = data is not null, ["code"] = data is null ? 204 : 100 },
-                    ["responseData"] = data,
-                });
+                var answer = new JsonObject { ["requestType"] = type, ["requestId"] = request["d"]?["requestId"]?.GetValue<string>(), ["requestStatus"] = status };
+                // A success without data, as OBS sends it, carries no responseData at all.
+                if (data is not null) answer["responseData"] = data;
+                await SendAsync(socket, 7, answer);
             }
         }
         catch (Exception) when (_stop.IsCancellationRequested) { }
         catch (WebSocketException) { }
         catch (IOException) { }
+    }
+
+    /// <summary>A request's status code and data: 100 is success, 204 an unknown request type.</summary>
+    private (int Code, JsonObject? Data) Answer(string? type)
+    {
+        switch (type)
+        {
+            case "GetStats":
+                return (100, new() { ["activeFps"] = ActiveFps, ["averageFrameRenderTime"] = FrameRenderMs, ["renderSkippedFrames"] = RenderSkipped,
+                    ["renderTotalFrames"] = RenderTotal, ["outputSkippedFrames"] = EncodeSkipped, ["outputTotalFrames"] = EncodeTotal });
+            case "GetStreamStatus":
+                return (100, new() { ["outputActive"] = Streaming, ["outputCongestion"] = Congestion,
+                    ["outputSkippedFrames"] = SendDropped, ["outputTotalFrames"] = SendTotal });
+            case "GetVideoSettings": return (100, new() { ["fpsNumerator"] = FpsNumerator, ["fpsDenominator"] = FpsDenominator });
+            case "GetVirtualCamStatus": return (100, new() { ["outputActive"] = VirtualCam });
+            case "GetReplayBufferStatus": return (100, new() { ["outputActive"] = ReplayBuffer });
+            case "GetRecordDirectory": return (100, new() { ["recordDirectory"] = RecordDirectory });
+            // OBS refuses to start an output that runs (500 OutputRunning) and to stop, save or
+            // report on one that does not (501 OutputNotRunning).
+            case "StartReplayBuffer" when ReplayBuffer: return (500, null);
+            case "StopReplayBuffer" or "SaveReplayBuffer" or "GetLastReplayBufferReplay" when !ReplayBuffer: return (501, null);
+            case "StartReplayBuffer" or "StopReplayBuffer":
+                ReplayBuffer = type == "StartReplayBuffer";
+                return (100, null);
+            case "SaveReplayBuffer":
+                // Named like OBS's default replay file name, "Replay %CCYY-%MM-%DD %hh-%mm-%ss".
+                var path = Path.Combine(RecordDirectory, $"Replay {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mkv");
+                File.WriteAllBytes(path, new byte[4096]);
+                LastReplay = path;
+                return (100, null);
+            // Nothing saved yet: 600 ResourceNotFound.
+            case "GetLastReplayBufferReplay" when LastReplay is null: return (600, null);
+            case "GetLastReplayBufferReplay": return (100, new() { ["savedReplayPath"] = LastReplay });
+            default: return (204, null);
+        }
     }
 
     private Task SendAsync(WebSocket socket, int op, JsonObject data)

@@ -17,15 +17,18 @@ public sealed class ObsInsightTests : IDisposable
         Directory.Delete(_root, true);
     }
 
-    /// <summary>The pipeline as the program builds it, pointed at the stand-in through OBS's own config file.</summary>
-    private StreamPipelineService Pipeline(string password)
+    /// <summary>The pipeline as the program builds it, over <see cref="Obs"/>.</summary>
+    private StreamPipelineService Pipeline(string password) => new(Obs(password));
+
+    /// <summary>The OBS link as the program builds it, pointed at the stand-in through OBS's own config file.</summary>
+    private ObsInsightService Obs(string password)
     {
         var folder = Directory.CreateDirectory(Path.Combine(_root, "plugin_config", "obs-websocket")).FullName;
         File.WriteAllText(Path.Combine(folder, "config.json"), new JsonObject
         {
             ["server_enabled"] = true, ["server_port"] = _obs.Port, ["auth_required"] = true, ["server_password"] = password,
         }.ToJsonString());
-        return new StreamPipelineService(new ObsInsightService(new LogService(), _root, "127.0.0.1"));
+        return new ObsInsightService(new LogService(), _root, "127.0.0.1");
     }
 
     [Fact]
@@ -56,5 +59,27 @@ public sealed class ObsInsightTests : IDisposable
         var report = await Pipeline("wrong").SampleAsync(null);
 
         Assert.Equal((StreamPipelineSource.Log, StreamStage.Render), (report.Source, report.Weakest));
+    }
+
+    [Fact]
+    public async Task TheReplayBufferStartsSavesAFileIntoTheRecordFolderAndStops()
+    {
+        _obs.RecordDirectory = Directory.CreateDirectory(Path.Combine(_root, "videos")).FullName;
+        var obs = Obs("hunter2");
+        async Task<bool?> Active() => (await obs.CallAsync("GetReplayBufferStatus"))?["outputActive"]?.GetValue<bool>();
+
+        Assert.False(await Active());
+        Assert.NotNull(await obs.CallAsync("StartReplayBuffer"));
+        Assert.True(await Active());
+        Assert.Null(await obs.CallAsync("StartReplayBuffer"));
+
+        Assert.NotNull(await obs.CallAsync("SaveReplayBuffer"));
+        var folder = (await obs.CallAsync("GetRecordDirectory"))?["recordDirectory"]?.GetValue<string>();
+        var saved = (await obs.CallAsync("GetLastReplayBufferReplay"))?["savedReplayPath"]?.GetValue<string>();
+        Assert.True(File.Exists(saved));
+        Assert.Equal(folder, Path.GetDirectoryName(saved));
+
+        Assert.NotNull(await obs.CallAsync("StopReplayBuffer"));
+        Assert.Null(await obs.CallAsync("SaveReplayBuffer"));
     }
 }
