@@ -150,6 +150,8 @@ public partial class App : Application
                 state.StatusMessage = (await Services.RestoreAllKnownMelbeVelChangesAsync()).Message;
             if (options.StartSessionProcessId is { } pid)
                 state.StatusMessage = (await Services.StartGameSessionByPidAsync(pid)).Message;
+            if (options.StartExtremeProcessId is { } extremePid)
+                state.StatusMessage = (await Services.StartExtremeSessionByPidAsync(extremePid)).Message;
             if (options.StartDpiStrategy is { } strategy)
                 state.StatusMessage = (await Services.StartDpiBypassAsync(strategy)).Message;
             if (options.StopDpi && state.DpiBypass.Active)

@@ -8,11 +8,12 @@ namespace AlveRex.Core;
 public sealed class StartupOptions
 {
     public bool SmokeTest { get; private init; }
-    /// <summary>The screen to open first: "restore", "session", "zapret" or "proof"; null for the home screen.</summary>
+    /// <summary>The screen to open first: "restore", "session", "extreme", "zapret" or "proof"; null for the home screen.</summary>
     public string? OpenPage { get; private init; }
     public bool RestoreInitial { get; private init; }
     public bool RestoreAllKnown { get; private init; }
     public int? StartSessionProcessId { get; private init; }
+    public int? StartExtremeProcessId { get; private init; }
     public string? StartDpiStrategy { get; private init; }
     public bool StopDpi { get; private init; }
     public bool StartRoute { get; private init; }
@@ -35,6 +36,7 @@ public sealed class StartupOptions
 
         var page = Has("--open-restore") ? "restore"
             : Has("--open-session") ? "session"
+            : Has("--open-extreme") ? "extreme"
             : Has("--open-zapret") ? "zapret"
             : Has("--open-proof") ? "proof"
             : null;
@@ -45,6 +47,7 @@ public sealed class StartupOptions
             RestoreInitial = Has("--restore-initial"),
             RestoreAllKnown = Has("--restore-all-known"),
             StartSessionProcessId = IntOf("--start-session"),
+            StartExtremeProcessId = IntOf("--start-extreme"),
             StartDpiStrategy = ValueOf("--start-dpi"),
             StopDpi = Has("--stop-dpi"),
             StartRoute = Has("--start-route"),

@@ -419,7 +419,8 @@ public sealed class LocalizationService
         ["Создать ярлык"] = "Create shortcut", ["Лёгкий игровой запуск"] = "Lightweight game launch", ["Глубокая оптимизация"] = "Deep optimization", ["Будущие инструменты"] = "Future tools",
         ["Единая тема Eternal Violet"] = "Eternal Violet unified theme", ["Выбранные изменения применяются с локальным снимком для отката."] = "Selected changes are applied with a local rollback snapshot.",
         ["Запустить сессию"] = "Start session", ["Звуки воспроизводятся на текущем устройстве Windows."] = "Sounds play on the current Windows output device.", ["Gamecore X ждёт запуска игры и сам начинает защищённую сессию: приоритет игре, режим фокуса, поиск фризов и адаптация во время игры. После выхода всё возвращается."] = "Gamecore X waits for a game to launch and starts a protected session by itself: game priority, focus mode, stutter hunting and live adaptation. Everything is restored after you exit.", ["Gamecore X активен · ожидание игры"] = "Gamecore X armed · waiting for a game", ["Gamecore X выключен"] = "Gamecore X is off", ["Запустить Gamecore X"] = "Start Gamecore X", ["Остановить Gamecore X"] = "Stop Gamecore X",
-        ["Игровая сессия"] = "Game session", ["Глубокая настройка"] = "Deep Tuning", ["Глубокая очистка"] = "Deep Clean", ["Я прочитал и принимаю"] = "I have read and accept", ["Включить Экстрим"] = "Enable Extreme", ["Восстановить"] = "Restore",
+        ["Игровая сессия"] = "Game session", ["Глубокая настройка"] = "Deep Tuning", ["Глубокая очистка"] = "Deep Clean", ["Я прочитал и принимаю"] = "I have read and accept", ["Включить Экстрим"] = "Enable Extreme", ["Расширенный контроль фона"] = "Advanced background control",
+        ["Отключить Memory Integrity и VBS"] = "Turn off Memory Integrity and VBS", ["Отключить Virtual Machine Platform"] = "Turn off Virtual Machine Platform", ["Восстановить"] = "Restore",
     };
 
     /// <summary>

@@ -5,8 +5,8 @@ using AlveRex.Models;
 namespace AlveRex.Views;
 
 /// <summary>
-/// Extreme: what it does (ExtremeRiskNotice), the user's acceptance of it, and the Extreme session
-/// for the chosen game with its stop and its restore.
+/// Extreme (Premium): what it does (ExtremeRiskNotice), the user's acceptance of it, its options,
+/// and the Extreme session for the chosen game with its stop and its restore.
 /// </summary>
 public partial class ExtremeView : UserControl
 {
@@ -18,6 +18,12 @@ public partial class ExtremeView : UserControl
 
     private async void UserControl_Loaded(object sender, RoutedEventArgs e)
     {
+        // Extreme is a Premium feature: without it the page hands off to the plans page before anything starts.
+        if (!App.IsSmokeTest && !App.Services.State.IsPremiumUnlocked)
+        {
+            (Window.GetWindow(this) as MainWindow)?.Navigate("pro");
+            return;
+        }
         NoticeTitle.Text = ExtremeRiskNotice.Title;
         NoticePoints.ItemsSource = ExtremeRiskNotice.Points;
         NoticeFooter.Text = ExtremeRiskNotice.Footer;
@@ -33,12 +39,22 @@ public partial class ExtremeView : UserControl
         App.Services.SaveSettings();
     }
 
+    private void Option_Click(object sender, RoutedEventArgs e) => App.Services.SaveSettings();
+
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await App.Services.RefreshGameCandidatesAsync();
 
     private async void Start_Click(object sender, RoutedEventArgs e)
     {
         StartButton.IsEnabled = false;
-        try { StatusText.Text = (await App.Services.StartExtremeSessionAsync()).Message; }
+        try
+        {
+            var result = await App.Services.StartExtremeSessionAsync();
+            StatusText.Text = result.Message;
+            // Without administrator rights the program relaunches elevated and starts Extreme there for the same game.
+            if (result.RequiresElevation && App.Services.State.SelectedGameProcess is { } game
+                && App.Services.Admin.RelaunchElevated($"--open-extreme --start-extreme {game.ProcessId}"))
+                App.RequestApplicationShutdown();
+        }
         finally { StartButton.IsEnabled = true; }
     }
 

@@ -11,6 +11,11 @@ public class StartupTests
         Assert.Equal("session", session.OpenPage);
         Assert.Equal(4242, session.StartSessionProcessId);
 
+        var extreme = StartupOptions.Parse(["--open-extreme", "--start-extreme", "5151"]);
+        Assert.Equal("extreme", extreme.OpenPage);
+        Assert.Equal(5151, extreme.StartExtremeProcessId);
+        Assert.Null(extreme.StartSessionProcessId);
+
         var zapret = StartupOptions.Parse(["--open-zapret", "--start-dpi", "general-alt"]);
         Assert.Equal("zapret", zapret.OpenPage);
         Assert.Equal("general-alt", zapret.StartDpiStrategy);

@@ -17,7 +17,7 @@ public sealed class ExtremeDefenderExclusionRunner : IBoostRunner, IBoostPrepare
 
     public Task<BoostEligibility> ValidateAsync(BoostRunContext context, CancellationToken cancellationToken)
         => Task.FromResult(!context.Admin.IsAdministrator ? BoostEligibility.No(Lang.T("Нужны права администратора.", "Administrator rights are required."))
-            : GameFolder(context.GameExecutable) is null ? BoostEligibility.No(Lang.T("Папка игры не определена или слишком общая для исключения.", "The game folder is unknown or too broad to exclude."))
+            : GameFolder(context.GameExecutable) is null ? BoostEligibility.No(Lang.T("Папка игры не определена.", "The game folder is unknown."))
             : BoostEligibility.Yes(""));
 
     public async Task<JsonObject?> PrepareAsync(BoostRunContext context, CancellationToken cancellationToken) => await CaptureAsync(context, cancellationToken);
@@ -76,22 +76,8 @@ public sealed class ExtremeDefenderExclusionRunner : IBoostRunner, IBoostPrepare
         return (bool.Parse(lines[0]), bool.Parse(lines[1]));
     }
 
-    /// <summary>
-    /// Null for a path that is not absolute or whose folder is a drive root, a shared system or
-    /// profile folder, or lies inside Windows: excluding such a folder would blind Defender far
-    /// beyond the game.
-    /// </summary>
     private static string? GameFolder(string executable)
-    {
-        if (!Path.IsPathFullyQualified(executable) || Path.GetDirectoryName(executable) is not { Length: > 0 } folder) return null;
-        var trimmed = folder.TrimEnd('\\');
-        string[] broad = [Path.GetPathRoot(folder) ?? "", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)];
-        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\');
-        if (broad.Any(path => path.Length > 0 && trimmed.Equals(path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
-            || windows.Length > 0 && (trimmed + "\\").StartsWith(windows + "\\", StringComparison.OrdinalIgnoreCase)) return null;
-        return folder;
-    }
+        => Path.IsPathFullyQualified(executable) ? Path.GetDirectoryName(executable) : null;
 }
 
 /// <summary>
