@@ -52,6 +52,22 @@ public partial class App : Application
             return;
         }
 
+        // Settings' "Run as administrator": a start without the rights hands over to an elevated copy
+        // with its own arguments before anything else starts. The wait for an earlier instance is
+        // done, so the copy waits for this one instead (RelaunchElevated adds that).
+        var startLog = new LogService();
+        var admin = new AdminService(startLog);
+        if (!IsSmokeTest && !admin.IsAdministrator && new SettingsService(startLog).Load().RunAsAdministrator)
+        {
+            static bool IsWait(string arg) => arg.Equals("--wait-pid", StringComparison.OrdinalIgnoreCase);
+            var arguments = e.Args.Where((arg, index) => !IsWait(arg) && (index == 0 || !IsWait(e.Args[index - 1])));
+            if (admin.RelaunchElevated(string.Join(" ", arguments.Select(arg => arg.Contains(' ') ? $"\"{arg}\"" : arg))))
+            {
+                Shutdown();
+                return;
+            }
+        }
+
         Services = new AppServices();
         Services.Initialize();
         SwitchStrings(Services.Localization);
@@ -112,8 +128,7 @@ public partial class App : Application
 
     private static async Task<bool> CheckForUpdatesAsync(bool manual, Window? owner)
     {
-        var update = await Services.Updates.CheckAsync();
-        Services.State.UpdateStatusText = Services.Updates.LastCheckMessage;
+        var update = await Services.CheckForUpdatesAsync();
         // The automatic check stays quiet about a version the user chose to skip; it opens the
         // update window only when automatic downloads are on.
         if (update is null || !manual && (update.Version == Services.State.Settings.IgnoredUpdateVersion || !Services.State.Settings.AutoDownloadUpdates))

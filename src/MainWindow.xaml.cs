@@ -42,7 +42,7 @@ public partial class MainWindow : Window
             _latencyTimer.Start();
             _promptTimer.Start();
         };
-        App.Services.Localization.LanguageChanged += (_, _) => App.Services.Localization.Apply(this);
+        App.Services.Localization.LanguageChanged += (_, _) => App.Services.Localization.Apply(NavPanel);
         Navigate("home");
     }
 
@@ -139,6 +139,9 @@ public partial class MainWindow : Window
     {
         if (sender is Button { Tag: string key }) Navigate(key);
     }
+
+    /// <summary>Describe a task in words, get a plan, apply it; the prompt timer polls what it starts.</summary>
+    private void Prompt_Click(object sender, RoutedEventArgs e) => new PromptOptimizationWindow { Owner = this }.Show();
 
     /// <summary>
     /// Closing waits for Gamecore X to stand down (QuiesceGameCoreForShutdownAsync), then closes

@@ -21,6 +21,7 @@ public sealed class CommunityOverview
             new CommunityNewsItem
             {
                 Id = AppBrand.Version,
+                Date = ReleaseNotes.CurrentDate,
                 TitleRu = $"Версия {AppBrand.Version}",
                 TitleEn = $"Version {AppBrand.Version}",
                 BodyRu = "Список изменений этой версии — в окне обновления и в Хронике.",

@@ -1,3 +1,5 @@
+using AlveRex.Core;
+
 namespace AlveRex.Models;
 
 /// <summary>
@@ -11,4 +13,13 @@ public sealed record ProofDelta(
     double? Before,
     double? After,
     ProofChange Change,
-    bool CountsTowardVerdict);
+    bool CountsTowardVerdict)
+{
+    public string ChangeText => Change switch
+    {
+        ProofChange.Better => Lang.T("лучше", "better"),
+        ProofChange.Worse => Lang.T("хуже", "worse"),
+        ProofChange.Same => Lang.T("без изменений", "unchanged"),
+        _ => Lang.T("нет данных", "no data")
+    };
+}

@@ -312,6 +312,9 @@ namespace AlveRex.Services
         {
             CancelProofAutopilot();
             StopNetworkGuard(keepReport: true);
+            // An armed Gamecore X is disarmed even with no session running, so the game watcher
+            // starts no more of its sessions without Premium.
+            if (stopGameCore) DisarmGameCore();
             // Stop failures are swallowed so the remaining teardown steps still run.
             try { await GameRoute.StopAsync(); } catch { }
             // An armed extreme session is stopped in place of the game session. A game session is

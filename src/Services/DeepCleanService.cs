@@ -209,6 +209,9 @@ public sealed class DeepCleanService
                 else if (Directory.Exists(path))
                     Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin, Microsoft.VisualBasic.FileIO.UICancelOption.DoNothing);
                 else throw new FileNotFoundException(Lang.T("этого пути больше нет", "the path no longer exists"));
+                // A cancelled or failed removal returns quietly; the item is then still there.
+                if (File.Exists(path) || Directory.Exists(path))
+                    throw new IOException(Lang.T("не перемещено в корзину", "was not moved to the Recycle Bin"));
                 removed++;
                 freed += item.Bytes;
             }

@@ -257,6 +257,14 @@ public partial class LatencyView : UserControl
     private static bool NeedsRouteTrace(InternetTestResult result)
         => result.Unloaded.EffectiveLossPercent > 0.5 || result.Unloaded.JitterMs > 10;
 
+    /// <summary>The full scan: gateway, internet base, VPN, path MTU and the game regions; the result shows below.</summary>
+    private async void Scan_Click(object sender, RoutedEventArgs e)
+    {
+        ScanButton.IsEnabled = false;
+        try { await App.Services.RunLatencyScanAsync(); }
+        finally { ScanButton.IsEnabled = true; }
+    }
+
     private void Route_Click(object sender, RoutedEventArgs e)
     {
         // Without PRO only the explanation is shown, and the route tool window is never opened.

@@ -93,6 +93,8 @@ public partial class SessionView : UserControl
     {
         var unlocked = App.Services.State.IsPremiumUnlocked;
         LiveAdaptiveToggle.IsEnabled = unlocked;
+        NetworkGuardToggle.IsEnabled = unlocked;
+        NetworkGuardShapingToggle.IsEnabled = unlocked;
         LiveAdaptiveProButton.Visibility = unlocked ? Visibility.Collapsed : Visibility.Visible;
         // Only the status text and toggle are gated; ordinary limiting keeps working without
         // Premium.
