@@ -165,8 +165,11 @@ public partial class App : Application
                 state.StatusMessage = (await Services.RestoreAllKnownMelbeVelChangesAsync()).Message;
             if (options.StartSessionProcessId is { } pid)
                 state.StatusMessage = (await Services.StartGameSessionByPidAsync(pid)).Message;
+            // The command line passes no Premium check the Extreme page has.
             if (options.StartExtremeProcessId is { } extremePid)
-                state.StatusMessage = (await Services.StartExtremeSessionByPidAsync(extremePid)).Message;
+                state.StatusMessage = state.IsPremiumUnlocked
+                    ? (await Services.StartExtremeSessionByPidAsync(extremePid)).Message
+                    : Lang.T("Экстрим доступен в Premium.", "Extreme is a Premium feature.");
             if (options.StartDpiStrategy is { } strategy)
                 state.StatusMessage = (await Services.StartDpiBypassAsync(strategy)).Message;
             if (options.StopDpi && state.DpiBypass.Active)
