@@ -73,19 +73,31 @@ public sealed class HardwareProfile : ObservableObject
     public int CpuCores
     {
         get => _cpuCores;
-        set => SetProperty(ref _cpuCores, value, nameof(CpuCores));
+        set
+        {
+            if (SetProperty(ref _cpuCores, value, nameof(CpuCores)))
+                OnPropertyChanged(nameof(CpuDetails));
+        }
     }
 
     public int CpuThreads
     {
         get => _cpuThreads;
-        set => SetProperty(ref _cpuThreads, value, nameof(CpuThreads));
+        set
+        {
+            if (SetProperty(ref _cpuThreads, value, nameof(CpuThreads)))
+                OnPropertyChanged(nameof(CpuDetails));
+        }
     }
 
     public double CpuMaxClockGhz
     {
         get => _cpuMaxClockGhz;
-        set => SetProperty(ref _cpuMaxClockGhz, value, nameof(CpuMaxClockGhz));
+        set
+        {
+            if (SetProperty(ref _cpuMaxClockGhz, value, nameof(CpuMaxClockGhz)))
+                OnPropertyChanged(nameof(CpuDetails));
+        }
     }
 
     /// <summary>
@@ -438,8 +450,8 @@ public sealed class HardwareProfile : ObservableObject
     }
 
     /// <summary>
-    /// CpuDetails has no change notification from the CPU setters, so bindings to it only update
-    /// when something else raises it.
+    /// The CPU setters raise change for CpuDetails, so bindings to it update when those values
+    /// change.
     /// </summary>
     public string CpuDetails
     {
