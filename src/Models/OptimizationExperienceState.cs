@@ -47,9 +47,9 @@ public sealed class OptimizationExperienceState : ObservableObject
         {
             if (SetProperty(ref _completed, value))
             {
-                // HasComparison also depends on Completed, so its change has to be raised here
-                // too; the deltas are not re-announced.
-                OnPropertyChanged(nameof(HasComparison));
+                // HasComparison and everything derived from it depend on Completed, so they are
+                // raised here too.
+                NotifyComparison();
             }
         }
     }
