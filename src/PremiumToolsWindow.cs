@@ -210,7 +210,7 @@ public sealed class PremiumToolsWindow : AlveRex.Controls.ToolWindow
             // In game-window mode the first real application window that comes to the foreground
             // becomes the tracked game; small windows and shell processes are skipped so the
             // overlay does not latch onto the taskbar or Start menu.
-            if (_options.Target == 0 && _trackedProcess is null && target is { } startTarget && IsApplicationWindow(startTarget))
+            if (_options.Target == 0 && _trackedProcess is null && target is { } startTarget && startTarget.ProcessId != Environment.ProcessId && IsApplicationWindow(startTarget))
                 _trackedProcess = startTarget.ProcessId;
             // The overlay hides whenever no window qualifies, so it never floats over other
             // programs while the game is in the background.
