@@ -55,6 +55,7 @@ public sealed partial class AppServices
 
         State.IsBusy = true;
         State.BusyMessage = Lang.T("Включаем Экстрим", "Enabling Extreme");
+        var securityChanged = false;
         try
         {
             await EnsureInitialStateAsync(cancellationToken);
@@ -67,6 +68,7 @@ public sealed partial class AppServices
                 State.StatusMessage = systemResult.Message;
                 return new GameSessionStartResult(false, false, systemResult.Message);
             }
+            securityChanged = systemResult.ChangedSecurityFeatures;
 
             // Extreme works on a JSON round-trip copy so its forced flags never reach
             // State.Settings or get saved. If deserialization yields null, a default AppSettings
@@ -145,6 +147,10 @@ public sealed partial class AppServices
         catch (Exception ex)
         {
             _extremeArmed = false;
+            if (GameSession.Snapshot.Active)
+                await StopGameSessionAsync(CancellationToken.None);
+            if (securityChanged)
+                await RestoreSessionActionAsync(() => Extreme.RestoreAsync(CancellationToken.None));
             State.StatusMessage = Lang.T("Не удалось включить Экстрим", "Could not enable Extreme");
             Log.Error("Extreme start failed", ex);
             return new GameSessionStartResult(false, false, ex.Message);
