@@ -70,7 +70,7 @@ public sealed partial class AppServices
             else if (resumeHunter && State.GameSession.Active)
                 StartStutterHunt(null);
             // The guard is restarted on the cancel path no matter what it was doing before. The
-            // normal path never restarts it.
+            // other exit paths restart it as well.
             StartNetworkGuard();
             return cancelledRun;
         }
@@ -94,6 +94,7 @@ public sealed partial class AppServices
                 : Lang.T("Запускаем замер — переключитесь в игру.", "Starting the run — switch to the game.")
         };
 
+        bool finished = false;
         try
         {
             ProofRun run = await Proof.RunAsync(target, phase, methodology,
@@ -143,12 +144,27 @@ public sealed partial class AppServices
             // when a session is still live.
             if (resumeHunter && State.GameSession.Active)
                 StartStutterHunt(null);
+            StartNetworkGuard();
+            finished = true;
             return run;
         }
         finally
         {
             _proofCts?.Dispose();
             _proofCts = null;
+            if (!finished)
+            {
+                State.ProofState = new ProofEngineState
+                {
+                    IsRunning = false,
+                    Phase = phase,
+                    PhaseText = Lang.T("Замер не состоялся", "The run did not complete"),
+                    StatusText = Lang.T("Замер не состоялся", "The run did not complete")
+                };
+                if (resumeHunter && State.GameSession.Active)
+                    StartStutterHunt(null);
+                StartNetworkGuard();
+            }
         }
     }
 }
