@@ -23,6 +23,7 @@ public sealed class ChronicleService
     };
 
     private readonly object _gate;
+    private bool _loadFailed;
 
     public ChronicleService(LogService log)
     {
@@ -34,6 +35,7 @@ public sealed class ChronicleService
     {
         lock (_gate)
         {
+            _loadFailed = false;
             try
             {
                 if (!File.Exists(AppPaths.SystemJournalFile))
@@ -51,6 +53,7 @@ public sealed class ChronicleService
                 _log.Warning(
                     Lang.T("Журнал состояния системы не удалось прочитать", "The system journal could not be read"),
                     ex.Message);
+                _loadFailed = true;
                 return [];
             }
         }
@@ -61,9 +64,11 @@ public sealed class ChronicleService
         lock (_gate)
         {
             // Load takes the same lock again; C# Monitor locks are reentrant, so this does not
-            // deadlock. A failed read returns an empty list, so the next save would replace the
-            // journal with this single entry.
+            // deadlock. A failed read skips this save, so the stored journal is not replaced
+            // with this single entry.
             var journal = new List<SystemFingerprint>(Load());
+            if (_loadFailed)
+                return;
             // Only a fingerprint that differs from the newest one is appended, which keeps the
             // journal as a list of change points rather than daily copies.
             if (journal.Count > 0 && !ShouldRecord(journal[^1], taken))
