@@ -173,6 +173,13 @@ public sealed class DpiBypassService
                     : baseline.Summary);
         }
 
+        // Запущенный режим останавливается, чтобы сравнивать с чистой сетью.
+        if (GetSnapshot().Active)
+        {
+            await StopAsync(cancellationToken);
+            baseline = await probe.CheckAsync(cancellationToken);
+        }
+
         // Рекомендованный режим проверяется первым, остальные — по порядку идентификаторов.
         var order = Strategies
             .OrderByDescending(item => item.Recommended)
