@@ -241,7 +241,9 @@ public sealed class EternalScoreService {
         int reachable = 0;
         var losses = new List<string>();
         foreach (var factor in factors) {
-            if (stateLimited.Contains(factor.Id)) {
+            // A factor still pointing at the dashboard scan has not been measured yet, so it
+            // counts at its maximum.
+            if (stateLimited.Contains(factor.Id) && !string.Equals(factor.Target, "dashboard", StringComparison.Ordinal)) {
                 reachable += factor.Points;
                 int lost = factor.MaxPoints - factor.Points;
                 // A loss with no problem text adds to the gap but is not named. For example, a
