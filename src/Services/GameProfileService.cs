@@ -68,6 +68,9 @@ public sealed class GameProfileService
         lock (_sync)
         {
             var profiles = Load();
+            // A profiles file that could not be read is not replaced by this one profile.
+            if (_profiles is null)
+                throw new IOException(Lang.T("Сохранённые профили не удалось прочитать, файл не перезаписан.", "The saved profiles could not be read; the file was not overwritten."));
             profiles.RemoveAll(item => item.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
             profiles.Add(profile);
             if (profiles.Count > 100)
@@ -125,7 +128,8 @@ public sealed class GameProfileService
         catch (Exception ex)
         {
             _log.Warning("Не удалось прочитать игровые PRO-профили", ex.Message);
-            _profiles = new List<SavedGameProfile>();
+            _profiles = null;
+            return new List<SavedGameProfile>();
         }
 
         return _profiles;
