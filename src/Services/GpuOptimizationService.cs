@@ -67,7 +67,13 @@ public sealed class GpuOptimizationService(
             ControlPanelPath = controlPanel.Path ?? "",
             ControlPanelAvailable = controlPanel.Exists,
             Recommendation = BuildRecommendation(vendor),
-            LatencyFeature = "Игровой профиль",
+            LatencyFeature = vendor switch
+            {
+                GpuVendorKind.Nvidia => "NVIDIA Reflex",
+                GpuVendorKind.Amd => "Radeon Anti-Lag",
+                GpuVendorKind.Intel => "Профиль Performance",
+                _ => "Игровой профиль"
+            },
             FortniteExecutablePath = executablePath,
             FortniteExecutableFound = !string.IsNullOrWhiteSpace(executablePath),
             HighPerformancePreferenceEnabled = assignment?.Contains("GpuPreference=2", StringComparison.OrdinalIgnoreCase) == true
