@@ -161,11 +161,11 @@ public static partial class HeadroomProbe
         // becomes null below. The threshold 1073741824 is 1 GiB.
         const string script = """
             $gpu = @(Get-CimInstance Win32_VideoController -ErrorAction Stop |
-                Where-Object { $_.PNPDeviceID -like 'PCI\VEN_*' }) | Select-Object -First 1
-            if ($null -eq $gpu) { 'unknown'; exit }
+                Where-Object { $_.PNPDeviceID -like 'PCI\VEN_*' })
+            if ($gpu.Count -eq 0) { 'unknown'; exit }
             $keys = @(Get-CimInstance Win32_PnPAllocatedResource -ErrorAction Stop |
                 Where-Object {
-                    $_.Dependent.DeviceID -eq $gpu.PNPDeviceID -and
+                    $_.Dependent.DeviceID -in @($gpu | ForEach-Object { $_.PNPDeviceID }) -and
                     $_.Antecedent.CimClass.CimClassName -eq 'Win32_DeviceMemoryAddress'
                 } | ForEach-Object { [uint64]$_.Antecedent.StartingAddress })
             if ($keys.Count -eq 0) { 'unknown'; exit }
