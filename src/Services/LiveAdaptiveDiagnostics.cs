@@ -246,7 +246,13 @@ internal static class LiveAdaptiveDiagnostics
         {
             // The report keeps the error first, then restoring is still attempted so a failure
             // never leaves the target throttled.
-            Save(new { fatal = error.Message });
+            try
+            {
+                Save(new { fatal = error.Message });
+            }
+            catch
+            {
+            }
             try
             {
                 if (guard is not null && runner is not null && boost is not null && action is not null
