@@ -38,6 +38,12 @@ public static class PromptOptimizationPlanner
         "red", "dead", "black", "myth", "star", "rail", "new"
     };
 
+    // Case endings that may follow a whole key, such as "апекса" or "тарковом".
+    private static readonly HashSet<string> CaseEndings = new(StringComparer.Ordinal)
+    {
+        "а", "я", "у", "ю", "е", "и", "ы", "ой", "ей", "ом", "ам", "ям", "ах", "ях", "ов", "ев", "ами", "ями", "ою", "s", "es"
+    };
+
     /// <summary>
     /// Lowercases the text, folds ё to е and collapses every run of non-letter, non-digit
     /// characters into one space. For example "Counter-Strike 2!" becomes "counter strike 2".
@@ -192,9 +198,10 @@ public static class PromptOptimizationPlanner
         foreach (string token in normalizedText.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             if (string.Equals(token, word, StringComparison.Ordinal)) return true;
-            // A suffix of up to three letters counts only after a stem of at least four letters,
-            // so `апекса` is accepted while short words such as `кс2` must match exactly.
-            if (word.Length >= 4 && token.Length > word.Length && token.Length - word.Length <= 3 && token.StartsWith(word, StringComparison.Ordinal)) return true;
+            // A suffix of up to three letters counts only after a stem of at least four letters and
+            // only when it is a known case ending, so `апекса` is accepted while short words such as
+            // `кс2` must match exactly.
+            if (word.Length >= 4 && token.Length > word.Length && token.Length - word.Length <= 3 && token.StartsWith(word, StringComparison.Ordinal) && CaseEndings.Contains(token[word.Length..])) return true;
         }
         return false;
     }
