@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using AlveRex.Core;
 
 namespace AlveRex.Services;
@@ -326,7 +327,7 @@ PersistentKeepalive = 25
 
     private static string Redact(string value)
     {
-        return value.Replace("PrivateKey", "[redacted-key-label]", StringComparison.OrdinalIgnoreCase);
+        return Regex.Replace(value, @"PrivateKey[^\r\n]*", "[redacted-key-label]", RegexOptions.IgnoreCase);
     }
 
     public static string? ReadRelayServerHost()
