@@ -19,6 +19,7 @@ public sealed class StabilityGuardService(LogService log)
         JsonObject? prepared = null;
         var applyStarted = false;
         var preparedPersisted = false;
+        BoostSnapshot? remembered = null;
         try
         {
             var state = await runner.ValidateAsync(context, cancellationToken).ConfigureAwait(false);
@@ -61,6 +62,7 @@ public sealed class StabilityGuardService(LogService log)
             // Remember replaces the entry saved before apply, since it matches on action and
             // session.
             Remember(snapshot);
+            remembered = snapshot;
             var verify = await runner.VerifyAsync(context, snapshot.Payload, cancellationToken).ConfigureAwait(false);
             if (!verify.Verified)
             {
@@ -95,7 +97,7 @@ public sealed class StabilityGuardService(LogService log)
             if (!applyStarted) { if (preparedPersisted) Forget(action.Id, sessionId); return; }
             // A failed or throwing rollback leaves the entry in the journal, so it stays pending
             // for recovery.
-            try { if (prepared is not null && await runner.RollbackAsync(context, prepared, CancellationToken.None).ConfigureAwait(false)) Forget(action.Id, sessionId); }
+            try { var restorePayload = prepared ?? remembered?.Payload; if (restorePayload is not null && await runner.RollbackAsync(context, restorePayload, CancellationToken.None).ConfigureAwait(false)) Forget(action.Id, sessionId); }
             catch (Exception ex) { log.Warning("Boost recovery remains pending", ex.Message); }
         }
 
