@@ -83,6 +83,11 @@ public sealed class StreamBoostService
     private bool _splitReleased;
 
     /// <summary>
+    /// The split planned at start, or null when the start chose none.
+    /// </summary>
+    private StreamCoreSplit _split;
+
+    /// <summary>
     /// Child processes keyed by PID, each holding its state from before it was changed. A PID found
     /// here is never captured again, so its first snapshot is the one restored.
     /// </summary>
@@ -291,8 +296,8 @@ public sealed class StreamBoostService
                         List<ProcessMemoryPrioritySnapshot> list2 = new List<ProcessMemoryPrioritySnapshot>();
                         JsonObject jsonObject = null;
                         JsonObject jsonObject2 = null;
-                        string text = Path.GetFileName(obs.ExecutablePath);
-                        string text2 = Path.GetFileName(game.ExecutablePath);
+                        string text = obs.ExecutablePath;
+                        string text2 = game.ExecutablePath;
                         IReadOnlyList<string> readOnlyList = Array.Empty<string>();
                         try
                         {
@@ -351,7 +356,7 @@ public sealed class StreamBoostService
                                 jsonObject2 = null;
                             }
                             // Same capture-then-write rule for the streaming app's entry. Both
-                            // entries are keyed by file name only, not the full path.
+                            // entries are keyed by the full executable path.
                             jsonObject = bgo.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
                             if (jsonObject["captured"]?.GetValue<bool>() ?? false)
                             {
@@ -405,6 +410,7 @@ public sealed class StreamBoostService
                             GameGpuPreferenceExecutable = text2
                         };
                         _mode = mode;
+                        _split = streamCoreSplit;
                         // New ID for each session. StopAsync sets it back to empty.
                         SessionId = Guid.NewGuid().ToString("N");
                         _gamePath = game.ExecutablePath;
@@ -447,6 +453,7 @@ public sealed class StreamBoostService
                     _obsSample = default(CpuSample);
                     _dynamicRebalanceActive = false;
                     _splitReleased = false;
+                    _split = null;
                     // The measured encoder is static, so it is cleared here or it would steer the
                     // next session.
                     _measuredEncoder = null;
@@ -491,10 +498,18 @@ public sealed class StreamBoostService
                 };
                 if (streamProcessSnapshot != null)
                 {
+                    foreach (StreamProcessSnapshot value in _gameChildSnapshots.Values)
+                    {
+                        RestoreProcess(value);
+                    }
                     _gameChildSnapshots.Clear();
                 }
                 if (streamProcessSnapshot2 != null)
                 {
+                    foreach (StreamProcessSnapshot value2 in _obsChildSnapshots.Values)
+                    {
+                        RestoreProcess(value2);
+                    }
                     _obsChildSnapshots.Clear();
                 }
             }
@@ -504,9 +519,8 @@ public sealed class StreamBoostService
             {
                 _lastChildScanUtc = DateTime.UtcNow;
                 int processorCount = Environment.ProcessorCount;
-                // Masks are rebuilt with the simple contiguous layout: the game gets the low bits
-                // and the encoder the top num bits. Example: 16 logical in Balanced gives num 5,
-                // so the game gets bits 0–10 and the encoder bits 11–15.
+                // Children get the mask their root process has right now, so they follow the
+                // planned split, a released split or a rebalance.
                 int num = StreamCoreCount(processorCount, _mode);
                 int num2 = processorCount - num;
                 bool flag = SupportsAffinity && num > 0 && num2 > 0;
@@ -515,11 +529,11 @@ public sealed class StreamBoostService
                 int num3 = _gameChildSnapshots.Count + _obsChildSnapshots.Count;
                 if (IsAlive(_snapshot.Game))
                 {
-                    ApplyToChildren(_snapshot.Game.ProcessId, flag ? new long?(MaskFor(0, num2)) : ((long?)null), gamePriority, _gameChildSnapshots);
+                    ApplyToChildren(_snapshot.Game.ProcessId, flag ? AffinityOf(_snapshot.Game.ProcessId) : ((long?)null), gamePriority, _gameChildSnapshots);
                 }
                 if (IsAlive(_snapshot.Obs))
                 {
-                    ApplyToChildren(_snapshot.Obs.ProcessId, flag ? new long?(MaskFor(num2, num)) : ((long?)null), obsPriority, _obsChildSnapshots);
+                    ApplyToChildren(_snapshot.Obs.ProcessId, flag ? AffinityOf(_snapshot.Obs.ProcessId) : ((long?)null), obsPriority, _obsChildSnapshots);
                 }
                 // The journal is rewritten only when new children were captured. The count of
                 // records can only grow here.
@@ -560,13 +574,11 @@ public sealed class StreamBoostService
                 // The new process's own original state is captured before it is changed, so Stop
                 // restores the restarted instance correctly.
                 StreamProcessSnapshot result = Capture(process);
-                int processorCount = Environment.ProcessorCount;
-                int num = StreamCoreCount(processorCount, _mode);
-                // Unlike StartAsync, the mask here follows the contiguous layout and does not
-                // check the measured encoder or _splitReleased.
-                if (SupportsAffinity && num > 0 && processorCount - num > 0)
+                // The restarted process gets its side of the split planned at start, unless the
+                // start chose none or the split was released.
+                if (_split != null && !_splitReleased)
                 {
-                    SetAffinity(process, isObs ? MaskFor(processorCount - num, num) : MaskFor(0, processorCount - num));
+                    SetAffinity(process, isObs ? _split.ObsMask : _split.GameMask);
                 }
                 (ProcessPriorityClass gameClass, ProcessPriorityClass obsClass) tuple = Priorities(_mode);
                 var (primary, secondary) = (tuple.gameClass, tuple.obsClass);
@@ -1892,6 +1904,37 @@ public sealed class StreamBoostService
         }
     }
 
+    private static long? AffinityOf(int processId)
+    {
+        try
+        {
+            using Process process = Process.GetProcessById(processId);
+            return process.ProcessorAffinity.ToInt64();
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    private static long ExtraCoreFor(long gameMask)
+    {
+        ulong game = (ulong)gameMask;
+        ulong best = 0uL;
+        foreach (PhysicalCore core in CpuTopologyProbe.ReadPhysicalCores())
+        {
+            if (core.Mask != 0uL && (core.Mask & game) == core.Mask && core.Mask > best)
+            {
+                best = core.Mask;
+            }
+        }
+        if (best == 0uL && game != 0uL)
+        {
+            best = 1uL << (63 - BitOperations.LeadingZeroCount(game));
+        }
+        return ((game & ~best) == 0uL) ? 0L : (long)best;
+    }
+
     private static ProcessPriorityClass SafePriority(Process process)
     {
         try
@@ -1905,14 +1948,18 @@ public sealed class StreamBoostService
     }
 
     /// <summary>
-    /// Moves the boundary between the game and the encoder by one logical processor. Example: 16
-    /// logical in Balanced has the game on bits 0–10 and the encoder on bits 11–15. With the extra
-    /// core, the game gets bits 0–9 and the encoder bits 10–15. The change is skipped if the game
-    /// would be left with no processor.
+    /// Moves the game's highest whole physical core to the encoder, on top of the split planned at
+    /// start, or puts that split back. Nothing is done when the start chose no split, and the
+    /// change is skipped if the game would be left with no processor.
     /// </summary>
     private void ApplyDynamicRebalance(int gamePid, int obsPid, bool giveEncoderExtraCore)
     {
         if (gamePid <= 0 || obsPid <= 0)
+        {
+            return;
+        }
+        StreamCoreSplit split = _split;
+        if (split == null)
         {
             return;
         }
@@ -1929,15 +1976,20 @@ public sealed class StreamBoostService
             using Process process2 = Process.GetProcessById(obsPid);
             if (giveEncoderExtraCore)
             {
-                long mask = MaskFor(0, num2 - 1);
-                long mask2 = MaskFor(num2 - 1, num + 1);
+                long num3 = ExtraCoreFor(split.GameMask);
+                if (num3 == 0L)
+                {
+                    return;
+                }
+                long mask = split.GameMask & ~num3;
+                long mask2 = split.ObsMask | num3;
                 SetAffinity(process, mask);
                 SetAffinity(process2, mask2);
             }
             else
             {
-                long mask3 = MaskFor(0, num2);
-                long mask4 = MaskFor(num2, num);
+                long mask3 = split.GameMask;
+                long mask4 = split.ObsMask;
                 SetAffinity(process, mask3);
                 SetAffinity(process2, mask4);
             }
