@@ -42,8 +42,8 @@ public partial class SessionView : UserControl
 
     private async void SessionButton_Click(object sender, RoutedEventArgs e)
     {
-        // Clicks are ignored while a busy operation runs and the game core needs shutting down.
-        if (App.Services.GameCoreNeedsShutdown && App.Services.State.IsBusy) return;
+        // Clicks are ignored while a busy operation runs, a Gamecore X start included.
+        if (App.Services.State.IsBusy) return;
         if (App.Services.State.GameSession.Active)
         {
             await App.Services.StopGameSessionAsync();
