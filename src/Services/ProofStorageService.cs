@@ -19,6 +19,7 @@ public sealed class ProofStorageService(LogService log)
         Converters = { new JsonStringEnumConverter() }
     };
     private readonly object _gate = new();
+    private bool _readFailed;
 
     public IReadOnlyList<ProofRun> Load()
     {
@@ -127,6 +128,7 @@ public sealed class ProofStorageService(LogService log)
 
     private List<T> Read<T>(string path)
     {
+        _readFailed = false;
         try
         {
             return File.Exists(path) ? JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), Options) ?? [] : [];
@@ -134,12 +136,15 @@ public sealed class ProofStorageService(LogService log)
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             log.Warning(Lang.T("Файл Proof Engine не удалось прочитать", "A Proof Engine file could not be read"), $"{path}: {ex.Message}");
+            _readFailed = true;
             return [];
         }
     }
 
     private void Write<T>(string path, List<T> items)
     {
+        // A file that could not be read just before is not replaced by the few entries known now.
+        if (_readFailed) return;
         try
         {
             Directory.CreateDirectory(AppPaths.Proof);

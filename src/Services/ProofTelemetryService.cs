@@ -21,6 +21,7 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
     };
     private readonly SemaphoreSlim _gate = new(1, 1);
     private int _generation;
+    private bool _queueReadFailed;
 
     /// <summary>
     /// The payload names the game by its catalogue id and the PC by its CPU and GPU models; the
@@ -51,6 +52,8 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
         try
         {
             var queue = ReadQueue().Where(item => item.SubmissionId != payload.SubmissionId).Append(payload).TakeLast(MaxQueued).ToList();
+            // A queue file that could not be read is not replaced by this one result.
+            if (_queueReadFailed) return new ProofTelemetrySubmitResult(false, Lang.T("Очередь Proof Engine не прочитана", "The Proof Engine queue could not be read"));
             WriteQueue(queue);
         }
         finally { _gate.Release(); }
@@ -99,6 +102,7 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
 
     private List<ProofTelemetryPayload> ReadQueue()
     {
+        _queueReadFailed = false;
         try
         {
             return File.Exists(AppPaths.ProofTelemetryQueueFile)
@@ -107,6 +111,7 @@ public sealed class ProofTelemetryService(LogService log, MelbeVelCloudBridge cl
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             log.Warning(Lang.T("Очередь Proof Engine не прочитана", "The Proof Engine queue could not be read"), ex.Message);
+            _queueReadFailed = true;
             return [];
         }
     }
