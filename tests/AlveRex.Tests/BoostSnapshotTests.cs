@@ -5,6 +5,7 @@ using AlveRex.Services;
 
 namespace AlveRex.Tests;
 
+[Collection("boost journal")]
 public class BoostSnapshotTests
 {
     private sealed class TrialRunner : IBoostRunner, IBoostPreparedRunner
