@@ -1,4 +1,5 @@
 using AlveRex.Models;
+using AlveRex.Services;
 
 namespace AlveRex.Tests;
 
@@ -26,5 +27,13 @@ public class AppStateTests
         state.AccessTier = AccessTier.Free;
         Assert.False(state.HasPlusAccess);
         Assert.False(state.IsPremiumUnlocked);
+    }
+
+    [Fact]
+    public void EternalScoreBeforeTheFirstScanNamesNoCeiling()
+    {
+        var score = new EternalScoreService().Calculate(new AppState());
+        Assert.Equal(100, score.Reachable);
+        Assert.Equal("", score.CeilingNote);
     }
 }

@@ -1,3 +1,4 @@
+using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Plugins.Fortnite;
 using AlveRex.Services;
@@ -33,9 +34,24 @@ public class GamesTests
     [InlineData("Стрим в OBS и Cyberpunk", "cyberpunk2077")]
     [InlineData("лагает дота", "dota2")]
     [InlineData("стрим и апекс", "apex")]
+    [InlineData("пинг растет в апексе", "apex")]
     [InlineData("убери фризы в minecraft", null)]
     public void RequestsNameCatalogGamesByNameAndAlias(string request, string? gameId)
         => Assert.Equal(gameId, PromptOptimizationPlanner.Parse(request, Catalog.Entries, true).RequestedGameId);
+
+    [Fact]
+    public void SavedGameProfileIsFoundAgainAndAnUnreadFileIsNotOverwritten()
+    {
+        var game = new GameProcessCandidate { GameId = "cs2", ExecutablePath = @"C:\Games\cs2.exe", DisplayName = "CS2" };
+        var profiles = new GameProfileService(new LogService());
+        profiles.Save(game, new AppSettings());
+        Assert.NotNull(profiles.Find(game));
+
+        File.WriteAllText(AppPaths.GameProfilesFile, "[{\"Key\":");
+        Assert.Throws<IOException>(() => new GameProfileService(new LogService()).Save(game, new AppSettings()));
+        Assert.Equal("[{\"Key\":", File.ReadAllText(AppPaths.GameProfilesFile));
+        File.Delete(AppPaths.GameProfilesFile);
+    }
 
     [Fact]
     public void WatcherOffersOnlyNewCatalogGamesWithAWindowAndForgetsExitedOnes()

@@ -148,6 +148,16 @@ public class ProofEngineTests
         var noisy = Assert.Single(ChronicleService.Analyze(storage.Load(), chronicle.Load(), now));
         Assert.False(noisy.RegressionFound);
         Assert.Empty(noisy.Changes);
+
+        // A half-written journal or run history is left as it is, not replaced by the one new entry.
+        File.WriteAllText(AppPaths.SystemJournalFile, "[{\"TakenUtc\":");
+        File.WriteAllText(AppPaths.ProofRunsFile, "[{\"Phase\":");
+        chronicle.Record(Fingerprint(now, 144));
+        storage.Save(Run(now, 150, 2));
+        Assert.Equal("[{\"TakenUtc\":", File.ReadAllText(AppPaths.SystemJournalFile));
+        Assert.Equal("[{\"Phase\":", File.ReadAllText(AppPaths.ProofRunsFile));
+        File.Delete(AppPaths.SystemJournalFile);
+        storage.Clear();
     }
 
     [Fact]

@@ -71,6 +71,37 @@ public class SessionTests
         }
     }
 
+    private sealed class FailingCheckRunner(List<string> rolledBack) : IBoostRunner
+    {
+        public string ActionId => "boost.test.failing";
+        public Task<BoostEligibility> ValidateAsync(BoostRunContext context, CancellationToken cancellationToken) => Task.FromResult(BoostEligibility.Yes());
+        public Task<BoostApplyOutcome> ApplyAsync(BoostRunContext context, CancellationToken cancellationToken) => Task.FromResult(new BoostApplyOutcome(true, "", new JsonObject { ["tag"] = "changed" }));
+        public Task<BoostVerifyResult> VerifyAsync(BoostRunContext context, JsonObject snapshot, CancellationToken cancellationToken) => throw new InvalidOperationException("read-back failed");
+        public Task<bool> RollbackAsync(BoostRunContext context, JsonObject snapshot, CancellationToken cancellationToken)
+        {
+            rolledBack.Add(snapshot["tag"]!.GetValue<string>());
+            return Task.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task AChangeWhoseCheckThrowsIsRolledBackEvenWithoutAPrepareStep()
+    {
+        var rolledBack = new List<string>();
+        var guard = new StabilityGuardService(Log);
+        var action = new BoostAction
+        {
+            Id = "boost.test.failing", Category = BoostCategory.Session, Title = "failing", Description = "", Conditions = "",
+            Contraindications = "", ExpectedEffect = "", RollbackText = "", Evaluate = _ => BoostEligibility.Yes()
+        };
+
+        var result = await guard.RunAsync(action, new FailingCheckRunner(rolledBack), Context(), "failing-check");
+
+        Assert.False(result.Applied);
+        Assert.Equal(["changed"], rolledBack);
+        Assert.DoesNotContain(guard.Pending, entry => entry.SessionId == "failing-check");
+    }
+
     private static BoostSnapshot Entry(string id, string scope, string tag, int owner, bool trial = false) => new()
     {
         ActionId = id, Scope = scope, SessionId = "recover-" + tag, OwnerProcessId = owner,
