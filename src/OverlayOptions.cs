@@ -45,7 +45,7 @@ sealed class OverlayOptions
  /// parse also accepts a leading sign, so any parse failure returns false with color left at
  /// default.
  /// </summary>
- public static bool TryColor(string? value,out Color color){color=default;if(value?.Length is not(7 or 9)||value[0]!='#')return false;if(!uint.TryParse(value.AsSpan(1),NumberStyles.HexNumber,null,out var rgba))return false;color=Color.FromArgb(value.Length==7?(byte)255:(byte)(rgba>>24),(byte)(rgba>>16),(byte)(rgba>>8),(byte)rgba);return true;}
+ public static bool TryColor(string? value,out Color color){color=default;if(value?.Length is not(7 or 9)||value[0]!='#')return false;if(!uint.TryParse(value.AsSpan(1),NumberStyles.HexNumber,null,out var argb))return false;color=Color.FromArgb(value.Length==7?(byte)255:(byte)(argb>>24),(byte)(argb>>16),(byte)(argb>>8),(byte)argb);return true;}
  public static Color ColorOr(string? value,Color fallback){return TryColor(value,out var color)?color:fallback;}
  public double X{get;set;} public double Y{get;set;} public double Ring{get;set;} public double Rotation{get;set;} public bool Ping{get;set;} public int Target{get;set;} public int Anchor{get;set;} public int Preset{get;set;} public bool Vertical{get;set;}
 }

@@ -594,7 +594,7 @@ public sealed class PremiumToolsWindow : AlveRex.Controls.ToolWindow
         background.A = (byte)Math.Round(background.A * Math.Clamp(_options.BackgroundOpacity, 0, 100) / 100);
         view.Box.Background = new SolidColorBrush(background);
         view.Metrics.Orientation = _options.Vertical ? Orientation.Vertical : Orientation.Horizontal;
-        var text = new SolidColorBrush(OverlayOptions.ColorOr(_options.Foreground, Colors.White));
+        var foreground = new SolidColorBrush(OverlayOptions.ColorOr(_options.Foreground, Colors.White));
         var family = new FontFamily(string.IsNullOrWhiteSpace(_options.Font) ? "Segoe UI" : _options.Font);
         bool[] enabled = [_options.Cpu, _options.Gpu, _options.Ram, _options.Ping];
         // The last visible stat gets no trailing margin, so the bubble padding stays even on both
@@ -603,7 +603,7 @@ public sealed class PremiumToolsWindow : AlveRex.Controls.ToolWindow
         for (int i = 0; i < view.Values.Length; i++)
         {
             view.Values[i].Visibility = enabled[i] ? Visibility.Visible : Visibility.Collapsed;
-            view.Values[i].Foreground = text;
+            view.Values[i].Foreground = foreground;
             view.Values[i].FontSize = Math.Clamp(_options.FontSize, 10, 28);
             view.Values[i].FontFamily = family;
             view.Values[i].FontWeight = _options.Bold ? FontWeights.SemiBold : FontWeights.Normal;

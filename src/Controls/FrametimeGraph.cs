@@ -88,7 +88,7 @@ public sealed class FrametimeGraph : FrameworkElement
     internal static GraphScale ComputeScale(IReadOnlyList<FrametimeSeries>? series)
     {
         var typicalBest = 0d;
-        var p95Best = 0d;
+        var p90Best = 0d;
         var hitchBest = 0d;
         var peak = 0d;
         var any = false;
@@ -103,9 +103,8 @@ public sealed class FrametimeGraph : FrameworkElement
             // With no usable typical values the median of worst stands in, so a series with only
             // worst data still sets a baseline.
             typicalBest = Math.Max(typicalBest, typical.Count > 0 ? Percentile(typical, 50) : Percentile(worst, 50));
-            // The variable is named p95 but reads the 90th percentile of typical values.
-            var p95 = typical.Count > 0 ? Percentile(typical, 90) : 0;
-            p95Best = Math.Max(p95Best, p95);
+            var p90 = typical.Count > 0 ? Percentile(typical, 90) : 0;
+            p90Best = Math.Max(p90Best, p90);
             hitchBest = Math.Max(hitchBest, worst.Count > 0 ? Percentile(worst, 95) : 0);
             // Peak takes the largest worst value when there is one, otherwise the largest typical;
             // typical is non-empty here because the skip above requires at least one list to have
@@ -118,7 +117,7 @@ public sealed class FrametimeGraph : FrameworkElement
         // Ceiling is the largest of: typical x 3.2, p90 of typical x 1.15, and the p95 hitch x 1.1
         // capped at typical x 6.5, floored at 1 ms, then rounded up. With 10 ms frames the cap is
         // 65 ms, so a 400 ms freeze cannot pull the scale up.
-        var ceiling = NiceCeiling(Math.Max(Math.Max(typicalBest * 3.2, p95Best * 1.15), Math.Max(Math.Min(hitchBest * 1.1, typicalBest * 6.5), 1)));
+        var ceiling = NiceCeiling(Math.Max(Math.Max(typicalBest * 3.2, p90Best * 1.15), Math.Max(Math.Min(hitchBest * 1.1, typicalBest * 6.5), 1)));
         // When everything fits under the ceiling, the count stays zero and the second pass over
         // the data is skipped.
         if (ceiling >= peak) return new GraphScale(ceiling, 0, peak);

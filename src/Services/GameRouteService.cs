@@ -83,7 +83,7 @@ public sealed class GameRouteService
             {
                 // Pins the relay host to the physical gateway so the tunnel traffic does not run
                 // nested inside a VPN; failure is logged but does not stop the attempt.
-                bypassPinned=_split.PinRelayHost(physicalGateway.Value.InterfaceIndex,physicalGateway.Value.SourceAddress,relayHost);
+                bypassPinned=_split.PinRelayHost(physicalGateway.Value.InterfaceIndex,physicalGateway.Value.GatewayAddress,relayHost);
                 if(!bypassPinned)_log.Warning("Route relay-host bypass not pinned",vpnAdapter is not null
                     ?"VPN active ("+vpnAdapter.Name+"); relay may run nested inside it."
                     :"No VPN detected, but the pin still failed.");
@@ -91,7 +91,7 @@ public sealed class GameRouteService
             var relay=new RelayProbeService(_log);
             var relayReady=await relay.EnsureTunnelAsync(endpoints.Select(x=>x.Address).Distinct().ToArray(),cancellationToken);
             // Removes the bypass pin made above, since no journal exists yet to undo it.
-            if(!relayReady.Success){if(bypassPinned&&relayHost is not null)_split.RemoveRelayHostPin(physicalGateway!.Value.InterfaceIndex,relayHost);var m2=vpnAdapter is not null?Lang.T(relayReady.Message+" Активен VPN ("+vpnAdapter.Name+") — если он блокирует трафик мимо своего туннеля (kill switch), добавьте WireGuard и AlveRex.exe в его исключения; выключать VPN не нужно.",relayReady.Message+" A VPN is active ("+vpnAdapter.Name+") — if it blocks traffic outside its own tunnel (a kill switch), add WireGuard and AlveRex.exe to its exclusions; you do not need to turn the VPN off."):relayReady.Message;_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",m2);Raise();return new GameRouteResult(false,false,m2);}
+            if(!relayReady.Success){if(bypassPinned&&relayHost is not null)_split.RemoveRelayHostPin(physicalGateway!.Value.InterfaceIndex,relayHost);var tunnelMessage=vpnAdapter is not null?Lang.T(relayReady.Message+" Активен VPN ("+vpnAdapter.Name+") — если он блокирует трафик мимо своего туннеля (kill switch), добавьте WireGuard и AlveRex.exe в его исключения; выключать VPN не нужно.",relayReady.Message+" A VPN is active ("+vpnAdapter.Name+") — if it blocks traffic outside its own tunnel (a kill switch), add WireGuard and AlveRex.exe to its exclusions; you do not need to turn the VPN off."):relayReady.Message;_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",tunnelMessage);Raise();return new GameRouteResult(false,false,tunnelMessage);}
             // BypassInterfaceIndex 0 and an empty BypassRelayHost mean no pin was made; rollback
             // tests both before removing a pin, so these defaults must stay.
             _journal=new RouteJournal{ProcessId=game.ProcessId,ProcessName=game.ProcessName,InterfaceName=relayReady.InterfaceName,Gateway=relayReady.Gateway,Endpoints=endpoints.Select(x=>x.Address).Distinct().ToList(),BypassInterfaceIndex=bypassPinned?physicalGateway!.Value.InterfaceIndex:0,BypassRelayHost=bypassPinned?relayHost!:""};RouteJournalStore.Save(_journal);
@@ -101,7 +101,7 @@ public sealed class GameRouteService
             if(!routeResult.Success){await StopCoreAsync("route install failed",cancellationToken);_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",routeResult.Message);Raise();return new GameRouteResult(false,false,routeResult.Message);}
             // The handshake is checked after routes are installed; on failure everything is rolled
             // back before DIRECT is reported.
-            if(!await relay.IsHealthyAsync(relayReady.InterfaceName,cancellationToken)){await StopCoreAsync("handshake lost after route install",cancellationToken);var m3=vpnAdapter is not null?Lang.T("Relay не подтвердил handshake; DIRECT восстановлен. Активен VPN ("+vpnAdapter.Name+") — проверьте, не блокирует ли он трафик мимо своего туннеля (kill switch); выключать VPN не нужно, достаточно исключения для WireGuard.","The relay did not confirm its handshake; DIRECT was restored. A VPN is active ("+vpnAdapter.Name+") — check whether it blocks traffic outside its own tunnel (a kill switch); you do not need to turn the VPN off, an exclusion for WireGuard is enough."):Lang.T("Relay не подтвердил handshake; DIRECT восстановлен.","Relay did not confirm its handshake; DIRECT was restored.");_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",m3);Raise();return new GameRouteResult(false,false,_snapshot.Reason);}
+            if(!await relay.IsHealthyAsync(relayReady.InterfaceName,cancellationToken)){await StopCoreAsync("handshake lost after route install",cancellationToken);var handshakeMessage=vpnAdapter is not null?Lang.T("Relay не подтвердил handshake; DIRECT восстановлен. Активен VPN ("+vpnAdapter.Name+") — проверьте, не блокирует ли он трафик мимо своего туннеля (kill switch); выключать VPN не нужно, достаточно исключения для WireGuard.","The relay did not confirm its handshake; DIRECT was restored. A VPN is active ("+vpnAdapter.Name+") — check whether it blocks traffic outside its own tunnel (a kill switch); you do not need to turn the VPN off, an exclusion for WireGuard is enough."):Lang.T("Relay не подтвердил handshake; DIRECT восстановлен.","Relay did not confirm its handshake; DIRECT was restored.");_snapshot=CreateSnapshot(mode,game,endpoints,direct,new RouteMetric(),false,"DIRECT",handshakeMessage);Raise();return new GameRouteResult(false,false,_snapshot.Reason);}
             var relayProbe=trust.Trustworthy?await ProbeAsync(endpoint.Address,cancellationToken):new RouteMetric{Method=trust.Reason};
             var comparable=trust.Trustworthy&&directProbe.Available&&relayProbe.Available;
             // Health is passed as true because the handshake was just confirmed by IsHealthyAsync.
@@ -111,20 +111,20 @@ public sealed class GameRouteService
             if(!selected.Equals("RELAY",StringComparison.Ordinal) && comparable && (mode==GameRouteMode.Auto||mode==GameRouteMode.RelayTest))
             {
                 await StopCoreAsync("relay did not beat the direct path",cancellationToken);
-                var r=Lang.T($"Relay проверен и не выбран: прямой путь {directProbe.AverageMs:0.0} мс против {relayProbe.AverageMs:0.0} мс через relay. Оставлен DIRECT.",$"Relay was measured and not selected: the direct path is {directProbe.AverageMs:0.0} ms versus {relayProbe.AverageMs:0.0} ms through the relay. DIRECT was kept.");
-                _snapshot=CreateSnapshot(mode,game,endpoints,PreferMeasured(direct,directProbe),relayProbe,false,"DIRECT",r);Raise();
+                var routeMessage=Lang.T($"Relay проверен и не выбран: прямой путь {directProbe.AverageMs:0.0} мс против {relayProbe.AverageMs:0.0} мс через relay. Оставлен DIRECT.",$"Relay was measured and not selected: the direct path is {directProbe.AverageMs:0.0} ms versus {relayProbe.AverageMs:0.0} ms through the relay. DIRECT was kept.");
+                _snapshot=CreateSnapshot(mode,game,endpoints,PreferMeasured(direct,directProbe),relayProbe,false,"DIRECT",routeMessage);Raise();
                 _log.Info("Route: DIRECT confirmed by measurement","direct="+directProbe.Summary+"; relay="+relayProbe.Summary);
-                return new GameRouteResult(true,false,r);
+                return new GameRouteResult(true,false,routeMessage);
             }
             // RelayTest always tears the tunnel down after measuring, whatever the result.
             if(mode==GameRouteMode.RelayTest)
             {
                 await StopCoreAsync("relay test finished",cancellationToken);
-                var r=comparable
+                var routeMessage=comparable
                     ?Lang.T($"Проверка завершена: relay {relayProbe.AverageMs:0.0} мс против {directProbe.AverageMs:0.0} мс напрямую. Ничего не включено.",$"Test complete: relay {relayProbe.AverageMs:0.0} ms versus {directProbe.AverageMs:0.0} ms direct. Nothing was left enabled.")
                     :Lang.T("Проверка завершена: сервер игры не отвечает на пробные пакеты, сравнить пути не удалось. Ничего не включено.","Test complete: the game server does not answer probe packets, so the paths could not be compared. Nothing was left enabled.");
-                _snapshot=CreateSnapshot(mode,game,endpoints,PreferMeasured(direct,directProbe),relayProbe,false,"DIRECT",r);Raise();
-                return new GameRouteResult(true,false,r);
+                _snapshot=CreateSnapshot(mode,game,endpoints,PreferMeasured(direct,directProbe),relayProbe,false,"DIRECT",routeMessage);Raise();
+                return new GameRouteResult(true,false,routeMessage);
             }
             var message=comparable
                 ?Lang.T($"Relay подтверждён замером: {relayProbe.AverageMs:0.0} мс против {directProbe.AverageMs:0.0} мс напрямую. Включён только для {endpoints.Count} адресов {game.DisplayName} и отключится при закрытии игры, ошибке или потере handshake.",$"Relay is confirmed by measurement: {relayProbe.AverageMs:0.0} ms versus {directProbe.AverageMs:0.0} ms direct. It covers only {endpoints.Count} {game.DisplayName} addresses and turns off when the game closes, on error, or if the handshake is lost.")
@@ -167,9 +167,9 @@ public sealed class GameRouteService
                     && !SplitTunnelManager.IsRelayHostPinned(_journal.BypassInterfaceIndex,_journal.BypassRelayHost))
                 {
                     var fresh=NetworkDiagnosticsService.ResolvePhysicalGateway();
-                    if(fresh is not null&&_split.PinRelayHost(fresh.Value.InterfaceIndex,fresh.Value.SourceAddress,_journal.BypassRelayHost))
+                    if(fresh is not null&&_split.PinRelayHost(fresh.Value.InterfaceIndex,fresh.Value.GatewayAddress,_journal.BypassRelayHost))
                     {
-                        _log.Info("Route bypass restored","relay pinned again via "+fresh.Value.SourceAddress);
+                        _log.Info("Route bypass restored","relay pinned again via "+fresh.Value.GatewayAddress);
                         // The physical interface can change after an adapter switch; keep rollback accurate.
                         if(fresh.Value.InterfaceIndex!=_journal.BypassInterfaceIndex){_journal.BypassInterfaceIndex=fresh.Value.InterfaceIndex;RouteJournalStore.Save(_journal);}
                     }
@@ -356,8 +356,8 @@ public sealed class GameRouteService
     /// Any error, including a process that no longer exists, counts as not alive.
     /// </summary>
     private static bool IsAlive(int id){try{using var p=System.Diagnostics.Process.GetProcessById(id);return !p.HasExited;}catch{return false;}}
-    private GameRouteResult Publish(bool success,bool elevation,string message,GameRouteMode mode,string game)
-    {_snapshot=new GameRouteSnapshot{Mode=mode,GameName=game,Reason=message};Raise();return new GameRouteResult(success,elevation,message);}    private static GameRouteSnapshot CreateSnapshot(GameRouteMode mode,GameProcessCandidate game,IReadOnlyList<GameRouteEndpoint> endpoints,RouteMetric direct,RouteMetric relay,bool relayAvailable,string selected,string reason)
+    private GameRouteResult Publish(bool success,bool elevation,string message,GameRouteMode mode,string gameName)
+    {_snapshot=new GameRouteSnapshot{Mode=mode,GameName=gameName,Reason=message};Raise();return new GameRouteResult(success,elevation,message);}    private static GameRouteSnapshot CreateSnapshot(GameRouteMode mode,GameProcessCandidate game,IReadOnlyList<GameRouteEndpoint> endpoints,RouteMetric direct,RouteMetric relay,bool relayAvailable,string selected,string reason)
     => new GameRouteSnapshot{Mode=mode,GameName=game.DisplayName,Endpoints=endpoints,Direct=direct,Relay=relay,RelayAvailable=relayAvailable,SelectedRoute=selected,Active=selected=="RELAY",Reason=reason,
         SessionStartedUtc=selected=="RELAY"?DateTimeOffset.UtcNow:null,
         Phase=selected=="RELAY"?Lang.T("Проверяем handshake","Checking handshake"):Lang.T("DIRECT активен","DIRECT active"),

@@ -324,10 +324,10 @@ public sealed class NetworkDiagnosticsService(LogService log, NetworkTuningServi
     }
 
     /// <summary>
-    /// The physical uplink (not a VPN): its IPv4 interface index and, as SourceAddress, the
+    /// The physical uplink (not a VPN): its IPv4 interface index and the
     /// default gateway traffic leaves through there. Null without such an adapter.
     /// </summary>
-    public static (int InterfaceIndex, string SourceAddress)? ResolvePhysicalGateway()
+    public static (int InterfaceIndex, string GatewayAddress)? ResolvePhysicalGateway()
     {
         try
         {

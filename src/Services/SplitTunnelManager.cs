@@ -88,8 +88,8 @@ internal sealed class SplitTunnelManager
     /// </summary>
     public bool PinRelayHost(int physicalInterfaceIndex, string physicalGateway, string relayHost)
     {
-        if (!NativeRoute.TryParseIpv4(relayHost, out uint destinationInt32)) return false;
-        if (NativeRoute.HasHostRoute(destinationInt32, (uint)physicalInterfaceIndex)) return true;
+        if (!NativeRoute.TryParseIpv4(relayHost, out uint destination)) return false;
+        if (NativeRoute.HasHostRoute(destination, (uint)physicalInterfaceIndex)) return true;
         // Runs on the thread pool and blocks, so a synchronous caller gets the result without a
         // sync-context deadlock.
         bool added = Task.Run(() => AddHostRouteAsync(
@@ -101,7 +101,7 @@ internal sealed class SplitTunnelManager
 
     public void RemoveRelayHostPin(int physicalInterfaceIndex, string relayHost)
     {
-        if (!NativeRoute.TryParseIpv4(relayHost, out uint destinationInt32)) return;
+        if (!NativeRoute.TryParseIpv4(relayHost, out _)) return;
         Task.Run(() => DeleteHostRouteAsync(
             relayHost, physicalInterfaceIndex, CancellationToken.None)).GetAwaiter().GetResult();
     }
