@@ -396,15 +396,15 @@ public sealed partial class AppServices
             // OBS.
             var idleGameId = game?.ProcessId ?? 0;
             var idleObsId = obs?.ProcessId ?? 0;
-            var (gameCpu0, gameRam0, obsCpu0, obsRam0) = StreamBoost.SampleLoad(idleGameId, idleObsId);
+            var (idleGameCpu, idleGameRam, idleObsCpu, idleObsRam) = StreamBoost.SampleLoad(idleGameId, idleObsId);
             var idleMetrics = new StreamLiveMetrics
             {
                 GameAlive = idleGameId > 0,
                 ObsAlive = idleObsId > 0,
-                GameCpuText = FormatCpu(gameCpu0),
-                ObsCpuText = FormatCpu(obsCpu0),
-                GameRamText = FormatRam(gameRam0),
-                ObsRamText = FormatRam(obsRam0),
+                GameCpuText = FormatCpu(idleGameCpu),
+                ObsCpuText = FormatCpu(idleObsCpu),
+                GameRamText = FormatRam(idleGameRam),
+                ObsRamText = FormatRam(idleObsRam),
                 GameLoadText = idleGameId > 0 ? game!.DisplayName : Lang.T("Игра не запущена", "Game is not running"),
                 ObsLoadText = idleObsId > 0 ? obs!.DisplayName : Lang.T("OBS не запущен", "OBS is not running"),
                 HealthText = Lang.T("Ожидание", "Waiting"),

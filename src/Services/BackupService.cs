@@ -64,12 +64,12 @@ public sealed class BackupService
         {
             try
             {
-                var m=Load(folder);
+                var manifest=Load(folder);
                 // The first count is the actions that were applied. The second counts those still
                 // not restored, and it is what SelectExpired treats as pending.
-                items.Add(new BackupListItem(m.Id,folder,m.CreatedUtc,m.GamePluginId,m.ProfileId,m.MachineSummary,m.Label,m.Actions.Count(item=>item.Applied),m.Actions.Count(item=>item.Applied&&!item.Restored),m.Completed,m.RestoredUtc)
+                items.Add(new BackupListItem(manifest.Id,folder,manifest.CreatedUtc,manifest.GamePluginId,manifest.ProfileId,manifest.MachineSummary,manifest.Label,manifest.Actions.Count(item=>item.Applied),manifest.Actions.Count(item=>item.Applied&&!item.Restored),manifest.Completed,manifest.RestoredUtc)
                 {
-                    ChangedActions=m.Actions.Where(item=>item.Applied).Select(item=>item.ActionName).Where(name=>!string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
+                    ChangedActions=manifest.Actions.Where(item=>item.Applied).Select(item=>item.ActionName).Where(name=>!string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
                     SizeBytes=MeasureFolder(folder)
                 });
             }

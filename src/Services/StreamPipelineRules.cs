@@ -302,22 +302,22 @@ public static class StreamPipelineRules
             => new(renderSkipped, total, encodeSkipped, total, sendDropped, total, 0, 60, 60, 3, true, false);
 
         // ---- ObsPipelineCounters.Between ---------------------------------
-        var en = new Models.ObsPipelineCounters(100, 10000, 50, 10000, 5, 9000, 0.1, 60, 60, 3, true, false);
+        var earlier = new Models.ObsPipelineCounters(100, 10000, 50, 10000, 5, 9000, 0.1, 60, 60, 3, true, false);
         var later = new Models.ObsPipelineCounters(110, 10180, 50, 10180, 5, 9180, 0.1, 60, 60, 3, true, false);
-        var between = Models.ObsPipelineDelta.Between(en, later);
+        var between = Models.ObsPipelineDelta.Between(earlier, later);
         Check(between.RenderSkipped == 10 && between.RenderTotal == 180, "The delta between two snapshots must be the difference, not the totals");
         Check(between.EncodeSkipped == 0, "A stage without new losses must show none");
         // OBS can be restarted between two snapshots, and its counters drop. That must not be read as a perfect pipeline.
         var restarted = new Models.ObsPipelineCounters(2, 40, 0, 40, 0, 30, 0.1, 60, 60, 3, true, false);
-        var afterRestart = Models.ObsPipelineDelta.Between(en, restarted);
+        var afterRestart = Models.ObsPipelineDelta.Between(earlier, restarted);
         Check(afterRestart.RenderTotal == 0 && afterRestart.RenderSkipped == 0, "A counter reset must not be read as a clean stage");
         Check(!Stages(afterRestart, Models.StreamGameFrames.NotMeasured).Any(item => item.Measured),
             "A reset snapshot must leave every stage unmeasured");
-        Check(!Stages(Models.ObsPipelineDelta.Between(en, en), Models.StreamGameFrames.NotMeasured).Any(item => item.Measured),
+        Check(!Stages(Models.ObsPipelineDelta.Between(earlier, earlier), Models.StreamGameFrames.NotMeasured).Any(item => item.Measured),
             "A tick with no new frames must not report a clean pipeline");
 
         // ---- Stages and threshold comparisons -----------------------------
-        var steadyGame = new Models.StreamGameFrames(true, 900, BarTrackWidth, 120, 0.1);
+        var steadyGame = new Models.StreamGameFrames(true, 900, 150, 120, 0.1);
         Models.StreamStageReading Stage(Models.ObsPipelineDelta delta, Models.StreamStage stage) => Stages(delta, steadyGame).First(item => item.Stage == stage);
         // This pair brackets the scene's 1% threshold, at 0.9% and 1.1%.
         var justUnder = Delta(renderSkipped: 9);   // 9 of 1000 = 0.9% on a 1% threshold
@@ -439,14 +439,14 @@ public static class StreamPipelineRules
             "The percentage in brackets must not become a counter");
 
         // ---- Bars ---------------------------------------------------------
-        var clean0 = Stage(Delta(renderSkipped: 0), Models.StreamStage.Render);
+        var cleanStage = Stage(Delta(renderSkipped: 0), Models.StreamStage.Render);
         var lossy = Stage(Delta(renderSkipped: 40), Models.StreamStage.Render);
-        Check(clean0.BarWidth > 0 && clean0.BarWidth < lossy.BarWidth, "A clean stage must still show a track, and a lossy one a longer bar");
-        Check(Stage(Delta(renderSkipped: 200), Models.StreamStage.Render).BarWidth <= 150.001, "The bar must not run past its track");
+        Check(cleanStage.BarWidth > 0 && cleanStage.BarWidth < lossy.BarWidth, "A clean stage must still show a track, and a lossy one a longer bar");
+        Check(Stage(Delta(renderSkipped: 200), Models.StreamStage.Render).BarWidth <= BarTrackWidth + 0.001, "The bar must not run past its track");
         Check(Stages(Models.ObsPipelineDelta.Empty, Models.StreamGameFrames.NotMeasured).All(item => item.BarWidth == 0),
             "An unmeasured stage must not draw a bar");
-        Check(clean0.AccentHex != lossy.AccentHex, "A stage over its threshold must not look like a clean one");
-        Check(Stages(Models.ObsPipelineDelta.Empty, Models.StreamGameFrames.NotMeasured)[0].AccentHex != clean0.AccentHex,
+        Check(cleanStage.AccentHex != lossy.AccentHex, "A stage over its threshold must not look like a clean one");
+        Check(Stages(Models.ObsPipelineDelta.Empty, Models.StreamGameFrames.NotMeasured)[0].AccentHex != cleanStage.AccentHex,
             "An unmeasured stage must not look measured");
         return failures;
     }
