@@ -52,7 +52,7 @@ public partial class GameFocusInstallerWindow
             // The empty "" after start is the window title, so the quoted exe path is read as the
             // program to run.
             await File.WriteAllTextAsync(launcher, $"@echo off\r\nstart \"\" \"{exe}\" --gamefocus-tool\r\n", new System.Text.UTF8Encoding(false));
-            var json = JsonSerializer.Serialize(new { version = "8.2.2", launcher });
+            var json = JsonSerializer.Serialize(new { version = AppBrand.Version, launcher });
             // The marker is written after the launcher, so a failure before this point leaves no
             // marker and the next click retries the install.
             await File.WriteAllTextAsync(marker, json, new System.Text.UTF8Encoding(false));

@@ -24,7 +24,7 @@ namespace AlveRex
             WindowsBranding.ApplyWindowIcon(this);
 
             UpdateTitleText.Text = update.Title;
-            InstalledVersionText.Text = "8.2.2";
+            InstalledVersionText.Text = AppBrand.Version;
             NewVersionText.Text = update.Version;
             // A non-empty Changes list from the update wins; only a null or empty one falls back
             // to the bundled notes for that version.

@@ -14,26 +14,11 @@ public static partial class ReleaseNotes
     public const string CurrentDate = "2026-11-05";
 
     /// <summary>
-    /// The version literal here and in CurrentSummaryEn must match a History key, or the generic
-    /// fallback summary is returned.
+    /// AppBrand.Version must match a History key, or the generic fallback summary is returned.
     /// </summary>
-    public static string CurrentSummaryRu
-    {
-        get
-        {
-            var s = Summary("8.2.2");
-            return s.Ru;
-        }
-    }
+    public static string CurrentSummaryRu => Summary(AppBrand.Version).Ru;
 
-    public static string CurrentSummaryEn
-    {
-        get
-        {
-            var s = Summary("8.2.2");
-            return s.En;
-        }
-    }
+    public static string CurrentSummaryEn => Summary(AppBrand.Version).En;
 
     /// <summary>
     /// Changelog lines for a version.

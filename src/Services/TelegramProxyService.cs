@@ -281,7 +281,7 @@ public sealed class TelegramProxyService
         {
             Timeout = TimeSpan.FromSeconds(45)
         };
-        client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("melbevel-optimizer", "8.2.2"));
+        client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("melbevel-optimizer", AppBrand.Version));
         // The GitHub API rejects requests without a User-Agent, and this Accept value selects its
         // JSON media type.
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github+json"));

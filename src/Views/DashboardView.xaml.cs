@@ -9,6 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using AlveRex.Controls;
+using AlveRex.Core;
 using AlveRex.Models;
 using AlveRex.Optimization;
 using AlveRex.Services;
@@ -58,7 +59,7 @@ public partial class DashboardView : UserControl
         bool english = App.Services.Localization.IsEnglish;
 
         GreetingText.Text = english ? $"Welcome, {Environment.UserName}!" : $"Привет, {Environment.UserName}!";
-        VersionText.Text = english ? "Version 8.2.2" : "Версия 8.2.2";
+        VersionText.Text = english ? $"Version {AppBrand.Version}" : $"Версия {AppBrand.Version}";
         TierBadgeText.Text = state.AccessTierText;
         RefreshFindings(state, english);
         RefreshCardiogram(english);
@@ -109,10 +110,10 @@ public partial class DashboardView : UserControl
         state.RefreshAutomationState();
         RefreshSmartCore(english);
 
-        // Lookup order: the community item with id "8.2.2", then the first built-in fallback item,
+        // Lookup order: the community item with this version as its id, then the first built-in fallback item,
         // then any community item. If all are empty the previous news stays on screen.
         var newsItem = state.Community.News.FirstOrDefault(item =>
-                           string.Equals(item.Id, "8.2.2", StringComparison.OrdinalIgnoreCase))
+                           string.Equals(item.Id, AppBrand.Version, StringComparison.OrdinalIgnoreCase))
                        ?? CommunityOverview.Fallback.News.FirstOrDefault()
                        ?? state.Community.News.FirstOrDefault();
         if (newsItem is not null)
