@@ -24,9 +24,9 @@ public static class AppPaths
     /// With no override the root is the LocalAppData folder; an override replaces it entirely, and
     /// the legacy roots below still point at LocalAppData.
     /// </summary>
-    public static string Root { get; } = DataRootOverride ?? Path.Combine(LocalAppData, "AlveRex");
-    public static string LegacyRoot { get; } = Path.Combine(LocalAppData, "VantaBoost");
-    public static string ProLegacyRoot { get; } = Path.Combine(LocalAppData, "AlveRexPro");
+    public static string Root { get; } = DataRootOverride ?? Path.Combine(LocalAppData, AppBrand.AssemblyName);
+    public static string LegacyRoot { get; } = Path.Combine(LocalAppData, AppBrand.LegacyName);
+    public static string ProLegacyRoot { get; } = Path.Combine(LocalAppData, AppBrand.ProLegacyAssemblyName);
     public static string Backups { get; } = Path.Combine(Root, "Backups");
     public static string ToolBackups { get; } = Path.Combine(Root, "ToolBackups");
     public static string InitialState { get; } = Path.Combine(Root, "InitialState");

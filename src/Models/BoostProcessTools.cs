@@ -67,7 +67,7 @@ public static class BoostProcessTools
         "EADesktop", "EABackgroundService", "Battle.net", "Agent", "RiotClientServices", "RiotClientUx",
         "RiotClientUxRender", "UbisoftConnect",
         "Discord", "DiscordCanary", "DiscordPTB", "TeamSpeak", "ts3client_win64", "Mumble",
-        "AlveRex"
+        AppBrand.AssemblyName
     };
 
     private static readonly HashSet<string> StreamingNames = new(StringComparer.OrdinalIgnoreCase)

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using AlveRex.Core;
 
 namespace AlveRex.Tests;
 
@@ -12,6 +13,6 @@ internal static class IsolatedDataRoot
     internal static void Set()
     {
         var root = Path.Combine(Path.GetTempPath(), "alverex-tests-" + Environment.ProcessId);
-        Environment.SetEnvironmentVariable("MELBEVEL_DATA_ROOT", root);
+        Environment.SetEnvironmentVariable(AppPaths.DataRootOverrideEnvironmentVariable, root);
     }
 }
