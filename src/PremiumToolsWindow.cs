@@ -660,7 +660,7 @@ public sealed class PremiumToolsWindow : AlveRex.Controls.ToolWindow
         // GPU sampling runs on a worker thread and the first sample creates the probe there; the
         // continuation resumes off the UI thread, so every field write after this point must go
         // through the dispatcher.
-        var sample = await Task.Run(() => { var gpu = probe ?? new GpuCounterProbe(); return (gpu, Percent: gpu.Sample().Item1); }).ConfigureAwait(false);
+        var sample = await Task.Run(() => { var gpu = probe ?? new GpuCounterProbe(); return (gpu, Percent: gpu.Sample().Utilization); }).ConfigureAwait(false);
         try
         {
             await Dispatcher.InvokeAsync(() =>

@@ -19,7 +19,7 @@ namespace AlveRex.Services;
 
 public sealed partial class AppServices
 {
-    private const string VoicePriorityActionId = "boost.voice.priority";
+    private const string VoicePriorityActionId = VoicePriorityRunner.Id;
 
     private static readonly HashSet<string> FreeOptimizationIds = new(StringComparer.OrdinalIgnoreCase) { "windows-game-mode", "windows-animations", "disable-background-capture", "game-compatibility-profile" };
     private static readonly TimeSpan MatchPatience = TimeSpan.FromMinutes(12);

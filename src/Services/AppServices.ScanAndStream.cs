@@ -491,8 +491,8 @@ public sealed partial class AppServices
         // The comparison pair is looked up by executable path. With no game selected, the path is
         // empty.
         var latest = ProofStorageService.LatestComparablePair(history, processPath);
-        State.ProofBaseline = latest.Item1;
-        State.ProofAfter = latest.Item2;
+        State.ProofBaseline = latest.Baseline;
+        State.ProofAfter = latest.After;
         RefreshProofComparison();
     }
 

@@ -217,7 +217,7 @@ public sealed class InitialStateService
                 // The captured GUID is passed as both plans of the snapshot, so the restore
                 // targets exactly the plan that was active at capture time.
                 var result = await _powerPlan.RestoreAsync(new PowerPlanSnapshot(snapshot.PowerPlanGuid, snapshot.PowerPlanGuid, false), cancellationToken);
-                if (!result.Item1) throw new InvalidOperationException(result.Item2);
+                if (!result.Success) throw new InvalidOperationException(result.Message);
             });
 
         if (Captured(snapshot.GameMode)) Try("Game Mode", () => _registry.RestoreCurrentUserValue(snapshot.GameMode));
@@ -245,7 +245,7 @@ public sealed class InitialStateService
                 await TryAsync("RSS", async () =>
                 {
                     var result = await _networkTuning.SetRssAsync(network.AdapterName, network.RssEnabled, cancellationToken);
-                    if (!result.Item1) throw new InvalidOperationException(result.Item2);
+                    if (!result.Success) throw new InvalidOperationException(result.Message);
                 });
             await TryAsync("энергосбережение сети", async () =>
             {
@@ -254,7 +254,7 @@ public sealed class InitialStateService
                     network.SelectiveSuspendSupported ? network.SelectiveSuspend : null,
                     network.D0PacketCoalescingSupported ? network.D0PacketCoalescing : null,
                     cancellationToken);
-                if (!result.Item1) throw new InvalidOperationException(result.Item2);
+                if (!result.Success) throw new InvalidOperationException(result.Message);
             });
         }
         var vpn = snapshot.Vpn;
@@ -262,7 +262,7 @@ public sealed class InitialStateService
             await TryAsync("VPN MTU", async () =>
             {
                 var result = await _networkTuning.SetIpv4MtuAsync(vpn.AdapterName, vpn.OriginalMtu, cancellationToken);
-                if (!result.Item1) throw new InvalidOperationException(result.Item2);
+                if (!result.Success) throw new InvalidOperationException(result.Message);
             });
 
         // A copy of the list is taken so that adding late files does not change the loaded

@@ -168,7 +168,7 @@ namespace AlveRex.Services
             // alone.
             links.Add(new InputLagChainLink(
                 Lang.T("Мышь ждёт своей очереди", "The mouse waits its turn"),
-                mouse.Measured ? mouse.AverageWaitMs : (double?)null,
+                mouse.Measured ? mouse.AverageWaitMs : null,
                 mouse.Measured
                     ? Lang.T(
                         $"Опрос {mouse.Hz} раз в секунду — сообщение раз в {mouse.MedianIntervalMs:0.0} мс. Нажатие приходится на случайный момент между двумя опросами, поэтому в среднем ждать половину этого.",

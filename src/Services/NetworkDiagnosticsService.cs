@@ -408,7 +408,7 @@ public sealed class NetworkDiagnosticsService(LogService log, NetworkTuningServi
         {
             if (round > 0) await Task.Delay(200, cancellationToken);
             var replies = await Task.WhenAll(Enumerable.Range(1, last + 1).Select(ttl => ProbeHopAsync(address, ttl, cancellationToken)));
-            for (var i = 0; i <= last; i++) samples[i][round] = replies[i].Address is null ? null : (double?)replies[i].Ms;
+            for (var i = 0; i <= last; i++) samples[i][round] = replies[i].Address is null ? null : replies[i].Ms;
         }
         var scan = AnalyzePath(target, destination, found.Take(last + 1).Select((hop, i) => (hop ?? "", samples[i])).ToArray());
         log.Info(Lang.T("Маршрут пройден", "Route traced"), $"{target}: {scan.Hops.Count} hops; {scan.Title}");

@@ -71,7 +71,7 @@ public sealed class GpuPreferenceAction : IOptimizationAction
         if (snapshot["registry"] is not JsonObject registry) throw new InvalidDataException("В резервной копии отсутствует профиль GPU.");
         var path = registry["path"]?.GetValue<string>();
         var name = registry["name"]?.GetValue<string>();
-        if (!string.Equals(path, @"Software\Microsoft\DirectX\UserGpuPreferences", StringComparison.OrdinalIgnoreCase) ||
+        if (!string.Equals(path, GpuOptimizationService.UserGpuPreferencesPath, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(name, executable, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Резервная копия профиля GPU не прошла проверку.");
 
