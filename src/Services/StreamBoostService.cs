@@ -20,9 +20,9 @@ namespace AlveRex.Services;
 /// </summary>
 public sealed class StreamBoostService
 {
-    private LogService bgn;
+    private LogService _log;
 
-    private RegistryService bgo;
+    private RegistryService _registry;
 
     /// <summary>
     /// Background apps whose power throttling and memory priority are lowered while the mode runs.
@@ -166,8 +166,8 @@ public sealed class StreamBoostService
 
     public StreamBoostService(LogService log, RegistryService registry)
     {
-        bgn = log;
-        bgo = registry;
+        _log = log;
+        _registry = registry;
     }
 
     /// <summary>
@@ -327,7 +327,7 @@ public sealed class StreamBoostService
                             // below the class it asked for.
                             if (Rank(value) < Rank(wantedObsClass))
                             {
-                                bgn.Info(AlveRex.Core.Lang.T("Эфир не ставится выше игры", "The broadcast is not placed above the game"), AlveRex.Core.Lang.T($"Игра идёт на классе {wantedGameClass}, программе трансляции оставлен {value}. Класс выше игры не ускоряет эфир, а очередь у игры отнимает.", $"The game runs at {wantedGameClass}, the streaming app was left at {value}. A class above the game does not speed the broadcast up, it only takes the queue away from the game."));
+                                _log.Info(AlveRex.Core.Lang.T("Эфир не ставится выше игры", "The broadcast is not placed above the game"), AlveRex.Core.Lang.T($"Игра идёт на классе {wantedGameClass}, программе трансляции оставлен {value}. Класс выше игры не ускоряет эфир, а очередь у игры отнимает.", $"The game runs at {wantedGameClass}, the streaming app was left at {value}. A class above the game does not speed the broadcast up, it only takes the queue away from the game."));
                             }
                             ClearThrottling(process2);
                             ClearThrottling(process);
@@ -345,11 +345,11 @@ public sealed class StreamBoostService
                             // The game's previous graphics preference is captured before it is
                             // rewritten. If the capture reports nothing was captured, the value is
                             // left untouched and null is stored, so Restore does not write it.
-                            jsonObject2 = bgo.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
+                            jsonObject2 = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
                             if (jsonObject2["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string current = bgo.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
-                                bgo.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2, MergeLowLatency(current));
+                                string current = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
+                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2, MergeLowLatency(current));
                             }
                             else
                             {
@@ -357,11 +357,11 @@ public sealed class StreamBoostService
                             }
                             // Same capture-then-write rule for the streaming app's entry. Both
                             // entries are keyed by the full executable path.
-                            jsonObject = bgo.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
+                            jsonObject = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
                             if (jsonObject["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string current2 = bgo.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
-                                bgo.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text, MergeHighPerformance(current2));
+                                string current2 = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
+                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text, MergeHighPerformance(current2));
                             }
                             else
                             {
@@ -380,7 +380,7 @@ public sealed class StreamBoostService
                         }
                         catch (Exception ex)
                         {
-                            bgn.Error(AlveRex.Core.Lang.T("Не удалось включить стрим-режим", "Could not turn the stream mode on"), ex);
+                            _log.Error(AlveRex.Core.Lang.T("Не удалось включить стрим-режим", "Could not turn the stream mode on"), ex);
                             // The lists may be partly filled and the graphics captures may still
                             // be null here. Restore handles both, so a failure partway undoes
                             // exactly what was done so far.
@@ -422,7 +422,7 @@ public sealed class StreamBoostService
                         // The recovery file is written only after the snapshot exists, so a crash
                         // from here on can be undone at the next launch.
                         WriteJournal();
-                        bgn.Success(AlveRex.Core.Lang.T("Стрим-режим включён", "Stream mode is on"), num ? $"{game.DisplayName}: {num3} · OBS: {num2} · {StreamBalanceOption.Resolve(mode).Name}" : (game.DisplayName + " + OBS · " + StreamBalanceOption.Resolve(mode).Name));
+                        _log.Success(AlveRex.Core.Lang.T("Стрим-режим включён", "Stream mode is on"), num ? $"{game.DisplayName}: {num3} · OBS: {num2} · {StreamBalanceOption.Resolve(mode).Name}" : (game.DisplayName + " + OBS · " + StreamBalanceOption.Resolve(mode).Name));
                         return new StreamBoostStartResult(true, AlveRex.Core.Lang.T("Стрим-режим активен.", "Stream mode is active."));
                     }
                 }
@@ -460,7 +460,7 @@ public sealed class StreamBoostService
                     _gpu?.Dispose();
                     _gpu = null;
                     _lastChildScanUtc = default(DateTime);
-                    bgn.Info(AlveRex.Core.Lang.T("Стрим-режим выключен", "Stream mode is off"), AlveRex.Core.Lang.T("Приоритеты и ядра возвращены.", "Priorities and cores are back to normal."));
+                    _log.Info(AlveRex.Core.Lang.T("Стрим-режим выключен", "Stream mode is off"), AlveRex.Core.Lang.T("Приоритеты и ядра возвращены.", "Priorities and cores are back to normal."));
                 }
             }
         }, cancellationToken);
@@ -592,7 +592,7 @@ public sealed class StreamBoostService
                 {
                     SetMemoryPriority(process, 5u);
                 }
-                bgn.Info(isObs ? AlveRex.Core.Lang.T("OBS перезапущен — режим восстановлен", "OBS restarted — mode reapplied") : AlveRex.Core.Lang.T("Игра перезапущена — режим восстановлен", "Game restarted — mode reapplied"), $"PID {process.Id}");
+                _log.Info(isObs ? AlveRex.Core.Lang.T("OBS перезапущен — режим восстановлен", "OBS restarted — mode reapplied") : AlveRex.Core.Lang.T("Игра перезапущена — режим восстановлен", "Game restarted — mode reapplied"), $"PID {process.Id}");
                 return result;
             }
             catch
@@ -691,7 +691,7 @@ public sealed class StreamBoostService
                 {
                     using Process process = Process.GetProcessById(obsPid);
                     _obsPriority = TrySetPriority(process, processPriorityClass);
-                    bgn.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — эфир снят с повышенного класса", "The GPU is encoding — the broadcast left the raised class"), AlveRex.Core.Lang.T($"Программе трансляции оставлен {_obsPriority}: на процессоре она только собирает кадр, и очередь впереди игры ей не нужна.", $"The streaming app was left at {_obsPriority}: on the CPU it only composes the frame, so it does not need the queue ahead of the game."));
+                    _log.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — эфир снят с повышенного класса", "The GPU is encoding — the broadcast left the raised class"), AlveRex.Core.Lang.T($"Программе трансляции оставлен {_obsPriority}: на процессоре она только собирает кадр, и очередь впереди игры ей не нужна.", $"The streaming app was left at {_obsPriority}: on the CPU it only composes the frame, so it does not need the queue ahead of the game."));
                 }
                 catch
                 {
@@ -737,7 +737,7 @@ public sealed class StreamBoostService
         }
         if (num != 0)
         {
-            bgn.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — ядра возвращены игре", "The GPU is encoding — cores returned to the game"), AlveRex.Core.Lang.T("Блок аппаратного кодирования занят, значит кодирования на процессоре нет и делить ядра не за что.", "The hardware encode engine is busy, so there is no encoding on the CPU and nothing to split cores for."));
+            _log.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — ядра возвращены игре", "The GPU is encoding — cores returned to the game"), AlveRex.Core.Lang.T("Блок аппаратного кодирования занят, значит кодирования на процессоре нет и делить ядра не за что.", "The hardware encode engine is busy, so there is no encoding on the CPU and nothing to split cores for."));
         }
     }
 
@@ -1201,7 +1201,7 @@ public sealed class StreamBoostService
         }
         catch (Exception ex)
         {
-            bgn.Warning(AlveRex.Core.Lang.T("Не удалось записать точку восстановления стрим-режима", "Could not write the stream mode recovery point"), ex.Message);
+            _log.Warning(AlveRex.Core.Lang.T("Не удалось записать точку восстановления стрим-режима", "Could not write the stream mode recovery point"), ex.Message);
         }
     }
 
@@ -1216,7 +1216,7 @@ public sealed class StreamBoostService
         }
         catch (Exception ex)
         {
-            bgn.Warning(AlveRex.Core.Lang.T("Не удалось удалить точку восстановления стрим-режима", "Could not delete the stream mode recovery point"), ex.Message);
+            _log.Warning(AlveRex.Core.Lang.T("Не удалось удалить точку восстановления стрим-режима", "Could not delete the stream mode recovery point"), ex.Message);
         }
     }
 
@@ -1239,7 +1239,7 @@ public sealed class StreamBoostService
         }
         catch (Exception ex)
         {
-            bgn.Warning(AlveRex.Core.Lang.T("Точка восстановления стрим-режима повреждена", "The stream mode recovery point is damaged"), ex.Message);
+            _log.Warning(AlveRex.Core.Lang.T("Точка восстановления стрим-режима повреждена", "The stream mode recovery point is damaged"), ex.Message);
             try
             {
                 string text = JournalPath + ".bad";
@@ -1272,7 +1272,7 @@ public sealed class StreamBoostService
         ClearJournal();
         if (num > 0)
         {
-            bgn.Success(AlveRex.Core.Lang.T("Стрим-режим прибран после аварийного закрытия", "Stream mode cleaned up after an abrupt shutdown"), AlveRex.Core.Lang.T($"Ядра и приоритеты возвращены: процессов — {num}", $"Cores and priorities restored: {num} processes"));
+            _log.Success(AlveRex.Core.Lang.T("Стрим-режим прибран после аварийного закрытия", "Stream mode cleaned up after an abrupt shutdown"), AlveRex.Core.Lang.T($"Ядра и приоритеты возвращены: процессов — {num}", $"Cores and priorities restored: {num} processes"));
         }
         return num;
     }
@@ -1415,22 +1415,22 @@ public sealed class StreamBoostService
         {
             try
             {
-                bgo.RestoreCurrentUserValue(snapshot.ObsGpuPreference);
+                _registry.RestoreCurrentUserValue(snapshot.ObsGpuPreference);
             }
             catch (Exception ex)
             {
-                bgn.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики OBS", "Could not restore the OBS graphics profile"), ex.Message);
+                _log.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики OBS", "Could not restore the OBS graphics profile"), ex.Message);
             }
         }
         if (snapshot.GameGpuPreference != null)
         {
             try
             {
-                bgo.RestoreCurrentUserValue(snapshot.GameGpuPreference);
+                _registry.RestoreCurrentUserValue(snapshot.GameGpuPreference);
             }
             catch (Exception ex2)
             {
-                bgn.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики игры", "Could not restore the game graphics profile"), ex2.Message);
+                _log.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики игры", "Could not restore the game graphics profile"), ex2.Message);
             }
         }
     }
@@ -1499,12 +1499,12 @@ public sealed class StreamBoostService
         }
         catch (Exception ex)
         {
-            bgn.Warning(AlveRex.Core.Lang.T("Не удалось подхватить вторую программу трансляции", "The second streaming app could not be picked up"), ex.Message);
+            _log.Warning(AlveRex.Core.Lang.T("Не удалось подхватить вторую программу трансляции", "The second streaming app could not be picked up"), ex.Message);
         }
         PartnerNames = partners.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (PartnerNames.Count > 0)
         {
-            bgn.Info(AlveRex.Core.Lang.T("Подхвачена вторая программа трансляции", "A second streaming app was picked up"), AlveRex.Core.Lang.T(string.Join(", ", PartnerNames) + ": те же ядра и тот же класс приоритета, что и у выбранной программы. Эфир через виртуальную камеру ведёт она.", string.Join(", ", PartnerNames) + ": the same cores and priority class as the selected app. It is the one running the broadcast through the virtual camera."));
+            _log.Info(AlveRex.Core.Lang.T("Подхвачена вторая программа трансляции", "A second streaming app was picked up"), AlveRex.Core.Lang.T(string.Join(", ", PartnerNames) + ": те же ядра и тот же класс приоритета, что и у выбранной программы. Эфир через виртуальную камеру ведёт она.", string.Join(", ", PartnerNames) + ": the same cores and priority class as the selected app. It is the one running the broadcast through the virtual camera."));
         }
         return list;
     }
@@ -1553,7 +1553,7 @@ public sealed class StreamBoostService
         }
         catch (Exception ex)
         {
-            bgn.Warning(AlveRex.Core.Lang.T("Не удалось распространить настройки на дочерние процессы", "Could not extend the settings to child processes"), ex.Message);
+            _log.Warning(AlveRex.Core.Lang.T("Не удалось распространить настройки на дочерние процессы", "Could not extend the settings to child processes"), ex.Message);
         }
         return num;
     }
