@@ -179,33 +179,33 @@ public sealed class StreamBoostService
     {
         return Task.Run(delegate
         {
-            List<StreamProcessCandidate> list = new List<StreamProcessCandidate>();
-            foreach (Process process2 in Process.GetProcesses())
+            List<StreamProcessCandidate> candidates = new List<StreamProcessCandidate>();
+            foreach (Process process in Process.GetProcesses())
             {
-                using (process2)
+                using (process)
                 {
                     // Each Process is disposed even when the scan is cancelled, because the check
                     // runs inside the using block.
                     cancellationToken.ThrowIfCancellationRequested();
                     try
                     {
-                        if (!ObsProcessNames.Contains(process2.ProcessName))
+                        if (!ObsProcessNames.Contains(process.ProcessName))
                         {
                             continue;
                         }
-                        string text = SafePath(process2);
-                        if (string.IsNullOrWhiteSpace(text))
+                        string executablePath = SafePath(process);
+                        if (string.IsNullOrWhiteSpace(executablePath))
                         {
                             continue;
                         }
-                        list.Add(new StreamProcessCandidate
+                        candidates.Add(new StreamProcessCandidate
                         {
-                            ProcessId = process2.Id,
-                            ProcessName = process2.ProcessName,
-                            ExecutablePath = text,
-                            DisplayName = DescribeObs(process2.ProcessName),
-                            Subtitle = $"PID {process2.Id} · {FormatMemory(process2.WorkingSet64)}",
-                            WorkingSetBytes = process2.WorkingSet64
+                            ProcessId = process.Id,
+                            ProcessName = process.ProcessName,
+                            ExecutablePath = executablePath,
+                            DisplayName = DescribeObs(process.ProcessName),
+                            Subtitle = $"PID {process.Id} · {FormatMemory(process.WorkingSet64)}",
+                            WorkingSetBytes = process.WorkingSet64
                         });
                     }
                     catch
@@ -213,7 +213,7 @@ public sealed class StreamBoostService
                     }
                 }
             }
-            return (IReadOnlyList<StreamProcessCandidate>)list.OrderByDescending((StreamProcessCandidate item) => item.WorkingSetBytes).ToList();
+            return (IReadOnlyList<StreamProcessCandidate>)candidates.OrderByDescending((StreamProcessCandidate item) => item.WorkingSetBytes).ToList();
         }, cancellationToken);
     }
 
@@ -259,123 +259,123 @@ public sealed class StreamBoostService
                 {
                     return new StreamBoostStartResult(false, AlveRex.Core.Lang.T("Стрим-режим уже запущен.", "Stream mode is already running."));
                 }
-                Process process = null;
-                Process process2 = null;
+                Process obsProcess = null;
+                Process gameProcess = null;
                 try
                 {
-                    process = Process.GetProcessById(obs.ProcessId);
-                    process2 = Process.GetProcessById(game.ProcessId);
+                    obsProcess = Process.GetProcessById(obs.ProcessId);
+                    gameProcess = Process.GetProcessById(game.ProcessId);
                 }
                 catch
                 {
                     // Only one of the two lookups may have succeeded, so both handles are disposed
                     // here.
-                    process?.Dispose();
-                    process2?.Dispose();
+                    obsProcess?.Dispose();
+                    gameProcess?.Dispose();
                     return new StreamBoostStartResult(false, AlveRex.Core.Lang.T("Процесс закрылся. Обновите список.", "The process is gone. Refresh the list."));
                 }
-                using (process)
+                using (obsProcess)
                 {
-                    using (process2)
+                    using (gameProcess)
                     {
                         int processorCount = Environment.ProcessorCount;
                         // The split is planned against the encoder detected right now. A hardware
                         // encoder gets no split at all (PlanSplit returns null), and then only
                         // priorities are applied.
                         StreamEncoder encoder = StreamEncoderProbe.Detect();
-                        StreamCoreSplit streamCoreSplit = PlanSplit(CpuTopologyProbe.ReadPhysicalCores(), processorCount, mode, encoder.Kind);
-                        bool num = streamCoreSplit != null;
-                        int num2 = streamCoreSplit?.ObsThreads ?? 0;
+                        StreamCoreSplit split = PlanSplit(CpuTopologyProbe.ReadPhysicalCores(), processorCount, mode, encoder.Kind);
+                        bool hasSplit = split != null;
+                        int obsThreads = split?.ObsThreads ?? 0;
                         // Without a split the game is reported as having every logical processor.
-                        int num3 = streamCoreSplit?.GameThreads ?? processorCount;
+                        int gameThreads = split?.GameThreads ?? processorCount;
                         // Both snapshots are taken before anything is changed, so the restore in
                         // the catch below always has the original state.
-                        StreamProcessSnapshot streamProcessSnapshot = Capture(process2);
-                        StreamProcessSnapshot streamProcessSnapshot2 = Capture(process);
-                        List<BackgroundPowerQosSnapshot> list = new List<BackgroundPowerQosSnapshot>();
-                        List<ProcessMemoryPrioritySnapshot> list2 = new List<ProcessMemoryPrioritySnapshot>();
-                        JsonObject jsonObject = null;
-                        JsonObject jsonObject2 = null;
-                        string text = obs.ExecutablePath;
-                        string text2 = game.ExecutablePath;
-                        IReadOnlyList<string> readOnlyList = Array.Empty<string>();
+                        StreamProcessSnapshot gameSnapshot = Capture(gameProcess);
+                        StreamProcessSnapshot obsSnapshot = Capture(obsProcess);
+                        List<BackgroundPowerQosSnapshot> backgroundPowerQos = new List<BackgroundPowerQosSnapshot>();
+                        List<ProcessMemoryPrioritySnapshot> backgroundMemoryPriorities = new List<ProcessMemoryPrioritySnapshot>();
+                        JsonObject obsGpuPreference = null;
+                        JsonObject gameGpuPreference = null;
+                        string obsExecutable = obs.ExecutablePath;
+                        string gameExecutable = game.ExecutablePath;
+                        IReadOnlyList<string> partnerPaths = Array.Empty<string>();
                         try
                         {
-                            long? num4 = null;
-                            long? num5 = null;
-                            if (streamCoreSplit != null)
+                            long? gameMask = null;
+                            long? obsMask = null;
+                            if (split != null)
                             {
-                                num4 = streamCoreSplit.GameMask;
-                                num5 = streamCoreSplit.ObsMask;
-                                SetAffinity(process2, num4.Value);
-                                SetAffinity(process, num5.Value);
+                                gameMask = split.GameMask;
+                                obsMask = split.ObsMask;
+                                SetAffinity(gameProcess, gameMask.Value);
+                                SetAffinity(obsProcess, obsMask.Value);
                             }
                             (ProcessPriorityClass gameClass, ProcessPriorityClass obsClass) tuple = Priorities(mode);
                             var (wantedGameClass, wantedObsClass) = (tuple.gameClass, tuple.obsClass);
                             // The game's class is read back after setting it. If raising it was
                             // refused, the cap for the streaming app is computed from what the
                             // game really has.
-                            wantedGameClass = TrySetPriority(process2, wantedGameClass);
+                            wantedGameClass = TrySetPriority(gameProcess, wantedGameClass);
                             // Example: in Balanced mode the game asks for AboveNormal but stays at
                             // Normal. The streaming app is then held at Normal as well, not
                             // AboveNormal.
-                            ProcessPriorityClass value = CapStreamPriority(wantedObsClass, wantedGameClass, mode, encoder.Kind);
-                            value = TrySetPriority(process, value);
+                            ProcessPriorityClass obsClass = CapStreamPriority(wantedObsClass, wantedGameClass, mode, encoder.Kind);
+                            obsClass = TrySetPriority(obsProcess, obsClass);
                             _gamePriority = wantedGameClass;
-                            _obsPriority = value;
+                            _obsPriority = obsClass;
                             // Logged only when the cap or a refused change left the streaming app
                             // below the class it asked for.
-                            if (Rank(value) < Rank(wantedObsClass))
+                            if (Rank(obsClass) < Rank(wantedObsClass))
                             {
-                                _log.Info(AlveRex.Core.Lang.T("Эфир не ставится выше игры", "The broadcast is not placed above the game"), AlveRex.Core.Lang.T($"Игра идёт на классе {wantedGameClass}, программе трансляции оставлен {value}. Класс выше игры не ускоряет эфир, а очередь у игры отнимает.", $"The game runs at {wantedGameClass}, the streaming app was left at {value}. A class above the game does not speed the broadcast up, it only takes the queue away from the game."));
+                                _log.Info(AlveRex.Core.Lang.T("Эфир не ставится выше игры", "The broadcast is not placed above the game"), AlveRex.Core.Lang.T($"Игра идёт на классе {wantedGameClass}, программе трансляции оставлен {obsClass}. Класс выше игры не ускоряет эфир, а очередь у игры отнимает.", $"The game runs at {wantedGameClass}, the streaming app was left at {obsClass}. A class above the game does not speed the broadcast up, it only takes the queue away from the game."));
                             }
-                            ClearThrottling(process2);
-                            ClearThrottling(process);
-                            SetMemoryPriority(process, 5u);
-                            SetMemoryPriority(process2, 5u);
+                            ClearThrottling(gameProcess);
+                            ClearThrottling(obsProcess);
+                            SetMemoryPriority(obsProcess, 5u);
+                            SetMemoryPriority(gameProcess, 5u);
                             // Children get the same mask and class as their root process, and are
                             // recorded in the per-root dictionaries so Restore can undo them.
-                            ApplyToChildren(process2.Id, num4, wantedGameClass, _gameChildSnapshots);
-                            ApplyToChildren(process.Id, num5, value, _obsChildSnapshots);
+                            ApplyToChildren(gameProcess.Id, gameMask, wantedGameClass, _gameChildSnapshots);
+                            ApplyToChildren(obsProcess.Id, obsMask, obsClass, _obsChildSnapshots);
                             // Partner streaming apps are recorded among the streaming app's
                             // children, and their paths are returned so the background hold skips
                             // them.
-                            readOnlyList = ApplyToStreamPartners(process.Id, process2.Id, num5, value, _obsChildSnapshots);
+                            partnerPaths = ApplyToStreamPartners(obsProcess.Id, gameProcess.Id, obsMask, obsClass, _obsChildSnapshots);
                             _lastChildScanUtc = DateTime.UtcNow;
                             // The game's previous graphics preference is captured before it is
                             // rewritten. If the capture reports nothing was captured, the value is
                             // left untouched and null is stored, so Restore does not write it.
-                            jsonObject2 = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
-                            if (jsonObject2["captured"]?.GetValue<bool>() ?? false)
+                            gameGpuPreference = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable);
+                            if (gameGpuPreference["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string current = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2);
-                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text2, MergeLowLatency(current));
+                                string currentGameValue = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable);
+                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable, MergeLowLatency(currentGameValue));
                             }
                             else
                             {
-                                jsonObject2 = null;
+                                gameGpuPreference = null;
                             }
                             // Same capture-then-write rule for the streaming app's entry. Both
                             // entries are keyed by the full executable path.
-                            jsonObject = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
-                            if (jsonObject["captured"]?.GetValue<bool>() ?? false)
+                            obsGpuPreference = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable);
+                            if (obsGpuPreference["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string current2 = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text);
-                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", text, MergeHighPerformance(current2));
+                                string currentObsValue = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable);
+                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable, MergeHighPerformance(currentObsValue));
                             }
                             else
                             {
-                                jsonObject = null;
+                                obsGpuPreference = null;
                             }
                             if (holdBackground)
                             {
                                 // The game, the streaming app and its partners must never be
                                 // throttled as background, even if their names are in the
                                 // background list.
-                                List<string> list3 = new List<string> { game.ExecutablePath, obs.ExecutablePath };
-                                list3.AddRange(readOnlyList);
-                                list.AddRange(ThrottleBackground(list3));
-                                list2.AddRange(LowerBackgroundMemory(list3));
+                                List<string> skipPaths = new List<string> { game.ExecutablePath, obs.ExecutablePath };
+                                skipPaths.AddRange(partnerPaths);
+                                backgroundPowerQos.AddRange(ThrottleBackground(skipPaths));
+                                backgroundMemoryPriorities.AddRange(LowerBackgroundMemory(skipPaths));
                             }
                         }
                         catch (Exception ex)
@@ -386,31 +386,31 @@ public sealed class StreamBoostService
                             // exactly what was done so far.
                             Restore(new StreamBoostSnapshot
                             {
-                                Game = streamProcessSnapshot,
-                                Obs = streamProcessSnapshot2,
-                                BackgroundPowerQos = list,
-                                BackgroundMemoryPriorities = list2,
-                                ObsGpuPreference = jsonObject,
-                                ObsGpuPreferenceExecutable = text,
-                                GameGpuPreference = jsonObject2,
-                                GameGpuPreferenceExecutable = text2
+                                Game = gameSnapshot,
+                                Obs = obsSnapshot,
+                                BackgroundPowerQos = backgroundPowerQos,
+                                BackgroundMemoryPriorities = backgroundMemoryPriorities,
+                                ObsGpuPreference = obsGpuPreference,
+                                ObsGpuPreferenceExecutable = obsExecutable,
+                                GameGpuPreference = gameGpuPreference,
+                                GameGpuPreferenceExecutable = gameExecutable
                             });
                             return new StreamBoostStartResult(false, ex.Message);
                         }
                         // Committed only after every step succeeded. From here on Active is true.
                         _snapshot = new StreamBoostSnapshot
                         {
-                            Game = streamProcessSnapshot,
-                            Obs = streamProcessSnapshot2,
-                            BackgroundPowerQos = list,
-                            BackgroundMemoryPriorities = list2,
-                            ObsGpuPreference = jsonObject,
-                            ObsGpuPreferenceExecutable = text,
-                            GameGpuPreference = jsonObject2,
-                            GameGpuPreferenceExecutable = text2
+                            Game = gameSnapshot,
+                            Obs = obsSnapshot,
+                            BackgroundPowerQos = backgroundPowerQos,
+                            BackgroundMemoryPriorities = backgroundMemoryPriorities,
+                            ObsGpuPreference = obsGpuPreference,
+                            ObsGpuPreferenceExecutable = obsExecutable,
+                            GameGpuPreference = gameGpuPreference,
+                            GameGpuPreferenceExecutable = gameExecutable
                         };
                         _mode = mode;
-                        _split = streamCoreSplit;
+                        _split = split;
                         // New ID for each session. StopAsync sets it back to empty.
                         SessionId = Guid.NewGuid().ToString("N");
                         _gamePath = game.ExecutablePath;
@@ -422,7 +422,7 @@ public sealed class StreamBoostService
                         // The recovery file is written only after the snapshot exists, so a crash
                         // from here on can be undone at the next launch.
                         WriteJournal();
-                        _log.Success(AlveRex.Core.Lang.T("Стрим-режим включён", "Stream mode is on"), num ? $"{game.DisplayName}: {num3} · OBS: {num2} · {StreamBalanceOption.Resolve(mode).Name}" : (game.DisplayName + " + OBS · " + StreamBalanceOption.Resolve(mode).Name));
+                        _log.Success(AlveRex.Core.Lang.T("Стрим-режим включён", "Stream mode is on"), hasSplit ? $"{game.DisplayName}: {gameThreads} · OBS: {obsThreads} · {StreamBalanceOption.Resolve(mode).Name}" : (game.DisplayName + " + OBS · " + StreamBalanceOption.Resolve(mode).Name));
                         return new StreamBoostStartResult(true, AlveRex.Core.Lang.T("Стрим-режим активен.", "Stream mode is active."));
                     }
                 }
@@ -479,16 +479,16 @@ public sealed class StreamBoostService
             {
                 return (gameAlive: false, obsAlive: false, gamePid: 0, obsPid: 0);
             }
-            StreamProcessSnapshot streamProcessSnapshot = Reattach(_snapshot.Game, _gamePath, isObs: false);
-            StreamProcessSnapshot streamProcessSnapshot2 = Reattach(_snapshot.Obs, _obsPath, isObs: true);
+            StreamProcessSnapshot restartedGame = Reattach(_snapshot.Game, _gamePath, isObs: false);
+            StreamProcessSnapshot restartedObs = Reattach(_snapshot.Obs, _obsPath, isObs: true);
             // A restarted process gets a new snapshot. The child records of the old instance are
             // dropped, because those PIDs belong to a process that is gone.
-            if (streamProcessSnapshot != null || streamProcessSnapshot2 != null)
+            if (restartedGame != null || restartedObs != null)
             {
                 _snapshot = new StreamBoostSnapshot
                 {
-                    Game = streamProcessSnapshot ?? _snapshot.Game,
-                    Obs = streamProcessSnapshot2 ?? _snapshot.Obs,
+                    Game = restartedGame ?? _snapshot.Game,
+                    Obs = restartedObs ?? _snapshot.Obs,
                     BackgroundPowerQos = _snapshot.BackgroundPowerQos,
                     BackgroundMemoryPriorities = _snapshot.BackgroundMemoryPriorities,
                     ObsGpuPreference = _snapshot.ObsGpuPreference,
@@ -496,19 +496,19 @@ public sealed class StreamBoostService
                     GameGpuPreference = _snapshot.GameGpuPreference,
                     GameGpuPreferenceExecutable = _snapshot.GameGpuPreferenceExecutable
                 };
-                if (streamProcessSnapshot != null)
+                if (restartedGame != null)
                 {
-                    foreach (StreamProcessSnapshot value in _gameChildSnapshots.Values)
+                    foreach (StreamProcessSnapshot child in _gameChildSnapshots.Values)
                     {
-                        RestoreProcess(value);
+                        RestoreProcess(child);
                     }
                     _gameChildSnapshots.Clear();
                 }
-                if (streamProcessSnapshot2 != null)
+                if (restartedObs != null)
                 {
-                    foreach (StreamProcessSnapshot value2 in _obsChildSnapshots.Values)
+                    foreach (StreamProcessSnapshot child in _obsChildSnapshots.Values)
                     {
-                        RestoreProcess(value2);
+                        RestoreProcess(child);
                     }
                     _obsChildSnapshots.Clear();
                 }
@@ -521,23 +521,23 @@ public sealed class StreamBoostService
                 int processorCount = Environment.ProcessorCount;
                 // Children get the mask their root process has right now, so they follow the
                 // planned split, a released split or a rebalance.
-                int num = StreamCoreCount(processorCount, _mode);
-                int num2 = processorCount - num;
-                bool flag = SupportsAffinity && num > 0 && num2 > 0;
+                int obsThreads = StreamCoreCount(processorCount, _mode);
+                int gameThreads = processorCount - obsThreads;
+                bool useAffinity = SupportsAffinity && obsThreads > 0 && gameThreads > 0;
                 ProcessPriorityClass gamePriority = _gamePriority;
                 ProcessPriorityClass obsPriority = _obsPriority;
-                int num3 = _gameChildSnapshots.Count + _obsChildSnapshots.Count;
+                int childCountBefore = _gameChildSnapshots.Count + _obsChildSnapshots.Count;
                 if (IsAlive(_snapshot.Game))
                 {
-                    ApplyToChildren(_snapshot.Game.ProcessId, flag ? AffinityOf(_snapshot.Game.ProcessId) : ((long?)null), gamePriority, _gameChildSnapshots);
+                    ApplyToChildren(_snapshot.Game.ProcessId, useAffinity ? AffinityOf(_snapshot.Game.ProcessId) : ((long?)null), gamePriority, _gameChildSnapshots);
                 }
                 if (IsAlive(_snapshot.Obs))
                 {
-                    ApplyToChildren(_snapshot.Obs.ProcessId, flag ? AffinityOf(_snapshot.Obs.ProcessId) : ((long?)null), obsPriority, _obsChildSnapshots);
+                    ApplyToChildren(_snapshot.Obs.ProcessId, useAffinity ? AffinityOf(_snapshot.Obs.ProcessId) : ((long?)null), obsPriority, _obsChildSnapshots);
                 }
                 // The journal is rewritten only when new children were captured. The count of
                 // records can only grow here.
-                if (_gameChildSnapshots.Count + _obsChildSnapshots.Count != num3)
+                if (_gameChildSnapshots.Count + _obsChildSnapshots.Count != childCountBefore)
                 {
                     WriteJournal();
                 }
@@ -581,8 +581,8 @@ public sealed class StreamBoostService
                     SetAffinity(process, isObs ? _split.ObsMask : _split.GameMask);
                 }
                 (ProcessPriorityClass gameClass, ProcessPriorityClass obsClass) tuple = Priorities(_mode);
-                var (primary, secondary) = (tuple.gameClass, tuple.obsClass);
-                TrySetPriority(process, isObs ? secondary : primary);
+                var (gameClass, obsClass) = (tuple.gameClass, tuple.obsClass);
+                TrySetPriority(process, isObs ? obsClass : gameClass);
                 ClearThrottling(process);
                 if (isObs)
                 {
