@@ -609,22 +609,22 @@ public sealed class StreamBoostService
     /// </summary>
     public (double gameCpu, long gameMemory, double obsCpu, long obsMemory) SampleLoad(int gamePid, int obsPid)
     {
-        var (result, gameMemory) = Sample(gamePid, ref _gameSample);
-        var (result2, obsMemory) = Sample(obsPid, ref _obsSample);
-        MeasureEncoder(gamePid, obsPid, result2);
+        var (gameCpu, gameMemory) = Sample(gamePid, ref _gameSample);
+        var (obsCpu, obsMemory) = Sample(obsPid, ref _obsSample);
+        MeasureEncoder(gamePid, obsPid, obsCpu);
         if (_snapshot != null && SupportsAffinity && _mode == StreamBalanceMode.Balanced && !_splitReleased)
         {
             // Rebalance only when both readings are valid: the game is nearly idle (under 15 %)
             // while the encoder is busy (over 50 %). The masks are touched only when this state
             // flips, not on every sample.
-            bool num = result >= 0.0 && result2 >= 0.0 && result < 15.0 && result2 > 50.0;
-            if (num != _dynamicRebalanceActive)
+            bool giveEncoderExtraCore = gameCpu >= 0.0 && obsCpu >= 0.0 && gameCpu < 15.0 && obsCpu > 50.0;
+            if (giveEncoderExtraCore != _dynamicRebalanceActive)
             {
-                _dynamicRebalanceActive = num;
-                ApplyDynamicRebalance(gamePid, obsPid, num);
+                _dynamicRebalanceActive = giveEncoderExtraCore;
+                ApplyDynamicRebalance(gamePid, obsPid, giveEncoderExtraCore);
             }
         }
-        return (gameCpu: result, gameMemory: gameMemory, obsCpu: result2, obsMemory: obsMemory);
+        return (gameCpu: gameCpu, gameMemory: gameMemory, obsCpu: obsCpu, obsMemory: obsMemory);
     }
 
     /// <summary>
@@ -657,40 +657,40 @@ public sealed class StreamBoostService
             {
                 return;
             }
-            double num = (videoEncodeByProcess.TryGetValue(obsPid, out var value) ? value : 0.0);
+            double encodeLoad = (videoEncodeByProcess.TryGetValue(obsPid, out var obsLoad) ? obsLoad : 0.0);
             // The child dictionary is changed by Reattach under _gate, so it is read here under
             // the same lock.
             lock (_gate)
             {
-                foreach (int key in _obsChildSnapshots.Keys)
+                foreach (int childPid in _obsChildSnapshots.Keys)
                 {
-                    if (videoEncodeByProcess.TryGetValue(key, out var value2))
+                    if (videoEncodeByProcess.TryGetValue(childPid, out var childLoad))
                     {
-                        num += value2;
+                        encodeLoad += childLoad;
                     }
                 }
             }
-            StreamEncoder streamEncoder = StreamEncoderProbe.FromMeasurement(num, obsCpu);
+            StreamEncoder measured = StreamEncoderProbe.FromMeasurement(encodeLoad, obsCpu);
             // An inconclusive reading never replaces the previous measurement.
-            if (streamEncoder.Kind == StreamEncoderKind.Unknown)
+            if (measured.Kind == StreamEncoderKind.Unknown)
             {
                 return;
             }
-            _measuredEncoder = streamEncoder;
+            _measuredEncoder = measured;
             _measuredEncoderUtc = DateTime.UtcNow;
-            if (streamEncoder.Kind != StreamEncoderKind.Hardware)
+            if (measured.Kind != StreamEncoderKind.Hardware)
             {
                 return;
             }
             // Example: Balanced mode with the game at AboveNormal and the app at AboveNormal
             // becomes Normal for the app.
-            ProcessPriorityClass processPriorityClass = CapStreamPriority(_obsPriority, _gamePriority, _mode, StreamEncoderKind.Hardware);
-            if (Rank(processPriorityClass) < Rank(_obsPriority))
+            ProcessPriorityClass cappedClass = CapStreamPriority(_obsPriority, _gamePriority, _mode, StreamEncoderKind.Hardware);
+            if (Rank(cappedClass) < Rank(_obsPriority))
             {
                 try
                 {
-                    using Process process = Process.GetProcessById(obsPid);
-                    _obsPriority = TrySetPriority(process, processPriorityClass);
+                    using Process obsProcess = Process.GetProcessById(obsPid);
+                    _obsPriority = TrySetPriority(obsProcess, cappedClass);
                     _log.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — эфир снят с повышенного класса", "The GPU is encoding — the broadcast left the raised class"), AlveRex.Core.Lang.T($"Программе трансляции оставлен {_obsPriority}: на процессоре она только собирает кадр, и очередь впереди игры ей не нужна.", $"The streaming app was left at {_obsPriority}: on the CPU it only composes the frame, so it does not need the queue ahead of the game."));
                 }
                 catch
@@ -717,25 +717,25 @@ public sealed class StreamBoostService
     private void ReleaseSplit(int gamePid, int obsPid)
     {
         long mask = MaskFor(0, Environment.ProcessorCount);
-        int num = 0;
-        int[] array = new int[2] { gamePid, obsPid };
-        foreach (int num2 in array)
+        int changed = 0;
+        int[] pids = new int[2] { gamePid, obsPid };
+        foreach (int pid in pids)
         {
-            if (num2 <= 0)
+            if (pid <= 0)
             {
                 continue;
             }
             try
             {
-                using Process process = Process.GetProcessById(num2);
+                using Process process = Process.GetProcessById(pid);
                 SetAffinity(process, mask);
-                num++;
+                changed++;
             }
             catch
             {
             }
         }
-        if (num != 0)
+        if (changed != 0)
         {
             _log.Info(AlveRex.Core.Lang.T("Кодирует видеокарта — ядра возвращены игре", "The GPU is encoding — cores returned to the game"), AlveRex.Core.Lang.T("Блок аппаратного кодирования занят, значит кодирования на процессоре нет и делить ядра не за что.", "The hardware encode engine is busy, so there is no encoding on the CPU and nothing to split cores for."));
         }
@@ -770,20 +770,20 @@ public sealed class StreamBoostService
                 };
                 return (cpu: -1.0, memory: workingSet);
             }
-            double totalMilliseconds = (utcNow - previous.At).TotalMilliseconds;
-            double num = (totalProcessorTime - previous.Cpu).TotalMilliseconds;
+            double intervalMilliseconds = (utcNow - previous.At).TotalMilliseconds;
+            double cpuMilliseconds = (totalProcessorTime - previous.Cpu).TotalMilliseconds;
             previous = new CpuSample
             {
                 ProcessId = processId,
                 Cpu = totalProcessorTime,
                 At = utcNow
             };
-            if (totalMilliseconds <= 0.0)
+            if (intervalMilliseconds <= 0.0)
             {
                 return (cpu: -1.0, memory: workingSet);
             }
             // Clamped because counter timing can make the share fall slightly outside 0–100.
-            return (cpu: Math.Clamp(num / (totalMilliseconds * (double)Environment.ProcessorCount) * 100.0, 0.0, 100.0), memory: workingSet);
+            return (cpu: Math.Clamp(cpuMilliseconds / (intervalMilliseconds * (double)Environment.ProcessorCount) * 100.0, 0.0, 100.0), memory: workingSet);
         }
         catch
         {
@@ -805,18 +805,18 @@ public sealed class StreamBoostService
         {
             return 0;
         }
-        double value = mode switch
+        double share = mode switch
         {
             StreamBalanceMode.GameFirst => 0.2,
             StreamBalanceMode.StreamFirst => 0.4,
             _ => 0.3,
         };
-        int num = totalCores / 2;
-        int num2 = Math.Min((mode == StreamBalanceMode.StreamFirst) ? 3 : 2, num);
+        int half = totalCores / 2;
+        int minimum = Math.Min((mode == StreamBalanceMode.StreamFirst) ? 3 : 2, half);
         // The max with the minimum keeps the clamp range valid when half the total is below the
         // minimum.
-        int num3 = Math.Max(num2, num);
-        return Math.Clamp((int)Math.Round((double)totalCores * value), num2, num3);
+        int maximum = Math.Max(minimum, half);
+        return Math.Clamp((int)Math.Round((double)totalCores * share), minimum, maximum);
     }
 
     /// <summary>
@@ -826,12 +826,12 @@ public sealed class StreamBoostService
     {
         get
         {
-            StreamEncoder streamEncoder = _measuredEncoder;
-            if (streamEncoder == null || !(DateTime.UtcNow - _measuredEncoderUtc < TimeSpan.FromSeconds(25.0)))
+            StreamEncoder measured = _measuredEncoder;
+            if (measured == null || !(DateTime.UtcNow - _measuredEncoderUtc < TimeSpan.FromSeconds(25.0)))
             {
                 return StreamEncoderKind.Unknown;
             }
-            return streamEncoder.Kind;
+            return measured.Kind;
         }
     }
 
@@ -841,15 +841,15 @@ public sealed class StreamBoostService
     /// </summary>
     public static StreamEncoder ResolveEncoder()
     {
-        StreamEncoder streamEncoder = _measuredEncoder;
-        if (streamEncoder != null && streamEncoder.Kind != StreamEncoderKind.Unknown && DateTime.UtcNow - _measuredEncoderUtc < TimeSpan.FromSeconds(25.0))
+        StreamEncoder measured = _measuredEncoder;
+        if (measured != null && measured.Kind != StreamEncoderKind.Unknown && DateTime.UtcNow - _measuredEncoderUtc < TimeSpan.FromSeconds(25.0))
         {
-            return streamEncoder;
+            return measured;
         }
-        StreamEncoder streamEncoder2 = _cachedEncoder;
-        if (streamEncoder2 != null && DateTime.UtcNow - _cachedEncoderUtc < TimeSpan.FromSeconds(30.0))
+        StreamEncoder cached = _cachedEncoder;
+        if (cached != null && DateTime.UtcNow - _cachedEncoderUtc < TimeSpan.FromSeconds(30.0))
         {
-            return streamEncoder2;
+            return cached;
         }
         _cachedEncoder = StreamEncoderProbe.Detect();
         _cachedEncoderUtc = DateTime.UtcNow;
@@ -858,21 +858,21 @@ public sealed class StreamBoostService
 
     public static string DescribeSplit(int totalCores, StreamBalanceMode mode)
     {
-        StreamEncoder streamEncoder = ResolveEncoder();
-        StreamCoreSplit streamCoreSplit = PlanSplit(CpuTopologyProbe.ReadPhysicalCores(), totalCores, mode, streamEncoder.Kind);
-        if (streamCoreSplit == null && streamEncoder.Kind == StreamEncoderKind.Hardware)
+        StreamEncoder encoder = ResolveEncoder();
+        StreamCoreSplit split = PlanSplit(CpuTopologyProbe.ReadPhysicalCores(), totalCores, mode, encoder.Kind);
+        if (split == null && encoder.Kind == StreamEncoderKind.Hardware)
         {
-            if (streamEncoder.Name.Length != 0)
+            if (encoder.Name.Length != 0)
             {
-                return AlveRex.Core.Lang.T("Кодировщик " + streamEncoder.Name + " аппаратный · ядра у игры не забираются", "The " + streamEncoder.Name + " encoder is hardware · no cores taken from the game");
+                return AlveRex.Core.Lang.T("Кодировщик " + encoder.Name + " аппаратный · ядра у игры не забираются", "The " + encoder.Name + " encoder is hardware · no cores taken from the game");
             }
             return AlveRex.Core.Lang.T("Кодирует видеокарта · ядра у игры не забираются", "The GPU is encoding · no cores taken from the game");
         }
-        if (streamCoreSplit == null)
+        if (split == null)
         {
             return AlveRex.Core.Lang.T($"Только приоритеты · ядер: {totalCores}", $"Priorities only · {totalCores} cores");
         }
-        return AlveRex.Core.Lang.T($"Игра: {streamCoreSplit.GameThreads} потоков · OBS: {streamCoreSplit.ObsThreads}", $"Game: {streamCoreSplit.GameThreads} threads · OBS: {streamCoreSplit.ObsThreads}");
+        return AlveRex.Core.Lang.T($"Игра: {split.GameThreads} потоков · OBS: {split.ObsThreads}", $"Game: {split.GameThreads} threads · OBS: {split.ObsThreads}");
     }
 
     /// <summary>
@@ -891,8 +891,8 @@ public sealed class StreamBoostService
         {
             return null;
         }
-        int num = StreamCoreCount(logicalCount, mode);
-        if (num <= 0)
+        int target = StreamCoreCount(logicalCount, mode);
+        if (target <= 0)
         {
             return null;
         }
@@ -900,56 +900,56 @@ public sealed class StreamBoostService
         // contiguous bits: the game gets the low ones and the encoder the top ones.
         if (physicalCores.Count < 2)
         {
-            int num2 = logicalCount - num;
-            if (num2 <= 0)
+            int gameThreads = logicalCount - target;
+            if (gameThreads <= 0)
             {
                 return null;
             }
-            return new StreamCoreSplit(MaskFor(0, num2), MaskFor(num2, num), num2, num);
+            return new StreamCoreSplit(MaskFor(0, gameThreads), MaskFor(gameThreads, target), gameThreads, target);
         }
         // Cores with the lowest efficiency class come first, and within a class the
         // highest-numbered come first. The encoder therefore takes the less efficient, highest
         // cores and leaves the low cores to the game.
-        PhysicalCore[] array = (from item in physicalCores
+        PhysicalCore[] cores = (from item in physicalCores
                                 orderby item.EfficiencyClass, item.FirstLogical descending
                                 select item).ToArray();
-        ulong num3 = 0uL;
-        int num4 = 0;
-        int num5 = 0;
+        ulong obsMask = 0uL;
+        int obsThreads = 0;
+        int obsCores = 0;
         // The encoder never gets more than half the logical processors, and always leaves at least
         // 2 physical cores to the game.
-        int num6 = logicalCount / 2;
-        int num7 = physicalCores.Count - 2;
-        PhysicalCore[] array2 = array;
+        int maxObsThreads = logicalCount / 2;
+        int maxObsCores = physicalCores.Count - 2;
+        PhysicalCore[] array2 = cores;
         // Whole cores are added until the target is reached. The total can pass the target by one
         // core's threads, but never past half. Example: 8 two-thread cores, 16 logical, Balanced:
         // the target is 5, three cores give 6 threads, so the game keeps 10.
-        foreach (PhysicalCore physicalCore in array2)
+        foreach (PhysicalCore core in array2)
         {
-            if (num4 >= num)
+            if (obsThreads >= target)
             {
                 break;
             }
             // A core that would push the total past half is skipped, and the next, possibly
             // smaller, core is tried.
-            if (num5 < num7 && num4 + physicalCore.ThreadCount <= num6)
+            if (obsCores < maxObsCores && obsThreads + core.ThreadCount <= maxObsThreads)
             {
-                num3 |= physicalCore.Mask;
-                num4 += physicalCore.ThreadCount;
-                num5++;
+                obsMask |= core.Mask;
+                obsThreads += core.ThreadCount;
+                obsCores++;
             }
         }
-        if (num4 == 0)
+        if (obsThreads == 0)
         {
             return null;
         }
         // The game gets every reported core that the encoder did not take.
-        ulong num8 = physicalCores.Aggregate(0uL, (ulong mask, PhysicalCore core) => mask | core.Mask) & ~num3;
-        if (num8 == 0L)
+        ulong gameMask = physicalCores.Aggregate(0uL, (ulong mask, PhysicalCore core) => mask | core.Mask) & ~obsMask;
+        if (gameMask == 0L)
         {
             return null;
         }
-        return new StreamCoreSplit((long)num8, (long)num3, BitOperations.PopCount(num8), num4);
+        return new StreamCoreSplit((long)gameMask, (long)obsMask, BitOperations.PopCount(gameMask), obsThreads);
     }
 
     /// <summary>
@@ -962,27 +962,27 @@ public sealed class StreamBoostService
     {
         List<string> problems = new List<string>();
         PhysicalCore[] performance = Many(8);
-        StreamCoreSplit streamCoreSplit = PlanSplit(performance, 16, StreamBalanceMode.Balanced, StreamEncoderKind.Software);
-        if (streamCoreSplit == null)
+        StreamCoreSplit split = PlanSplit(performance, 16, StreamBalanceMode.Balanced, StreamEncoderKind.Software);
+        if (split == null)
         {
             problems.Add("деление не построено для x264");
         }
         else
         {
-            if ((streamCoreSplit.GameMask & streamCoreSplit.ObsMask) != 0L)
+            if ((split.GameMask & split.ObsMask) != 0L)
             {
                 problems.Add("маски игры и OBS пересекаются");
             }
             PhysicalCore[] array = performance;
-            foreach (PhysicalCore physicalCore in array)
+            foreach (PhysicalCore core in array)
             {
-                long num = (long)physicalCore.Mask;
-                if ((streamCoreSplit.GameMask & num) != 0L && (streamCoreSplit.ObsMask & num) != 0L)
+                long coreMask = (long)core.Mask;
+                if ((split.GameMask & coreMask) != 0L && (split.ObsMask & coreMask) != 0L)
                 {
                     problems.Add("физическое ядро поделено между игрой и OBS");
                 }
             }
-            if (streamCoreSplit.GameThreads < 8)
+            if (split.GameThreads < 8)
             {
                 problems.Add("игре осталось меньше половины потоков");
             }
@@ -1001,22 +1001,22 @@ public sealed class StreamBoostService
         }
         // Hybrid layout: 6 two-thread cores at bits 0–11 plus 8 one-thread cores at bits 12–19.
         // The first 6 are then given efficiency class 1 and must stay with the game.
-        PhysicalCore[] array2 = Many(6).Concat(Enumerable.Range(0, 8).Select((int index) => new PhysicalCore(1uL << 12 + index, (byte)0))).ToArray();
-        ulong num2 = (from core in array2.Take(6)
-                      select core.Mask).Aggregate(0uL, (ulong mask, ulong mask2) => mask | mask2);
+        PhysicalCore[] hybrid = Many(6).Concat(Enumerable.Range(0, 8).Select((int index) => new PhysicalCore(1uL << 12 + index, (byte)0))).ToArray();
+        ulong performanceMask = (from core in hybrid.Take(6)
+                                 select core.Mask).Aggregate(0uL, (ulong combined, ulong mask) => combined | mask);
         for (int j = 0; j < 6; j++)
         {
-            array2[j] = array2[j] with
+            hybrid[j] = hybrid[j] with
             {
                 EfficiencyClass = 1
             };
         }
-        StreamCoreSplit streamCoreSplit2 = PlanSplit(array2, 20, StreamBalanceMode.Balanced, StreamEncoderKind.Software);
-        if (streamCoreSplit2 == null)
+        StreamCoreSplit hybridSplit = PlanSplit(hybrid, 20, StreamBalanceMode.Balanced, StreamEncoderKind.Software);
+        if (hybridSplit == null)
         {
             problems.Add("деление не построено для гибридного процессора");
         }
-        else if ((streamCoreSplit2.ObsMask & (long)num2) != 0L)
+        else if ((hybridSplit.ObsMask & (long)performanceMask) != 0L)
         {
             problems.Add("кодировщик занял производительные ядра гибридного процессора");
         }
@@ -1046,12 +1046,12 @@ public sealed class StreamBoostService
     /// </summary>
     private static long MaskFor(int firstCore, int count)
     {
-        long num = 0L;
+        long mask = 0L;
         for (int i = firstCore; i < firstCore + count; i++)
         {
-            num |= 1L << i;
+            mask |= 1L << i;
         }
-        return num;
+        return mask;
     }
 
     /// <summary>
@@ -1096,12 +1096,12 @@ public sealed class StreamBoostService
         {
             return wanted;
         }
-        ProcessPriorityClass processPriorityClass = ((Rank(wanted) > Rank(gameActual)) ? gameActual : wanted);
-        if (encoder == StreamEncoderKind.Hardware && Rank(processPriorityClass) > Rank(ProcessPriorityClass.Normal))
+        ProcessPriorityClass capped = ((Rank(wanted) > Rank(gameActual)) ? gameActual : wanted);
+        if (encoder == StreamEncoderKind.Hardware && Rank(capped) > Rank(ProcessPriorityClass.Normal))
         {
-            processPriorityClass = ProcessPriorityClass.Normal;
+            capped = ProcessPriorityClass.Normal;
         }
-        return processPriorityClass;
+        return capped;
     }
 
     /// <summary>
