@@ -1133,10 +1133,10 @@ public sealed class StreamBoostService
         uint memoryPriority = 0u;
         try
         {
-            if (GetProcessMemoryInformation(process.Handle, 0, out var info2, (uint)Marshal.SizeOf<MemoryPriorityInformation>()))
+            if (GetProcessMemoryInformation(process.Handle, 0, out var memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>()))
             {
                 memoryPriorityCaptured = true;
-                memoryPriority = info2.MemoryPriority;
+                memoryPriority = memoryInfo.MemoryPriority;
             }
         }
         catch
@@ -1185,19 +1185,19 @@ public sealed class StreamBoostService
             {
                 return;
             }
-            List<StreamProcessSnapshot> list = new List<StreamProcessSnapshot>();
+            List<StreamProcessSnapshot> records = new List<StreamProcessSnapshot>();
             if (_snapshot.Game != null)
             {
-                list.Add(_snapshot.Game);
+                records.Add(_snapshot.Game);
             }
             if (_snapshot.Obs != null)
             {
-                list.Add(_snapshot.Obs);
+                records.Add(_snapshot.Obs);
             }
-            list.AddRange(_gameChildSnapshots.Values);
-            list.AddRange(_obsChildSnapshots.Values);
+            records.AddRange(_gameChildSnapshots.Values);
+            records.AddRange(_obsChildSnapshots.Values);
             Directory.CreateDirectory(AppPaths.Root);
-            File.WriteAllText(JournalPath, JsonSerializer.Serialize(list, JournalOptions));
+            File.WriteAllText(JournalPath, JsonSerializer.Serialize(records, JournalOptions));
         }
         catch (Exception ex)
         {
@@ -1228,26 +1228,26 @@ public sealed class StreamBoostService
     /// </summary>
     public int RecoverAfterCrash()
     {
-        List<StreamProcessSnapshot> list;
+        List<StreamProcessSnapshot> records;
         try
         {
             if (!File.Exists(JournalPath))
             {
                 return 0;
             }
-            list = JsonSerializer.Deserialize<List<StreamProcessSnapshot>>(File.ReadAllText(JournalPath), JournalOptions);
+            records = JsonSerializer.Deserialize<List<StreamProcessSnapshot>>(File.ReadAllText(JournalPath), JournalOptions);
         }
         catch (Exception ex)
         {
             _log.Warning(AlveRex.Core.Lang.T("Точка восстановления стрим-режима повреждена", "The stream mode recovery point is damaged"), ex.Message);
             try
             {
-                string text = JournalPath + ".bad";
-                if (File.Exists(text))
+                string badPath = JournalPath + ".bad";
+                if (File.Exists(badPath))
                 {
-                    File.Delete(text);
+                    File.Delete(badPath);
                 }
-                File.Move(JournalPath, text);
+                File.Move(JournalPath, badPath);
             }
             catch
             {
@@ -1255,26 +1255,26 @@ public sealed class StreamBoostService
             }
             return 0;
         }
-        if (list == null || list.Count == 0)
+        if (records == null || records.Count == 0)
         {
             ClearJournal();
             return 0;
         }
-        int num = 0;
-        foreach (StreamProcessSnapshot item in list)
+        int restored = 0;
+        foreach (StreamProcessSnapshot item in records)
         {
             if (MatchesLiveProcess(item))
             {
                 RestoreProcess(item);
-                num++;
+                restored++;
             }
         }
         ClearJournal();
-        if (num > 0)
+        if (restored > 0)
         {
-            _log.Success(AlveRex.Core.Lang.T("Стрим-режим прибран после аварийного закрытия", "Stream mode cleaned up after an abrupt shutdown"), AlveRex.Core.Lang.T($"Ядра и приоритеты возвращены: процессов — {num}", $"Cores and priorities restored: {num} processes"));
+            _log.Success(AlveRex.Core.Lang.T("Стрим-режим прибран после аварийного закрытия", "Stream mode cleaned up after an abrupt shutdown"), AlveRex.Core.Lang.T($"Ядра и приоритеты возвращены: процессов — {restored}", $"Cores and priorities restored: {restored} processes"));
         }
-        return num;
+        return restored;
     }
 
     /// <summary>
@@ -1283,8 +1283,8 @@ public sealed class StreamBoostService
     /// </summary>
     private static IReadOnlyList<string> SelfCheckJournal()
     {
-        List<string> list = new List<string>();
-        StreamProcessSnapshot streamProcessSnapshot = new StreamProcessSnapshot
+        List<string> problems = new List<string>();
+        StreamProcessSnapshot original = new StreamProcessSnapshot
         {
             ProcessId = 4242,
             ProcessName = "obs64",
@@ -1302,56 +1302,56 @@ public sealed class StreamBoostService
         };
         try
         {
-            string text = JsonSerializer.Serialize(new StreamProcessSnapshot[1] { streamProcessSnapshot }, JournalOptions);
-            List<StreamProcessSnapshot> list2 = JsonSerializer.Deserialize<List<StreamProcessSnapshot>>(text, JournalOptions);
-            if (list2 == null || list2.Count != 1)
+            string json = JsonSerializer.Serialize(new StreamProcessSnapshot[1] { original }, JournalOptions);
+            List<StreamProcessSnapshot> readBack = JsonSerializer.Deserialize<List<StreamProcessSnapshot>>(json, JournalOptions);
+            if (readBack == null || readBack.Count != 1)
             {
-                list.Add("журнал стрим-режима не читается обратно");
-                return list;
+                problems.Add("журнал стрим-режима не читается обратно");
+                return problems;
             }
-            StreamProcessSnapshot streamProcessSnapshot2 = list2[0];
-            if (streamProcessSnapshot2.ProcessId != streamProcessSnapshot.ProcessId)
+            StreamProcessSnapshot copy = readBack[0];
+            if (copy.ProcessId != original.ProcessId)
             {
-                list.Add("журнал: потерян номер процесса");
+                problems.Add("журнал: потерян номер процесса");
             }
-            if (streamProcessSnapshot2.ProcessName != streamProcessSnapshot.ProcessName)
+            if (copy.ProcessName != original.ProcessName)
             {
-                list.Add("журнал: потеряно имя процесса");
+                problems.Add("журнал: потеряно имя процесса");
             }
-            if (streamProcessSnapshot2.StartedUtc != streamProcessSnapshot.StartedUtc)
+            if (copy.StartedUtc != original.StartedUtc)
             {
-                list.Add("журнал: потерян момент запуска");
+                problems.Add("журнал: потерян момент запуска");
             }
-            if (streamProcessSnapshot2.ExecutablePath != streamProcessSnapshot.ExecutablePath)
+            if (copy.ExecutablePath != original.ExecutablePath)
             {
-                list.Add("журнал: потерян путь");
+                problems.Add("журнал: потерян путь");
             }
-            if (streamProcessSnapshot2.Priority != streamProcessSnapshot.Priority)
+            if (copy.Priority != original.Priority)
             {
-                list.Add("журнал: потерян приоритет");
+                problems.Add("журнал: потерян приоритет");
             }
-            if (streamProcessSnapshot2.AffinityMask != streamProcessSnapshot.AffinityMask || !streamProcessSnapshot2.AffinityCaptured)
+            if (copy.AffinityMask != original.AffinityMask || !copy.AffinityCaptured)
             {
-                list.Add("журнал: потеряна маска ядер");
+                problems.Add("журнал: потеряна маска ядер");
             }
-            if (streamProcessSnapshot2.QosStateMask != streamProcessSnapshot.QosStateMask || !streamProcessSnapshot2.QosCaptured)
+            if (copy.QosStateMask != original.QosStateMask || !copy.QosCaptured)
             {
-                list.Add("журнал: потерян EcoQoS");
+                problems.Add("журнал: потерян EcoQoS");
             }
-            if (streamProcessSnapshot2.MemoryPriority != streamProcessSnapshot.MemoryPriority || !streamProcessSnapshot2.MemoryPriorityCaptured)
+            if (copy.MemoryPriority != original.MemoryPriority || !copy.MemoryPriorityCaptured)
             {
-                list.Add("журнал: потерян приоритет памяти");
+                problems.Add("журнал: потерян приоритет памяти");
             }
-            if (!text.Contains("\"AboveNormal\"", StringComparison.Ordinal))
+            if (!json.Contains("\"AboveNormal\"", StringComparison.Ordinal))
             {
-                list.Add("журнал: приоритет записан не словом");
+                problems.Add("журнал: приоритет записан не словом");
             }
         }
         catch (Exception ex)
         {
-            list.Add("журнал стрим-режима: " + ex.Message);
+            problems.Add("журнал стрим-режима: " + ex.Message);
         }
-        return list;
+        return problems;
     }
 
     /// <summary>
@@ -1395,17 +1395,17 @@ public sealed class StreamBoostService
         {
             RestoreMemoryPriority(backgroundMemoryPriority);
         }
-        foreach (BackgroundPowerQosSnapshot backgroundPowerQo in snapshot.BackgroundPowerQos)
+        foreach (BackgroundPowerQosSnapshot powerQos in snapshot.BackgroundPowerQos)
         {
-            RestorePowerQos(backgroundPowerQo);
+            RestorePowerQos(powerQos);
         }
-        foreach (StreamProcessSnapshot value in _gameChildSnapshots.Values)
+        foreach (StreamProcessSnapshot child in _gameChildSnapshots.Values)
         {
-            RestoreProcess(value);
+            RestoreProcess(child);
         }
-        foreach (StreamProcessSnapshot value2 in _obsChildSnapshots.Values)
+        foreach (StreamProcessSnapshot child in _obsChildSnapshots.Values)
         {
-            RestoreProcess(value2);
+            RestoreProcess(child);
         }
         _gameChildSnapshots.Clear();
         _obsChildSnapshots.Clear();
@@ -1428,9 +1428,9 @@ public sealed class StreamBoostService
             {
                 _registry.RestoreCurrentUserValue(snapshot.GameGpuPreference);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _log.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики игры", "Could not restore the game graphics profile"), ex2.Message);
+                _log.Warning(AlveRex.Core.Lang.T("Не удалось вернуть профиль графики игры", "Could not restore the game graphics profile"), ex.Message);
             }
         }
     }
@@ -1445,7 +1445,7 @@ public sealed class StreamBoostService
     /// </summary>
     private IReadOnlyList<string> ApplyToStreamPartners(int obsProcessId, int gameProcessId, long? affinityMask, ProcessPriorityClass priority, Dictionary<int, StreamProcessSnapshot> captured)
     {
-        List<string> list = new List<string>();
+        List<string> paths = new List<string>();
         List<string> partners = new List<string>();
 
 
@@ -1471,15 +1471,15 @@ public sealed class StreamBoostService
                         {
                             continue;
                         }
-                        string text = SafePath(process);
-                        if (string.IsNullOrWhiteSpace(text))
+                        string path = SafePath(process);
+                        if (string.IsNullOrWhiteSpace(path))
                         {
                             continue;
                         }
 
 
                         // Captured before any change, and stored only if no step threw.
-                        StreamProcessSnapshot streamProcessSnapshot = Capture(process);
+                        StreamProcessSnapshot snapshot = Capture(process);
                         if (affinityMask.HasValue)
                         {
                             SetAffinity(process, affinityMask.Value);
@@ -1487,8 +1487,8 @@ public sealed class StreamBoostService
                         TrySetPriority(process, priority);
                         ClearThrottling(process);
                         SetMemoryPriority(process, 5u);
-                        captured[process.Id] = streamProcessSnapshot;
-                        list.Add(text);
+                        captured[process.Id] = snapshot;
+                        paths.Add(path);
                         partners.Add(DescribeObs(process.ProcessName));
                     }
                     catch
@@ -1506,7 +1506,7 @@ public sealed class StreamBoostService
         {
             _log.Info(AlveRex.Core.Lang.T("Подхвачена вторая программа трансляции", "A second streaming app was picked up"), AlveRex.Core.Lang.T(string.Join(", ", PartnerNames) + ": те же ядра и тот же класс приоритета, что и у выбранной программы. Эфир через виртуальную камеру ведёт она.", string.Join(", ", PartnerNames) + ": the same cores and priority class as the selected app. It is the one running the broadcast through the virtual camera."));
         }
-        return list;
+        return paths;
     }
 
 
@@ -1516,24 +1516,24 @@ public sealed class StreamBoostService
     /// </summary>
     private int ApplyToChildren(int rootProcessId, long? affinityMask, ProcessPriorityClass priority, Dictionary<int, StreamProcessSnapshot> captured)
     {
-        int num = 0;
+        int handled = 0;
         try
         {
-            IReadOnlyList<int> readOnlyList = ProcessTree.Descendants(rootProcessId, ProcessTree.ReadParentProcessIds());
-            foreach (int item in readOnlyList)
+            IReadOnlyList<int> descendants = ProcessTree.Descendants(rootProcessId, ProcessTree.ReadParentProcessIds());
+            foreach (int childPid in descendants)
             {
-                if (!captured.ContainsKey(item))
+                if (!captured.ContainsKey(childPid))
                 {
                     try
                     {
-                        using Process process = Process.GetProcessById(item);
+                        using Process process = Process.GetProcessById(childPid);
                         if (!process.HasExited)
                         {
                             if (BoostProcessTools.IsProtectedName(process.ProcessName))
                             {
                                 continue;
                             }
-                            StreamProcessSnapshot streamProcessSnapshot = Capture(process);
+                            StreamProcessSnapshot snapshot = Capture(process);
                             if (affinityMask.HasValue)
                             {
                                 SetAffinity(process, affinityMask.Value);
@@ -1541,8 +1541,8 @@ public sealed class StreamBoostService
                             TrySetPriority(process, priority);
                             ClearThrottling(process);
                             SetMemoryPriority(process, 5u);
-                            captured[item] = streamProcessSnapshot;
-                            num++;
+                            captured[childPid] = snapshot;
+                            handled++;
                         }
                     }
                     catch
@@ -1555,7 +1555,7 @@ public sealed class StreamBoostService
         {
             _log.Warning(AlveRex.Core.Lang.T("Не удалось распространить настройки на дочерние процессы", "Could not extend the settings to child processes"), ex.Message);
         }
-        return num;
+        return handled;
     }
 
     /// <summary>
@@ -1610,13 +1610,13 @@ public sealed class StreamBoostService
             }
             if (item.MemoryPriorityCaptured)
             {
-                MemoryPriorityInformation info2 = new MemoryPriorityInformation
+                MemoryPriorityInformation memoryInfo = new MemoryPriorityInformation
                 {
                     MemoryPriority = item.MemoryPriority
                 };
                 try
                 {
-                    SetProcessMemoryInformation(process.Handle, 0, ref info2, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
+                    SetProcessMemoryInformation(process.Handle, 0, ref memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
                 }
                 catch
                 {
@@ -1708,10 +1708,10 @@ public sealed class StreamBoostService
     /// </summary>
     private static IReadOnlyList<BackgroundPowerQosSnapshot> ThrottleBackground(IReadOnlyList<string> skipPaths)
     {
-        List<BackgroundPowerQosSnapshot> list = new List<BackgroundPowerQosSnapshot>();
+        List<BackgroundPowerQosSnapshot> changed = new List<BackgroundPowerQosSnapshot>();
         if (Environment.OSVersion.Version.Build < 16299)
         {
-            return list;
+            return changed;
         }
         uint size = (uint)Marshal.SizeOf<PowerThrottlingState>();
         foreach (Process process in Process.GetProcesses())
@@ -1724,8 +1724,8 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    string text = SafePath(process);
-                    if (string.IsNullOrWhiteSpace(text) || skipPaths.Any((string skip) => string.Equals(skip, text, StringComparison.OrdinalIgnoreCase)))
+                    string path = SafePath(process);
+                    if (string.IsNullOrWhiteSpace(path) || skipPaths.Any((string skip) => string.Equals(skip, path, StringComparison.OrdinalIgnoreCase)))
                     {
                         continue;
                     }
@@ -1735,17 +1735,17 @@ public sealed class StreamBoostService
                     }
                     PowerThrottlingState powerThrottlingState = default(PowerThrottlingState);
                     powerThrottlingState.Version = 1u;
-                    PowerThrottlingState info2 = powerThrottlingState;
-                    info2.ControlMask = 1u;
-                    info2.StateMask = 1u;
-                    if (!SetProcessInformation(process.Handle, 4, ref info2, size))
+                    PowerThrottlingState throttled = powerThrottlingState;
+                    throttled.ControlMask = 1u;
+                    throttled.StateMask = 1u;
+                    if (!SetProcessInformation(process.Handle, 4, ref throttled, size))
                     {
                         continue;
                     }
-                    list.Add(new BackgroundPowerQosSnapshot
+                    changed.Add(new BackgroundPowerQosSnapshot
                     {
                         ProcessId = process.Id,
-                        ExecutablePath = text,
+                        ExecutablePath = path,
                         Version = info.Version,
                         ControlMask = info.ControlMask,
                         StateMask = info.StateMask
@@ -1756,7 +1756,7 @@ public sealed class StreamBoostService
                 }
             }
         }
-        return list;
+        return changed;
     }
 
     /// <summary>
@@ -1765,7 +1765,7 @@ public sealed class StreamBoostService
     /// </summary>
     private static IReadOnlyList<ProcessMemoryPrioritySnapshot> LowerBackgroundMemory(IReadOnlyList<string> skipPaths)
     {
-        List<ProcessMemoryPrioritySnapshot> list = new List<ProcessMemoryPrioritySnapshot>();
+        List<ProcessMemoryPrioritySnapshot> changed = new List<ProcessMemoryPrioritySnapshot>();
         uint size = (uint)Marshal.SizeOf<MemoryPriorityInformation>();
         foreach (Process process in Process.GetProcesses())
         {
@@ -1777,8 +1777,8 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    string text = SafePath(process);
-                    if (string.IsNullOrWhiteSpace(text) || skipPaths.Any((string skip) => string.Equals(skip, text, StringComparison.OrdinalIgnoreCase)))
+                    string path = SafePath(process);
+                    if (string.IsNullOrWhiteSpace(path) || skipPaths.Any((string skip) => string.Equals(skip, path, StringComparison.OrdinalIgnoreCase)))
                     {
                         continue;
                     }
@@ -1786,18 +1786,18 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    MemoryPriorityInformation info2 = new MemoryPriorityInformation
+                    MemoryPriorityInformation lowered = new MemoryPriorityInformation
                     {
                         MemoryPriority = 2u
                     };
-                    if (!SetProcessMemoryInformation(process.Handle, 0, ref info2, size))
+                    if (!SetProcessMemoryInformation(process.Handle, 0, ref lowered, size))
                     {
                         continue;
                     }
-                    list.Add(new ProcessMemoryPrioritySnapshot
+                    changed.Add(new ProcessMemoryPrioritySnapshot
                     {
                         ProcessId = process.Id,
-                        ExecutablePath = text,
+                        ExecutablePath = path,
                         Priority = info.MemoryPriority
                     });
                 }
@@ -1806,7 +1806,7 @@ public sealed class StreamBoostService
                 }
             }
         }
-        return list;
+        return changed;
     }
 
     /// <summary>
@@ -1964,34 +1964,34 @@ public sealed class StreamBoostService
             return;
         }
         int processorCount = Environment.ProcessorCount;
-        int num = StreamCoreCount(processorCount, _mode);
-        int num2 = processorCount - num;
-        if (num2 <= 1 || num <= 0)
+        int obsThreads = StreamCoreCount(processorCount, _mode);
+        int gameThreads = processorCount - obsThreads;
+        if (gameThreads <= 1 || obsThreads <= 0)
         {
             return;
         }
         try
         {
-            using Process process = Process.GetProcessById(gamePid);
-            using Process process2 = Process.GetProcessById(obsPid);
+            using Process gameProcess = Process.GetProcessById(gamePid);
+            using Process obsProcess = Process.GetProcessById(obsPid);
             if (giveEncoderExtraCore)
             {
-                long num3 = ExtraCoreFor(split.GameMask);
-                if (num3 == 0L)
+                long extraCore = ExtraCoreFor(split.GameMask);
+                if (extraCore == 0L)
                 {
                     return;
                 }
-                long mask = split.GameMask & ~num3;
-                long mask2 = split.ObsMask | num3;
-                SetAffinity(process, mask);
-                SetAffinity(process2, mask2);
+                long gameMask = split.GameMask & ~extraCore;
+                long obsMask = split.ObsMask | extraCore;
+                SetAffinity(gameProcess, gameMask);
+                SetAffinity(obsProcess, obsMask);
             }
             else
             {
-                long mask3 = split.GameMask;
-                long mask4 = split.ObsMask;
-                SetAffinity(process, mask3);
-                SetAffinity(process2, mask4);
+                long gameMask = split.GameMask;
+                long obsMask = split.ObsMask;
+                SetAffinity(gameProcess, gameMask);
+                SetAffinity(obsProcess, obsMask);
             }
         }
         catch
@@ -2010,10 +2010,10 @@ public sealed class StreamBoostService
             return "GpuPreference=2;";
         }
         List<string> parts = existing.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
-        int num = parts.FindIndex((string p) => p.StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase));
-        if (num >= 0)
+        int index = parts.FindIndex((string p) => p.StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase));
+        if (index >= 0)
         {
-            parts[num] = "GpuPreference=2";
+            parts[index] = "GpuPreference=2";
         }
         else
         {
@@ -2028,10 +2028,10 @@ public sealed class StreamBoostService
     /// </summary>
     private static string MergeHighPerformance(string current)
     {
-        string[] source = (current ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        List<string> list = source.Where((string part) => !part.StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase)).ToList();
-        list.Add("GpuPreference=2");
-        return string.Join(';', list) + ";";
+        string[] parts = (current ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        List<string> kept = parts.Where((string part) => !part.StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase)).ToList();
+        kept.Add("GpuPreference=2");
+        return string.Join(';', kept) + ";";
     }
 
     /// <summary>
@@ -2049,36 +2049,36 @@ public sealed class StreamBoostService
                 failures.Add(what);
             }
         }
-        int[] array = new int[7] { 4, 6, 8, 12, 16, 24, 32 };
-        foreach (int num in array)
+        int[] coreCounts = new int[7] { 4, 6, 8, 12, 16, 24, 32 };
+        foreach (int cores in coreCounts)
         {
-            int num2 = StreamCoreCount(num, StreamBalanceMode.GameFirst);
-            int num3 = StreamCoreCount(num, StreamBalanceMode.Balanced);
-            int num4 = StreamCoreCount(num, StreamBalanceMode.StreamFirst);
+            int gameFirst = StreamCoreCount(cores, StreamBalanceMode.GameFirst);
+            int balanced = StreamCoreCount(cores, StreamBalanceMode.Balanced);
+            int streamFirst = StreamCoreCount(cores, StreamBalanceMode.StreamFirst);
             // The checks run over a range of core counts: the share must grow from GameFirst to
             // StreamFirst, StreamFirst may take at most half, and GameFirst must leave the encoder
             // at least 2.
-            Expect(num2 <= num3 && num3 <= num4, $"Порядок долей нарушен на {num} ядрах: {num2}/{num3}/{num4}");
-            Expect(num4 <= num / 2, $"На {num} ядрах StreamFirst забрал у игры больше половины: {num4}");
-            Expect(num2 >= 2, $"На {num} ядрах GameFirst оставил кодировщику меньше двух ядер: {num2}");
+            Expect(gameFirst <= balanced && balanced <= streamFirst, $"Порядок долей нарушен на {cores} ядрах: {gameFirst}/{balanced}/{streamFirst}");
+            Expect(streamFirst <= cores / 2, $"На {cores} ядрах StreamFirst забрал у игры больше половины: {streamFirst}");
+            Expect(gameFirst >= 2, $"На {cores} ядрах GameFirst оставил кодировщику меньше двух ядер: {gameFirst}");
         }
         Expect(StreamCoreCount(2, StreamBalanceMode.StreamFirst) == 0, "На двух ядрах разделение всё равно включилось");
         StreamBalanceMode[] values = Enum.GetValues<StreamBalanceMode>();
-        foreach (StreamBalanceMode streamBalanceMode in values)
+        foreach (StreamBalanceMode mode in values)
         {
-            var (gameClass, obsClass) = Priorities(streamBalanceMode);
-            Expect(gameClass != ProcessPriorityClass.RealTime, $"{streamBalanceMode}: игра получила Realtime-приоритет");
-            Expect(obsClass != ProcessPriorityClass.RealTime, $"{streamBalanceMode}: кодировщик получил Realtime-приоритет");
+            var (gameClass, obsClass) = Priorities(mode);
+            Expect(gameClass != ProcessPriorityClass.RealTime, $"{mode}: игра получила Realtime-приоритет");
+            Expect(obsClass != ProcessPriorityClass.RealTime, $"{mode}: кодировщик получил Realtime-приоритет");
         }
         values = Enum.GetValues<StreamBalanceMode>();
-        foreach (StreamBalanceMode streamBalanceMode2 in values)
+        foreach (StreamBalanceMode mode in values)
         {
-            int num5 = StreamCoreCount(16, streamBalanceMode2);
-            int num6 = 16 - num5;
-            long num7 = MaskFor(0, num6);
-            long num8 = MaskFor(num6, num5);
-            Expect((num7 & num8) == 0L, $"{streamBalanceMode2}: маски игры и кодировщика пересекаются");
-            Expect(num7 != 0L, $"{streamBalanceMode2}: игра осталась без единого ядра");
+            int obsThreads = StreamCoreCount(16, mode);
+            int gameThreads = 16 - obsThreads;
+            long gameMask = MaskFor(0, gameThreads);
+            long obsMask = MaskFor(gameThreads, obsThreads);
+            Expect((gameMask & obsMask) == 0L, $"{mode}: маски игры и кодировщика пересекаются");
+            Expect(gameMask != 0L, $"{mode}: игра осталась без единого ядра");
         }
         Expect(ObsProcessNames.Contains("TikTok Live Studio"), "TikTok LIVE Studio не входит в список кодировщиков");
         Expect(ObsProcessNames.Contains("TikTok LIVE Studio Launcher"), "Лаунчер TikTok LIVE Studio не входит в список кодировщиков");
@@ -2113,12 +2113,12 @@ public sealed class StreamBoostService
         {
             return "—";
         }
-        double num = (double)bytes / 1024.0 / 1024.0;
-        if (!(num >= 1024.0))
+        double megabytes = (double)bytes / 1024.0 / 1024.0;
+        if (!(megabytes >= 1024.0))
         {
-            return $"{num:0} {AlveRex.Core.Lang.T("МБ", "MB")}";
+            return $"{megabytes:0} {AlveRex.Core.Lang.T("МБ", "MB")}";
         }
-        return $"{num / 1024.0:0.0} {AlveRex.Core.Lang.T("ГБ", "GB")}";
+        return $"{megabytes / 1024.0:0.0} {AlveRex.Core.Lang.T("ГБ", "GB")}";
     }
 
 
