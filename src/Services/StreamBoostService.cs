@@ -175,7 +175,7 @@ public sealed class StreamBoostService
     /// are left out, because every later step identifies a process by its path. A process that
     /// exits or refuses access during the scan is skipped silently.
     /// </summary>
-    public Task<IReadOnlyList<StreamProcessCandidate>> FindObsAsync(CancellationToken cancellationToken = default(CancellationToken))
+    public Task<IReadOnlyList<StreamProcessCandidate>> FindObsAsync(CancellationToken cancellationToken = default)
     {
         return Task.Run(delegate
         {
@@ -244,7 +244,7 @@ public sealed class StreamBoostService
     /// applied, if the mode is already active or either PID is gone. If any step throws, whatever
     /// was already changed is restored before returning.
     /// </summary>
-    public async Task<StreamBoostStartResult> StartAsync(StreamProcessCandidate obs, GameProcessCandidate game, StreamBalanceMode mode, bool holdBackground, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task<StreamBoostStartResult> StartAsync(StreamProcessCandidate obs, GameProcessCandidate game, StreamBalanceMode mode, bool holdBackground, CancellationToken cancellationToken = default)
     {
         // Quick check without the lock. It is repeated under _gate below.
         if (Active)
@@ -310,8 +310,7 @@ public sealed class StreamBoostService
                                 SetAffinity(gameProcess, gameMask.Value);
                                 SetAffinity(obsProcess, obsMask.Value);
                             }
-                            (ProcessPriorityClass gameClass, ProcessPriorityClass obsClass) tuple = Priorities(mode);
-                            var (wantedGameClass, wantedObsClass) = (tuple.gameClass, tuple.obsClass);
+                            var (wantedGameClass, wantedObsClass) = Priorities(mode);
                             // The game's class is read back after setting it. If raising it was
                             // refused, the cap for the streaming app is computed from what the
                             // game really has.
@@ -417,8 +416,8 @@ public sealed class StreamBoostService
                         _obsPath = obs.ExecutablePath;
                         // Cleared so the first load sample after a start returns -1 and sets a new
                         // baseline, instead of measuring against an old process.
-                        _gameSample = default(CpuSample);
-                        _obsSample = default(CpuSample);
+                        _gameSample = default;
+                        _obsSample = default;
                         // The recovery file is written only after the snapshot exists, so a crash
                         // from here on can be undone at the next launch.
                         WriteJournal();
@@ -433,7 +432,7 @@ public sealed class StreamBoostService
     /// <summary>
     /// Undoes everything and resets all session state. Does nothing if the mode is not active.
     /// </summary>
-    public Task StopAsync(CancellationToken cancellationToken = default(CancellationToken))
+    public Task StopAsync(CancellationToken cancellationToken = default)
     {
         return Task.Run(delegate
         {
@@ -449,8 +448,8 @@ public sealed class StreamBoostService
                     SessionId = "";
                     _gamePath = "";
                     _obsPath = "";
-                    _gameSample = default(CpuSample);
-                    _obsSample = default(CpuSample);
+                    _gameSample = default;
+                    _obsSample = default;
                     _dynamicRebalanceActive = false;
                     _splitReleased = false;
                     _split = null;
@@ -459,7 +458,7 @@ public sealed class StreamBoostService
                     _measuredEncoder = null;
                     _gpu?.Dispose();
                     _gpu = null;
-                    _lastChildScanUtc = default(DateTime);
+                    _lastChildScanUtc = default;
                     _log.Info(AlveRex.Core.Lang.T("Стрим-режим выключен", "Stream mode is off"), AlveRex.Core.Lang.T("Приоритеты и ядра возвращены.", "Priorities and cores are back to normal."));
                 }
             }
@@ -529,11 +528,11 @@ public sealed class StreamBoostService
                 int childCountBefore = _gameChildSnapshots.Count + _obsChildSnapshots.Count;
                 if (IsAlive(_snapshot.Game))
                 {
-                    ApplyToChildren(_snapshot.Game.ProcessId, useAffinity ? AffinityOf(_snapshot.Game.ProcessId) : ((long?)null), gamePriority, _gameChildSnapshots);
+                    ApplyToChildren(_snapshot.Game.ProcessId, useAffinity ? AffinityOf(_snapshot.Game.ProcessId) : null, gamePriority, _gameChildSnapshots);
                 }
                 if (IsAlive(_snapshot.Obs))
                 {
-                    ApplyToChildren(_snapshot.Obs.ProcessId, useAffinity ? AffinityOf(_snapshot.Obs.ProcessId) : ((long?)null), obsPriority, _obsChildSnapshots);
+                    ApplyToChildren(_snapshot.Obs.ProcessId, useAffinity ? AffinityOf(_snapshot.Obs.ProcessId) : null, obsPriority, _obsChildSnapshots);
                 }
                 // The journal is rewritten only when new children were captured. The count of
                 // records can only grow here.
@@ -580,18 +579,10 @@ public sealed class StreamBoostService
                 {
                     SetAffinity(process, isObs ? _split.ObsMask : _split.GameMask);
                 }
-                (ProcessPriorityClass gameClass, ProcessPriorityClass obsClass) tuple = Priorities(_mode);
-                var (gameClass, obsClass) = (tuple.gameClass, tuple.obsClass);
+                var (gameClass, obsClass) = Priorities(_mode);
                 TrySetPriority(process, isObs ? obsClass : gameClass);
                 ClearThrottling(process);
-                if (isObs)
-                {
-                    SetMemoryPriority(process, 5u);
-                }
-                else
-                {
-                    SetMemoryPriority(process, 5u);
-                }
+                SetMemoryPriority(process, 5u);
                 _log.Info(isObs ? AlveRex.Core.Lang.T("OBS перезапущен — режим восстановлен", "OBS restarted — mode reapplied") : AlveRex.Core.Lang.T("Игра перезапущена — режим восстановлен", "Game restarted — mode reapplied"), $"PID {process.Id}");
                 return result;
             }
@@ -624,7 +615,7 @@ public sealed class StreamBoostService
                 ApplyDynamicRebalance(gamePid, obsPid, giveEncoderExtraCore);
             }
         }
-        return (gameCpu: gameCpu, gameMemory: gameMemory, obsCpu: obsCpu, obsMemory: obsMemory);
+        return (gameCpu, gameMemory, obsCpu, obsMemory);
     }
 
     /// <summary>
@@ -718,7 +709,7 @@ public sealed class StreamBoostService
     {
         long mask = MaskFor(0, Environment.ProcessorCount);
         int changed = 0;
-        int[] pids = new int[2] { gamePid, obsPid };
+        int[] pids = new[] { gamePid, obsPid };
         foreach (int pid in pids)
         {
             if (pid <= 0)
@@ -751,7 +742,7 @@ public sealed class StreamBoostService
     {
         if (processId <= 0)
         {
-            previous = default(CpuSample);
+            previous = default;
             return (cpu: -1.0, memory: 0L);
         }
         try
@@ -760,7 +751,7 @@ public sealed class StreamBoostService
             TimeSpan totalProcessorTime = process.TotalProcessorTime;
             DateTime utcNow = DateTime.UtcNow;
             long workingSet = process.WorkingSet64;
-            if (previous.ProcessId != processId || previous.At == default(DateTime))
+            if (previous.ProcessId != processId || previous.At == default)
             {
                 previous = new CpuSample
                 {
@@ -783,11 +774,11 @@ public sealed class StreamBoostService
                 return (cpu: -1.0, memory: workingSet);
             }
             // Clamped because counter timing can make the share fall slightly outside 0–100.
-            return (cpu: Math.Clamp(cpuMilliseconds / (intervalMilliseconds * (double)Environment.ProcessorCount) * 100.0, 0.0, 100.0), memory: workingSet);
+            return (cpu: Math.Clamp(cpuMilliseconds / (intervalMilliseconds * Environment.ProcessorCount) * 100.0, 0.0, 100.0), memory: workingSet);
         }
         catch
         {
-            previous = default(CpuSample);
+            previous = default;
             return (cpu: -1.0, memory: 0L);
         }
     }
@@ -816,7 +807,7 @@ public sealed class StreamBoostService
         // The max with the minimum keeps the clamp range valid when half the total is below the
         // minimum.
         int maximum = Math.Max(minimum, half);
-        return Math.Clamp((int)Math.Round((double)totalCores * share), minimum, maximum);
+        return Math.Clamp((int)Math.Round(totalCores * share), minimum, maximum);
     }
 
     /// <summary>
@@ -920,11 +911,10 @@ public sealed class StreamBoostService
         // 2 physical cores to the game.
         int maxObsThreads = logicalCount / 2;
         int maxObsCores = physicalCores.Count - 2;
-        PhysicalCore[] array2 = cores;
         // Whole cores are added until the target is reached. The total can pass the target by one
         // core's threads, but never past half. Example: 8 two-thread cores, 16 logical, Balanced:
         // the target is 5, three cores give 6 threads, so the game keeps 10.
-        foreach (PhysicalCore core in array2)
+        foreach (PhysicalCore core in cores)
         {
             if (obsThreads >= target)
             {
@@ -973,8 +963,7 @@ public sealed class StreamBoostService
             {
                 problems.Add("маски игры и OBS пересекаются");
             }
-            PhysicalCore[] array = performance;
-            foreach (PhysicalCore core in array)
+            foreach (PhysicalCore core in performance)
             {
                 long coreMask = (long)core.Mask;
                 if ((split.GameMask & coreMask) != 0L && (split.ObsMask & coreMask) != 0L)
@@ -1001,7 +990,7 @@ public sealed class StreamBoostService
         }
         // Hybrid layout: 6 two-thread cores at bits 0–11 plus 8 one-thread cores at bits 12–19.
         // The first 6 are then given efficiency class 1 and must stay with the game.
-        PhysicalCore[] hybrid = Many(6).Concat(Enumerable.Range(0, 8).Select((int index) => new PhysicalCore(1uL << 12 + index, (byte)0))).ToArray();
+        PhysicalCore[] hybrid = Many(6).Concat(Enumerable.Range(0, 8).Select((int index) => new PhysicalCore(1uL << 12 + index, 0))).ToArray();
         ulong performanceMask = (from core in hybrid.Take(6)
                                  select core.Mask).Aggregate(0uL, (ulong combined, ulong mask) => combined | mask);
         for (int j = 0; j < 6; j++)
@@ -1121,7 +1110,7 @@ public sealed class StreamBoostService
         {
         }
         bool qosCaptured = false;
-        PowerThrottlingState info = default(PowerThrottlingState);
+        PowerThrottlingState info = default;
         try
         {
             qosCaptured = GetProcessInformation(process.Handle, 4, out info, (uint)Marshal.SizeOf<PowerThrottlingState>());
@@ -1142,7 +1131,7 @@ public sealed class StreamBoostService
         catch
         {
         }
-        DateTime startedUtc = default(DateTime);
+        DateTime startedUtc = default;
         try
         {
             // The start time lets crash recovery tell the original process from a new one that
@@ -1302,7 +1291,7 @@ public sealed class StreamBoostService
         };
         try
         {
-            string json = JsonSerializer.Serialize(new StreamProcessSnapshot[1] { original }, JournalOptions);
+            string json = JsonSerializer.Serialize(new[] { original }, JournalOptions);
             List<StreamProcessSnapshot> readBack = JsonSerializer.Deserialize<List<StreamProcessSnapshot>>(json, JournalOptions);
             if (readBack == null || readBack.Count != 1)
             {
@@ -1372,7 +1361,7 @@ public sealed class StreamBoostService
             {
                 return false;
             }
-            if (record.StartedUtc != default(DateTime) && Math.Abs((process.StartTime.ToUniversalTime() - record.StartedUtc).TotalSeconds) > 2.0)
+            if (record.StartedUtc != default && Math.Abs((process.StartTime.ToUniversalTime() - record.StartedUtc).TotalSeconds) > 2.0)
             {
                 return false;
             }
@@ -1595,9 +1584,8 @@ public sealed class StreamBoostService
             }
             if (item.QosCaptured)
             {
-                PowerThrottlingState powerThrottlingState = default(PowerThrottlingState);
-                powerThrottlingState.Version = item.QosVersion;
-                PowerThrottlingState info = powerThrottlingState;
+                PowerThrottlingState info = default;
+                info.Version = item.QosVersion;
                 info.ControlMask = item.QosControlMask;
                 info.StateMask = item.QosStateMask;
                 try
@@ -1675,7 +1663,7 @@ public sealed class StreamBoostService
         }
         try
         {
-            PowerThrottlingState info = default(PowerThrottlingState);
+            PowerThrottlingState info = default;
             info.Version = 1u;
             info.ControlMask = 1u;
             info.StateMask = 0u;
@@ -1733,9 +1721,8 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    PowerThrottlingState powerThrottlingState = default(PowerThrottlingState);
-                    powerThrottlingState.Version = 1u;
-                    PowerThrottlingState throttled = powerThrottlingState;
+                    PowerThrottlingState throttled = default;
+                    throttled.Version = 1u;
                     throttled.ControlMask = 1u;
                     throttled.StateMask = 1u;
                     if (!SetProcessInformation(process.Handle, 4, ref throttled, size))
@@ -1822,7 +1809,7 @@ public sealed class StreamBoostService
             {
                 return;
             }
-            PowerThrottlingState info = default(PowerThrottlingState);
+            PowerThrottlingState info = default;
             info.Version = 1u;
             info.ControlMask = 1u;
             info.StateMask = item.StateMask & 1;
@@ -1988,10 +1975,8 @@ public sealed class StreamBoostService
             }
             else
             {
-                long gameMask = split.GameMask;
-                long obsMask = split.ObsMask;
-                SetAffinity(gameProcess, gameMask);
-                SetAffinity(obsProcess, obsMask);
+                SetAffinity(gameProcess, split.GameMask);
+                SetAffinity(obsProcess, split.ObsMask);
             }
         }
         catch
@@ -2049,7 +2034,7 @@ public sealed class StreamBoostService
                 failures.Add(what);
             }
         }
-        int[] coreCounts = new int[7] { 4, 6, 8, 12, 16, 24, 32 };
+        int[] coreCounts = new[] { 4, 6, 8, 12, 16, 24, 32 };
         foreach (int cores in coreCounts)
         {
             int gameFirst = StreamCoreCount(cores, StreamBalanceMode.GameFirst);
@@ -2063,15 +2048,13 @@ public sealed class StreamBoostService
             Expect(gameFirst >= 2, $"На {cores} ядрах GameFirst оставил кодировщику меньше двух ядер: {gameFirst}");
         }
         Expect(StreamCoreCount(2, StreamBalanceMode.StreamFirst) == 0, "На двух ядрах разделение всё равно включилось");
-        StreamBalanceMode[] values = Enum.GetValues<StreamBalanceMode>();
-        foreach (StreamBalanceMode mode in values)
+        foreach (StreamBalanceMode mode in Enum.GetValues<StreamBalanceMode>())
         {
             var (gameClass, obsClass) = Priorities(mode);
             Expect(gameClass != ProcessPriorityClass.RealTime, $"{mode}: игра получила Realtime-приоритет");
             Expect(obsClass != ProcessPriorityClass.RealTime, $"{mode}: кодировщик получил Realtime-приоритет");
         }
-        values = Enum.GetValues<StreamBalanceMode>();
-        foreach (StreamBalanceMode mode in values)
+        foreach (StreamBalanceMode mode in Enum.GetValues<StreamBalanceMode>())
         {
             int obsThreads = StreamCoreCount(16, mode);
             int gameThreads = 16 - obsThreads;
@@ -2113,7 +2096,7 @@ public sealed class StreamBoostService
         {
             return "—";
         }
-        double megabytes = (double)bytes / 1024.0 / 1024.0;
+        double megabytes = bytes / 1024.0 / 1024.0;
         if (!(megabytes >= 1024.0))
         {
             return $"{megabytes:0} {AlveRex.Core.Lang.T("МБ", "MB")}";
