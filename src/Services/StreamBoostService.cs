@@ -344,11 +344,11 @@ public sealed class StreamBoostService
                             // The game's previous graphics preference is captured before it is
                             // rewritten. If the capture reports nothing was captured, the value is
                             // left untouched and null is stored, so Restore does not write it.
-                            gameGpuPreference = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable);
+                            gameGpuPreference = _registry.CaptureCurrentUserValue(GpuPreferencesPath, gameExecutable);
                             if (gameGpuPreference["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string currentGameValue = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable);
-                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", gameExecutable, MergeLowLatency(currentGameValue));
+                                string currentGameValue = _registry.ReadCurrentUserString(GpuPreferencesPath, gameExecutable);
+                                _registry.SetCurrentUserString(GpuPreferencesPath, gameExecutable, MergeLowLatency(currentGameValue));
                             }
                             else
                             {
@@ -356,11 +356,11 @@ public sealed class StreamBoostService
                             }
                             // Same capture-then-write rule for the streaming app's entry. Both
                             // entries are keyed by the full executable path.
-                            obsGpuPreference = _registry.CaptureCurrentUserValue("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable);
+                            obsGpuPreference = _registry.CaptureCurrentUserValue(GpuPreferencesPath, obsExecutable);
                             if (obsGpuPreference["captured"]?.GetValue<bool>() ?? false)
                             {
-                                string currentObsValue = _registry.ReadCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable);
-                                _registry.SetCurrentUserString("Software\\Microsoft\\DirectX\\UserGpuPreferences", obsExecutable, MergeHighPerformance(currentObsValue));
+                                string currentObsValue = _registry.ReadCurrentUserString(GpuPreferencesPath, obsExecutable);
+                                _registry.SetCurrentUserString(GpuPreferencesPath, obsExecutable, MergeHighPerformance(currentObsValue));
                             }
                             else
                             {
@@ -1113,7 +1113,7 @@ public sealed class StreamBoostService
         PowerThrottlingState info = default;
         try
         {
-            qosCaptured = GetProcessInformation(process.Handle, 4, out info, (uint)Marshal.SizeOf<PowerThrottlingState>());
+            qosCaptured = GetProcessInformation(process.Handle, PowerThrottlingInformationClass, out info, (uint)Marshal.SizeOf<PowerThrottlingState>());
         }
         catch
         {
@@ -1122,7 +1122,7 @@ public sealed class StreamBoostService
         uint memoryPriority = 0u;
         try
         {
-            if (GetProcessMemoryInformation(process.Handle, 0, out var memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>()))
+            if (GetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, out var memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>()))
             {
                 memoryPriorityCaptured = true;
                 memoryPriority = memoryInfo.MemoryPriority;
@@ -1590,7 +1590,7 @@ public sealed class StreamBoostService
                 info.StateMask = item.QosStateMask;
                 try
                 {
-                    SetProcessInformation(process.Handle, 4, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
+                    SetProcessInformation(process.Handle, PowerThrottlingInformationClass, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
                 }
                 catch
                 {
@@ -1604,7 +1604,7 @@ public sealed class StreamBoostService
                 };
                 try
                 {
-                    SetProcessMemoryInformation(process.Handle, 0, ref memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
+                    SetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, ref memoryInfo, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
                 }
                 catch
                 {
@@ -1664,10 +1664,10 @@ public sealed class StreamBoostService
         try
         {
             PowerThrottlingState info = default;
-            info.Version = 1u;
-            info.ControlMask = 1u;
+            info.Version = PowerThrottlingCurrentVersion;
+            info.ControlMask = PowerThrottlingExecutionSpeed;
             info.StateMask = 0u;
-            SetProcessInformation(process.Handle, 4, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
+            SetProcessInformation(process.Handle, PowerThrottlingInformationClass, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
         }
         catch
         {
@@ -1682,7 +1682,7 @@ public sealed class StreamBoostService
             {
                 MemoryPriority = priority
             };
-            SetProcessMemoryInformation(process.Handle, 0, ref info, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
+            SetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, ref info, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
         }
         catch
         {
@@ -1717,15 +1717,15 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    if (!GetProcessInformation(process.Handle, 4, out var info, size))
+                    if (!GetProcessInformation(process.Handle, PowerThrottlingInformationClass, out var info, size))
                     {
                         continue;
                     }
                     PowerThrottlingState throttled = default;
-                    throttled.Version = 1u;
-                    throttled.ControlMask = 1u;
-                    throttled.StateMask = 1u;
-                    if (!SetProcessInformation(process.Handle, 4, ref throttled, size))
+                    throttled.Version = PowerThrottlingCurrentVersion;
+                    throttled.ControlMask = PowerThrottlingExecutionSpeed;
+                    throttled.StateMask = PowerThrottlingExecutionSpeed;
+                    if (!SetProcessInformation(process.Handle, PowerThrottlingInformationClass, ref throttled, size))
                     {
                         continue;
                     }
@@ -1769,7 +1769,7 @@ public sealed class StreamBoostService
                     {
                         continue;
                     }
-                    if (!GetProcessMemoryInformation(process.Handle, 0, out var info, size))
+                    if (!GetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, out var info, size))
                     {
                         continue;
                     }
@@ -1777,7 +1777,7 @@ public sealed class StreamBoostService
                     {
                         MemoryPriority = 2u
                     };
-                    if (!SetProcessMemoryInformation(process.Handle, 0, ref lowered, size))
+                    if (!SetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, ref lowered, size))
                     {
                         continue;
                     }
@@ -1810,10 +1810,10 @@ public sealed class StreamBoostService
                 return;
             }
             PowerThrottlingState info = default;
-            info.Version = 1u;
-            info.ControlMask = 1u;
-            info.StateMask = item.StateMask & 1;
-            SetProcessInformation(process.Handle, 4, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
+            info.Version = PowerThrottlingCurrentVersion;
+            info.ControlMask = PowerThrottlingExecutionSpeed;
+            info.StateMask = item.StateMask & PowerThrottlingExecutionSpeed;
+            SetProcessInformation(process.Handle, PowerThrottlingInformationClass, ref info, (uint)Marshal.SizeOf<PowerThrottlingState>());
         }
         catch
         {
@@ -1833,7 +1833,7 @@ public sealed class StreamBoostService
             {
                 MemoryPriority = item.Priority
             };
-            SetProcessMemoryInformation(process.Handle, 0, ref info, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
+            SetProcessMemoryInformation(process.Handle, MemoryPriorityInformationClass, ref info, (uint)Marshal.SizeOf<MemoryPriorityInformation>());
         }
         catch
         {
