@@ -140,11 +140,6 @@ public sealed partial class AppServices
                 StatusText = ProofOutcomeText(run)
             };
             State.StatusMessage = ProofOutcomeText(run);
-            // The cancel path may restart the whole session, but this path only resumes the hunt
-            // when a session is still live.
-            if (resumeHunter && State.GameSession.Active)
-                StartStutterHunt(null);
-            StartNetworkGuard();
             finished = true;
             return run;
         }
@@ -161,10 +156,12 @@ public sealed partial class AppServices
                     PhaseText = Lang.T("Замер не состоялся", "The run did not complete"),
                     StatusText = Lang.T("Замер не состоялся", "The run did not complete")
                 };
-                if (resumeHunter && State.GameSession.Active)
-                    StartStutterHunt(null);
-                StartNetworkGuard();
             }
+            // The cancel path may restart the whole session, but every exit from the run itself
+            // only resumes the hunt when a session is still live.
+            if (resumeHunter && State.GameSession.Active)
+                StartStutterHunt(null);
+            StartNetworkGuard();
         }
     }
 }
