@@ -681,19 +681,37 @@ public sealed class GameFocusService
 
     private static HashSet<int> BuildGameProcessTree(int gamePid)
     {
-        return ExpandGameProcessTree(gamePid, AlveRex.Models.ProcessTree.ReadParentProcessIds());
+        return ExpandGameProcessTree(gamePid, AlveRex.Models.ProcessTree.ReadParentProcessIds(), IsProtectedProcess);
+    }
+
+    /// <summary>
+    /// A protected name (the shell, a service host, a store client) is never closed anyway; as an
+    /// ancestor it would keep every program it started. A process that is gone counts as not protected.
+    /// </summary>
+    private static bool IsProtectedProcess(int processId)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(processId);
+            return Protected.Contains(process.ProcessName);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     /// <summary>
     /// От процесса игры к корню и потом по всем детям: корневой процесс обычно лишь запускает настоящий, и его выпрямляют глубоко внутрь дерева.
     /// </summary>
-    private static HashSet<int> ExpandGameProcessTree(int gamePid, IReadOnlyDictionary<int, int> parents)
+    internal static HashSet<int> ExpandGameProcessTree(int gamePid, IReadOnlyDictionary<int, int> parents, Func<int, bool> isProtected)
     {
         var tree = new HashSet<int> { gamePid };
         var current = gamePid;
-        // Walks up from the game through at most 32 ancestors. It stops at a parent id of 0 or at
-        // an id already in the tree, so a parent loop left by reused ids cannot spin forever.
-        for (var depth = 0; depth < 32 && parents.TryGetValue(current, out var parent) && parent > 0 && tree.Add(parent); depth++)
+        // Walks up from the game through at most 32 ancestors. It stops at a parent id of 0, at a
+        // protected process such as the shell that started the launcher, or at an id already in
+        // the tree, so a parent loop left by reused ids cannot spin forever.
+        for (var depth = 0; depth < 32 && parents.TryGetValue(current, out var parent) && parent > 0 && !isProtected(parent) && tree.Add(parent); depth++)
         {
             current = parent;
         }
@@ -701,7 +719,7 @@ public sealed class GameFocusService
         // Repeats full passes until nothing new joins, because a child may be listed before its
         // parent. Every descendant of each ancestor is added, not only the game's own children.
         // Example: with game 500, parent 400 and grandparent 300, the other children of 400 and
-        // 300 also stay.
+        // 300 also stay, unless 300 is protected (the shell), which never joins the tree.
         bool grew;
         do
         {

@@ -26,3 +26,18 @@ public class ProcessTreeTests
         Assert.Equal(new[] { 20, 30 }, ProcessTree.Descendants(10, parents));
     }
 }
+
+public class GameFocusTreeTests
+{
+    [Fact]
+    public void GameTreeKeepsTheLauncherFamilyButNotWhatElseTheShellStarted()
+    {
+        // Shell 100 started launcher 200 and a browser 300; the launcher started game 400 and a
+        // helper 500; the game started 600.
+        var parents = new Dictionary<int, int> { [100] = 4, [200] = 100, [300] = 100, [400] = 200, [500] = 200, [600] = 400 };
+
+        var tree = AlveRex.Services.GameFocusService.ExpandGameProcessTree(400, parents, id => id == 100);
+
+        Assert.Equal(new[] { 200, 400, 500, 600 }, tree.Order());
+    }
+}
